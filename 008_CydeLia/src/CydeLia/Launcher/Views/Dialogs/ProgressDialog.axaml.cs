@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace CydeLia.Launcher.Views.Dialogs;
+
+public partial class ProgressDialog : UserControl
+{
+    public ProgressDialog()
+    {
+        InitializeComponent();
+    }
+}

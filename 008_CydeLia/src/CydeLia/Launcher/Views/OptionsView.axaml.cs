@@ -1,0 +1,4 @@
+namespace CydeLia.Launcher.Views
+{
+    public record LocaleOption(string Tag, string Name);
+}

@@ -1,0 +1,11 @@
+global using System.Net.Http;
+global using Microsoft.AspNetCore.Components.Authorization;
+global using Microsoft.AspNetCore.Components.Forms;
+global using Microsoft.AspNetCore.Components.Routing;
+global using Microsoft.AspNetCore.Components.Web;
+global using Microsoft.AspNetCore.Components.Web.Virtualization;
+global using Microsoft.JSInterop;
+global using MudBlazor;
+global using CydeLia.Server.Web;
+global using CydeLia.Server.Web.Components;
+global using CydeLia.Server.Web.Components.Elements;
