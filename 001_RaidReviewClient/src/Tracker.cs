@@ -187,7 +187,7 @@ public class Tracker : MonoBehaviour
         if (!RaidReviewPlugin.PlayerTracking.Value || !player.HealthController.IsAlive) return;
 
         Vector3 pos = player.Position;
-        Vector3 forward = pos - player.LookDirection;
+        Vector3 forward = player.LookDirection;
         forward.Normalize();
         // Acos yields 0 to 180 degrees, so the angle does not tell left from right of world
         // forward.

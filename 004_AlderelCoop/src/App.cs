@@ -135,7 +135,7 @@ namespace AlderelCoop
                 string err;
                 var manifest = Manifest.Load(payload, out err) ?? throw new Exception(err);
                 bool ok = GameCheck.Validate(game, manifest.Eft,
-                    (_, r) => Log(log, $"check {_} {r.State} {r.Title}: {r.Detail}"));
+                    (_, r) => Log(log, $"check {_} {r.State} {r.Title}: {r.Detail}"), null);
                 Log(log, "validate: " + ok);
                 var opts = new InstallOptions
                 {

@@ -180,9 +180,8 @@ namespace SAINServerMod.Web.Components
                 ? Value.ValueType.GetElementType() ?? typeof(object)
                 : (Value.ValueType.IsGenericType ? Value.ValueType.GetGenericArguments()[0] : typeof(object));
             _elemKind = SainValue.Classify(_elemType);
-            _isLeaf = _elemKind == SainFieldKind.Bool || _elemKind == SainFieldKind.Number
-                || _elemKind == SainFieldKind.Text || _elemKind == SainFieldKind.Enum
-                || _elemKind == SainFieldKind.Color;
+            _isLeaf = _elemKind == SainFieldKind.Bool || _elemKind == SainFieldKind.Int || _elemKind == SainFieldKind.Float
+                || _elemKind == SainFieldKind.String || _elemKind == SainFieldKind.Enum;
         }
 
         private string ItemTitle(int index)

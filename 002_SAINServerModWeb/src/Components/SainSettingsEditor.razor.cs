@@ -23,7 +23,7 @@ public class SainSettingsEditor : ComponentBase
 
     private bool Visible(SainMember m) => SainReflection.IsVisible(m.Meta, ShowAdvanced, ShowDeveloper);
 
-    private static bool IsLeaf(SainMember m) => m.Kind is SainFieldKind.BoolField or SainFieldKind.EnumField or SainFieldKind.NumberField or SainFieldKind.StringField or SainFieldKind.PercentField;
+    private static bool IsLeaf(SainMember m) => m.Kind is SainFieldKind.Bool or SainFieldKind.Enum or SainFieldKind.Int or SainFieldKind.Float or SainFieldKind.String;
 
     private bool ShowCategoryHeader(string name) => Categories.Count > 1 || !string.Equals(name, "General", StringComparison.Ordinal);
 

@@ -178,7 +178,7 @@ namespace AlderelCoop.Core
             var comps = _o.Components;
             long total = Math.Max(1, comps.Sum(c => c.UnpackedBytes));
             long done = 0;
-            var root = Path.GetFullPath(_o.InstallDir).TrimEnd('\\') + '\\';
+            var root = Path.GetFullPath(_o.InstallDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
             foreach (var c in comps)
             {

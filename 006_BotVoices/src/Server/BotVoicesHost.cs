@@ -29,7 +29,7 @@ public sealed class BotVoicesMetadata : IModMetadata
 /// Resolves the real mod folder via the server's ModHelper (correct for any install
 /// name) and hands it to the plain service that does the actual work.
 /// </summary>
-[Injectable(InjectionType.Transient, 2147483647)]
+[Injectable(InjectionType.Singleton, 2147483647)]
 public sealed class BotVoicesHost
 {
     public BotVoicesService Service { get; }

@@ -77,7 +77,7 @@ public sealed class CloudReplyGenerator : IReplyGenerator
             {
                 _warnedNoKey = true;
                 _warn("no LLM API key - bots will speak canned lines. Add one to the config, set " +
-                      _config().Dialogue.Llm.ApiKeyEnv + ", or put it in BepInEx/plugins/BotVoices/llm-key.txt");
+                      _config().Dialogue.Llm.ApiKeyEnv + ", or put it in " + Path.Combine(_modDir, "llm-key.txt"));
             }
             return await _canned.ReplyAsync(ctx, ct);
         }
@@ -90,7 +90,7 @@ public sealed class CloudReplyGenerator : IReplyGenerator
 
         var llm = _config().Dialogue.Llm;
 
-        var request = new BetaMessageCreateParams
+        var request = new MessageCreateParams
         {
             Model = llm.Model,
             MaxTokens = llm.MaxTokens,

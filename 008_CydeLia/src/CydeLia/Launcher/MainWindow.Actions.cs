@@ -13,7 +13,7 @@ public partial class MainWindow
 {
     private async Task AddServerAsync()
     {
-        var dialog = new ServerFormDialog();
+        var dialog = new ServerFormDialog(null);
         (string name, string ipAddress)? formed = await ShowDialogAsync(dialog, dialog.Result);
 
         if (formed is not { } request)
@@ -191,13 +191,14 @@ public partial class MainWindow
         }
 
         ToastHost.Show(_locale.Get("profile_login_task_success") + " " + found.Username + "!", ToastSeverity.Success);
+        _state.SetSelectedProfile(found);
         ShowServerPage();
     }
 
     private async Task CreateProfileAsync()
     {
         var dialog = new CreateProfileDialog();
-        (string username, string edition)? request = await ShowDialogAsync(dialog, dialog.Result);
+        (string edition, string username)? request = await ShowDialogAsync(dialog, dialog.Result);
 
         if (request is not { } names)
         {
@@ -208,7 +209,7 @@ public partial class MainWindow
             _locale.Get("profile_add_task_1"),
             () => _session.CreateProfileAsync(names.username, names.edition));
 
-        Report(result, _locale.Get("profile_add_task_success") + ": " + names.edition + "!", "profile_add_task_fail", "profile_add_task_default");
+        Report(result, _locale.Get("profile_add_task_success") + ": " + names.username + "!", "profile_add_task_fail", "profile_add_task_default");
         ShowProfiles();
     }
 

@@ -8,7 +8,7 @@ using CydeLia.Launcher.Views;
 using CydeLia.Launcher.Views.Dialogs;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Controls.Shapes;
+using Arc = Avalonia.Controls.Shapes.Arc;
 using Avalonia.Controls;
 
 namespace CydeLia.Launcher;

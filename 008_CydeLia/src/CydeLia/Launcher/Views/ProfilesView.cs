@@ -29,7 +29,7 @@ public partial class ProfilesView : UserControl
         foreach (var p in state.ProfileList)
         {
             var card = new ProfileCard();
-            card.Show(p, isSelected: false);
+            card.Show(p, onProfilePage: false);
             card.Selected += profile => ProfileSelected?.Invoke(profile);
             card.RemoveRequested += profile => RemoveRequested?.Invoke(profile);
             Cards.Children.Add(card);

@@ -1,0 +1,10 @@
+namespace CydeLia.Launcher.Controls;
+
+public enum ToastSeverity
+{
+    Normal,
+    Info,
+    Success,
+    Warning,
+    Error
+}

@@ -1,0 +1,8 @@
+namespace CydeLia.Launcher.Models;
+
+public enum ServerStatus
+{
+    Checking,
+    Online,
+    Offline
+}

@@ -1,0 +1,94 @@
+// The game-server stand-in: a plain host that loads the mods from the mods folder the way the
+// real server does (IModMetadata, [Injectable] types in TypePriority order, IOnLoad hooks),
+// dispatches StaticRouter routes over POST by exact URL and serves ImageRouter files over GET.
+// Settings (command line --name value, or environment STANDIN_name): port (6969), data (./user), mods (<data>/mods).
+using CydeLia.Common.Models.Logging;
+using CydeLia.Server.Core.Routers;
+using CydeLia.Server.Core.Servers;
+using Microsoft.AspNetCore.StaticFiles;
+
+namespace CydeLia.Server.StandIn;
+
+public static partial class StandInServer
+{
+    public static async Task Main(string[] args)
+    {
+        var app = await BuildAsync(args);
+        await app.RunAsync();
+    }
+
+    /// <summary>Builds the server: loads the mods, registers their types, maps the routes and runs the load hooks.</summary>
+    public static async Task<WebApplication> BuildAsync(string[] args)
+    {
+        // The application name is the server's own, also when a test host starts it (static web assets are found by it).
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ApplicationName = typeof(StandInServer).Assembly.GetName().Name });
+        builder.Configuration.AddEnvironmentVariables("STANDIN_");
+        var settings = new ServerSettings();
+        settings.Port = builder.Configuration.GetValue("port", settings.Port);
+        settings.DataDirectory = Path.GetFullPath(builder.Configuration["data"] ?? settings.DataDirectory);
+        settings.ModsDirectory = Path.GetFullPath(builder.Configuration["mods"] ?? Path.Combine(settings.DataDirectory, "mods"));
+        builder.WebHost.UseUrls($"http://127.0.0.1:{settings.Port}");
+
+        var mods = ModLoader.LoadMods(settings.ModsDirectory, Console.WriteLine);
+        builder.Services.AddSingleton(settings);
+        builder.Services.AddSingleton<IReadOnlyList<LoadedMod>>(mods);
+        ModLoader.RegisterInjectables(builder.Services, [typeof(SaveServer).Assembly, .. mods.SelectMany(m => m.Assemblies)]);
+        AddWeb(builder, mods); // the web join (services)
+
+        var app = builder.Build();
+        app.Use(GameRoutesAsync);
+        MapLauncherRoutes(app); // launcher routes
+        UseWeb(app, mods); // the web join (pages)
+
+        await ModLoader.RunOnLoadAsync(app.Services);
+        app.Lifetime.ApplicationStopping.Register(() => app.Services.GetRequiredService<SaveServer>().SaveAsync().GetAwaiter().GetResult());
+        app.Services.GetRequiredService<IAlderelLogger<ServerSettings>>()
+            .Success($"Server on http://127.0.0.1:{settings.Port}, data {settings.DataDirectory}, {mods.Count} mod(s)");
+        return app;
+    }
+
+    /// <summary>Implemented in the web join's own file: adds the web UI's services.</summary>
+    static partial void AddWeb(WebApplicationBuilder builder, IReadOnlyList<LoadedMod> mods);
+
+    /// <summary>Implemented in the web join's own file: maps the web UI.</summary>
+    static partial void UseWeb(WebApplication app, IReadOnlyList<LoadedMod> mods);
+
+    /// <summary>Implemented in LauncherRoutes.cs: maps the launchers' HTTP calls.</summary>
+    static partial void MapLauncherRoutes(WebApplication app);
+
+    private static readonly FileExtensionContentTypeProvider ContentTypes = new();
+
+    /// <summary>POST: the StaticRouter route of exactly this URL; GET: an ImageRouter file. Else on to the next handler (404 when none).</summary>
+    private static async Task GameRoutesAsync(HttpContext context, RequestDelegate next)
+    {
+        var url = context.Request.Path.Value ?? "/";
+        if (HttpMethods.IsPost(context.Request.Method))
+        {
+            var body = await new StreamReader(context.Request.Body).ReadToEndAsync(context.RequestAborted);
+            var answer = await ModLoader.DispatchAsync(context.RequestServices, url, body, default, context.RequestAborted);
+            if (answer != null)
+            {
+                context.Response.ContentType = "application/json";
+                await context.Response.WriteAsync(answer, context.RequestAborted);
+                return;
+            }
+
+            context.Request.Body = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(body));
+        }
+        else if (HttpMethods.IsGet(context.Request.Method)
+                 && context.RequestServices.GetRequiredService<ImageRouter>().GetImagePath(url) is { } file && File.Exists(file))
+        {
+            context.Response.ContentType = ContentTypes.TryGetContentType(file, out var type) ? type : "application/octet-stream";
+            await context.Response.SendFileAsync(file, context.RequestAborted);
+            return;
+        }
+
+        await next(context);
+
+        // An unknown URL answers 404 as the game server does, also where a GET-only page of the web UI would answer 405.
+        if (context.Response.StatusCode == StatusCodes.Status405MethodNotAllowed && !context.Response.HasStarted)
+        {
+            context.Response.StatusCode = StatusCodes.Status404NotFound;
+        }
+    }
+}

@@ -1,0 +1,18 @@
+// Part of the game-server stand-in: the web join. Starts the server's web UI (011, ALDERELWeb) in the
+// server's own web application, with the page assemblies the mods in the mods folder bring.
+using System.Reflection;
+using CydeLia.Server.Web;
+
+namespace CydeLia.Server.StandIn;
+
+public static partial class StandInServer
+{
+    static partial void AddWeb(WebApplicationBuilder builder, IReadOnlyList<LoadedMod> mods) =>
+        ALDERELWeb.AddServices(builder);
+
+    static partial void UseWeb(WebApplication app, IReadOnlyList<LoadedMod> mods) =>
+        ALDERELWeb.Map(app, mods.SelectMany(mod => mod.Assemblies).Where(IsPageAssembly));
+
+    private static bool IsPageAssembly(Assembly assembly) =>
+        assembly.GetReferencedAssemblies().Any(name => name.Name == typeof(ALDERELWeb).Assembly.GetName().Name);
+}

@@ -1,0 +1,38 @@
+using System.Net;
+
+namespace CydeLia.Server.Web.Tests;
+
+public class LoginTests(ServerFixture server) : IClassFixture<ServerFixture>
+{
+    [Fact]
+    public async Task SignInLandsOnTheReturnUrlAndOpensTheProtectedPages()
+    {
+        using var client = server.CreateClient();
+
+        foreach (var page in new[] { "/tools", "/example-page" })
+        {
+            var anonymous = await client.GetAsync(page);
+            Assert.Equal(HttpStatusCode.Redirect, anonymous.StatusCode);
+            Assert.Equal("/login?returnUrl=" + Uri.EscapeDataString(page), anonymous.Headers.Location!.PathAndQuery);
+        }
+
+        var failed = await server.SignInAsync(client, "/login?returnUrl=%2Ftools", "wrong");
+        Assert.Equal("/login?returnUrl=%2Ftools&authError=true", failed.Headers.Location!.OriginalString);
+        Assert.Contains("Invalid username or password", await client.GetStringAsync(failed.Headers.Location));
+
+        var signedIn = await server.SignInAsync(client, "/login?returnUrl=%2Ftools", ServerFixture.Password);
+        Assert.Equal("/tools", signedIn.Headers.Location!.OriginalString);
+        Assert.Contains("MongoId generator", await client.GetStringAsync("/tools"));
+        Assert.Contains("Only signed-in users can see this page", await client.GetStringAsync("/example-page"));
+    }
+
+    [Fact]
+    public async Task AnOffSiteReturnUrlIsRefused()
+    {
+        using var client = server.CreateClient();
+
+        var signedIn = await server.SignInAsync(client, "/login?returnUrl=" + Uri.EscapeDataString("https://elsewhere.example/"), ServerFixture.Password);
+
+        Assert.Equal("/", signedIn.Headers.Location!.OriginalString);
+    }
+}

@@ -1,0 +1,63 @@
+using Bunit;
+using CydeLia.Server.Web.Layout;
+using Microsoft.AspNetCore.Components;
+using CydeLia.Server.Web.Pages.Tools;
+using CydeLia.Server.Web.Services;
+using Microsoft.Extensions.DependencyInjection;
+using MudBlazor;
+using MudBlazor.Services;
+
+namespace CydeLia.Server.Web.Tests;
+
+public class ToolsTests
+{
+    [Fact]
+    public async Task GeneratesCopiesMarksUsedAndClearsMongoIds()
+    {
+        await using var context = new BunitContext();
+        context.Services.AddMudServices();
+        context.Services.AddSingleton<WebLocalizationService>();
+        context.JSInterop.Mode = JSRuntimeMode.Loose;
+        var copy = context.JSInterop.SetupVoid("navigator.clipboard.writeText", _ => true);
+        copy.SetVoidResult();
+        // In its layout, as the router shows it (the layout holds MudBlazor's providers).
+        var page = context.Render(builder =>
+        {
+            builder.OpenComponent<LayoutView>(0);
+            builder.AddAttribute(1, nameof(LayoutView.Layout), typeof(BaseMudBlazorLayout));
+            builder.AddAttribute(2, nameof(LayoutView.ChildContent), (RenderFragment)(content =>
+            {
+                content.OpenComponent<ToolsPage>(0);
+                content.CloseComponent();
+            }));
+            builder.CloseComponent();
+        });
+        var quantity = page.FindComponent<MudNumericField<int>>();
+
+        async Task Generate(int count)
+        {
+            await page.InvokeAsync(() => quantity.Instance.ValueChanged.InvokeAsync(count));
+            page.Find(".tools-generate-button").Click();
+        }
+
+        await Generate(5);
+        Assert.Equal(5, page.FindAll(".tools-id-row").Count);
+
+        await Generate(250);
+        Assert.Equal(105, page.FindAll(".tools-id-row").Count);
+
+        var id = page.Find(".tools-id-row .tools-mongo-id").TextContent;
+        Assert.Matches("^[0-9a-f]{24}$", id);
+        page.Find(".tools-id-row").Click();
+        Assert.Equal(id, copy.VerifyInvoke("navigator.clipboard.writeText").Arguments[0]);
+        Assert.Single(page.FindAll(".tools-id-row-used"));
+
+        page.Find(".tools-section-toolbar button").Click();
+        Assert.Equal(104, page.FindAll(".tools-id-row").Count);
+        Assert.Empty(page.FindAll(".tools-id-row-used"));
+
+        page.FindAll(".tools-actions button")[1].Click();
+        Assert.Empty(page.FindAll(".tools-id-row"));
+        Assert.Contains("No MongoIds generated yet", page.Find(".tools-empty-state").TextContent);
+    }
+}
