@@ -115,7 +115,6 @@ namespace Il2CppSystem.Collections.Generic
         public T this[int index] { get => _items[index]; set => _items[index] = value; }
         public void Add(T item) => _items.Add(item);
         public bool Remove(T item) => _items.Remove(item);
-        public bool Contains(T item) => _items.Contains(item);
 
         public override IEnumerator<T> GetEnumerator() => new Enumerator(_items.ToArray());
 

@@ -207,7 +207,6 @@ namespace UnityEngine
         public float x, y, width, height;
         public float xMin => x;
         public float yMin => y;
-        public float xMax => x + width;
     }
 
     public struct Vector2

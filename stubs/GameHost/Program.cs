@@ -1,4 +1,4 @@
-// The host example: GameHost [--game DIR] [--fast] [--stay SECONDS] PLUGIN.dll...
+// The host example: GameHost [--game DIR (default: $TMPDIR/cydelia-game)] [--fast] [--stay SECONDS] PLUGIN.dll...
 // Installs the plug-ins under DIR/BepInEx/plugins, loads them like the chainloader, shows the
 // trader screen in the main menu, plays the example raid frame by frame and returns to the
 // menu, ticking the plug-ins' components all along; --stay keeps the menu running until that
@@ -6,7 +6,7 @@
 using System.Diagnostics;
 using GameHost;
 
-string game = "game";
+string game = Path.Combine(Path.GetTempPath(), "cydelia-game");
 bool realtime = true;
 double stay = 0;
 var pluginPaths = new List<string>();

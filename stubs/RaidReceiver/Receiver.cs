@@ -68,7 +68,7 @@ public sealed class Receiver : IDisposable
             }
         }
         catch (Exception) when (_stop.IsCancellationRequested) { }
-        catch (Exception e) { Console.Error.WriteLine($"receiver: connection dropped ({e.Message})"); }
+        catch (Exception e) { Console.Error.WriteLine($"receiver: client gone ({e.Message})"); }
     }
 
     private void Write(string text)

@@ -1,10 +1,14 @@
 // The game-server stand-in: a plain host that loads the mods from the mods folder the way the
 // real server does (IModMetadata, [Injectable] types in TypePriority order, IOnLoad hooks),
 // dispatches StaticRouter routes over POST by exact URL and serves ImageRouter files over GET.
-// Settings (command line --name value, or environment STANDIN_name): port (6969), data (./user), mods (<data>/mods).
+// Settings (command line --name value, or environment STANDIN_name): port (6969), data (./user), mods (<data>/mods),
+// https (false; true serves https with the server's own self-signed certificate, as the launchers expect).
 using CydeLia.Common.Models.Logging;
 using CydeLia.Server.Core.Routers;
 using CydeLia.Server.Core.Servers;
+using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Microsoft.AspNetCore.StaticFiles;
 
 namespace CydeLia.Server.StandIn;
@@ -27,7 +31,11 @@ public static partial class StandInServer
         settings.Port = builder.Configuration.GetValue("port", settings.Port);
         settings.DataDirectory = Path.GetFullPath(builder.Configuration["data"] ?? settings.DataDirectory);
         settings.ModsDirectory = Path.GetFullPath(builder.Configuration["mods"] ?? Path.Combine(settings.DataDirectory, "mods"));
-        builder.WebHost.UseUrls($"http://127.0.0.1:{settings.Port}");
+        var scheme = builder.Configuration.GetValue("https", false) ? "https" : "http";
+        builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, settings.Port, listen =>
+        {
+            if (scheme == "https") listen.UseHttps(ServerCertificate(settings.DataDirectory));
+        }));
 
         var mods = ModLoader.LoadMods(settings.ModsDirectory, Console.WriteLine);
         builder.Services.AddSingleton(settings);
@@ -43,7 +51,7 @@ public static partial class StandInServer
         await ModLoader.RunOnLoadAsync(app.Services);
         app.Lifetime.ApplicationStopping.Register(() => app.Services.GetRequiredService<SaveServer>().SaveAsync().GetAwaiter().GetResult());
         app.Services.GetRequiredService<IAlderelLogger<ServerSettings>>()
-            .Success($"Server on http://127.0.0.1:{settings.Port}, data {settings.DataDirectory}, {mods.Count} mod(s)");
+            .Success($"Server on {scheme}://127.0.0.1:{settings.Port}, data {settings.DataDirectory}, {mods.Count} mod(s)");
         return app;
     }
 
@@ -55,6 +63,28 @@ public static partial class StandInServer
 
     /// <summary>Implemented in LauncherRoutes.cs: maps the launchers' HTTP calls.</summary>
     static partial void MapLauncherRoutes(WebApplication app);
+
+    /// <summary>The server's certificate, <data>/certs/certificate.pem with its key; made self-signed on first start.</summary>
+    private static X509Certificate2 ServerCertificate(string dataDirectory)
+    {
+        var certPath = Path.Combine(dataDirectory, "certs", "certificate.pem");
+        var keyPath = Path.Combine(dataDirectory, "certs", "private.key");
+        if (!File.Exists(certPath) || !File.Exists(keyPath))
+        {
+            using var rsa = RSA.Create(2048);
+            var request = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var names = new SubjectAlternativeNameBuilder();
+            names.AddDnsName("localhost");
+            names.AddIpAddress(IPAddress.Loopback);
+            request.CertificateExtensions.Add(names.Build());
+            using var cert = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(10));
+            Directory.CreateDirectory(Path.GetDirectoryName(certPath)!);
+            File.WriteAllText(certPath, cert.ExportCertificatePem());
+            File.WriteAllText(keyPath, rsa.ExportRSAPrivateKeyPem());
+        }
+
+        return X509Certificate2.CreateFromPemFile(certPath, keyPath);
+    }
 
     private static readonly FileExtensionContentTypeProvider ContentTypes = new();
 

@@ -35,4 +35,20 @@ public class LoginTests(ServerFixture server) : IClassFixture<ServerFixture>
 
         Assert.Equal("/", signedIn.Headers.Location!.OriginalString);
     }
+
+    [Fact]
+    public async Task ProfilesAndTheirDownloadAreForAdministratorsOnly()
+    {
+        using var client = server.CreateClient();
+        var download = $"/profiles/{ProfilesPage.AliceId}/download";
+
+        Assert.Equal("/login?returnUrl=%2Fprofiles", (await client.GetAsync("/profiles")).Headers.Location!.PathAndQuery);
+        Assert.Equal(HttpStatusCode.Redirect, (await client.GetAsync(download)).StatusCode);
+
+        await server.SignInAsync(client, "/login?returnUrl=%2Fprofiles", ServerFixture.Password);
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/profiles")).StatusCode);
+        var file = await client.GetAsync(download);
+        Assert.Equal($"{ProfilesPage.AliceId}.json", file.Content.Headers.ContentDisposition!.FileName);
+        Assert.Contains("\"username\": \"alice\"", await file.Content.ReadAsStringAsync());
+    }
 }

@@ -20,6 +20,8 @@ public sealed class ServerFixture : IAsyncLifetime
     public async Task InitializeAsync()
     {
         Directory.CreateDirectory(Path.Combine(_data, "configs"));
+        Directory.CreateDirectory(Path.Combine(_data, "profiles"));
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "data", ProfilesPage.AliceId + ".json"), Path.Combine(_data, "profiles", ProfilesPage.AliceId + ".json"));
         await File.WriteAllTextAsync(Path.Combine(_data, "configs", "http.json"),
             $$"""{ "webAuthenticationConfig": { "allowDefaultUserFromAnyIp": false, "defaultUser": { "username": "{{Username}}", "password": "{{Password}}" } } }""");
 

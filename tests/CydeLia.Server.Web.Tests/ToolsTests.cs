@@ -40,24 +40,27 @@ public class ToolsTests
             page.Find(".tools-generate-button").Click();
         }
 
+        // MudBlazor's buttons run their handlers asynchronously: wait for each result.
+        void Rows(int count) => page.WaitForAssertion(() => Assert.Equal(count, page.FindAll(".tools-id-row").Count));
+
         await Generate(5);
-        Assert.Equal(5, page.FindAll(".tools-id-row").Count);
+        Rows(5);
 
         await Generate(250);
-        Assert.Equal(105, page.FindAll(".tools-id-row").Count);
+        Rows(105);
 
         var id = page.Find(".tools-id-row .tools-mongo-id").TextContent;
         Assert.Matches("^[0-9a-f]{24}$", id);
         page.Find(".tools-id-row").Click();
         Assert.Equal(id, copy.VerifyInvoke("navigator.clipboard.writeText").Arguments[0]);
-        Assert.Single(page.FindAll(".tools-id-row-used"));
+        page.WaitForAssertion(() => Assert.Single(page.FindAll(".tools-id-row-used")));
 
         page.Find(".tools-section-toolbar button").Click();
-        Assert.Equal(104, page.FindAll(".tools-id-row").Count);
+        Rows(104);
         Assert.Empty(page.FindAll(".tools-id-row-used"));
 
         page.FindAll(".tools-actions button")[1].Click();
-        Assert.Empty(page.FindAll(".tools-id-row"));
+        Rows(0);
         Assert.Contains("No MongoIds generated yet", page.Find(".tools-empty-state").TextContent);
     }
 }

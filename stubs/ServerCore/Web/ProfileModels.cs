@@ -242,7 +242,7 @@ namespace CydeLia.Server.Core.Models.Eft.Profile
     public partial class AlderelProfile
     {
         [JsonPropertyName("alderel")]
-        public AlderelData? AlderelData { get; set; }
+        public AlderelData? AlderelData { get; set; } = new();
     }
 
     public partial class AlderelData

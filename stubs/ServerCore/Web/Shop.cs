@@ -4,7 +4,9 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using CydeLia.DI.Annotations;
+using CydeLia.Server.Core.DI;
 using CydeLia.Server.Core.Models.Common;
+using CydeLia.Server.Core.Routers;
 using CydeLia.Server.Core.Models.Eft.Game;
 using CydeLia.Server.Core.Models.Eft.Profile;
 using CydeLia.Server.Core.Servers;
@@ -244,6 +246,24 @@ namespace CydeLia.Server.Core.Services.Commerce
                 .Select(dir => Path.Combine(dir, "database", "shop.json"))
                 .FirstOrDefault(File.Exists);
             return (path == null ? null : jsonUtil.Deserialize<ShopCatalog>(File.ReadAllText(path))) ?? new ShopCatalog();
+        }
+    }
+
+    /// <summary>Serves the shop's media (files/shop/ of the data folder, else beside the server) under /files/shop/.</summary>
+    [Injectable(TypePriority = 1)]
+    public partial class ShopFilesLoad(ServerSettings settings, ImageRouter imageRouter) : IOnLoad
+    {
+        public Task OnLoadAsync(CancellationToken cancellationToken)
+        {
+            foreach (var dir in new[] { AppContext.BaseDirectory, settings.DataDirectory }.Select(dir => Path.Combine(dir, "files", "shop")).Where(Directory.Exists))
+            {
+                foreach (var file in Directory.GetFiles(dir))
+                {
+                    imageRouter.AddRoute("/files/shop/" + Path.GetFileNameWithoutExtension(file), file);
+                }
+            }
+
+            return Task.CompletedTask;
         }
     }
 }

@@ -356,7 +356,7 @@ public class ExpansionsPage : ComponentBase
 
     private void CompletePurchaseFlow()
     {
-        if (_confirming is null || _phase is PurchasePhase.Confirm or PurchasePhase.Accepted)
+        if (_confirming is null || _phase is PurchasePhase.Confirm)
         {
             return;
         }
