@@ -110,17 +110,20 @@ public sealed class StandIn : IAsyncDisposable
     }
 
     /// <summary>Makes a profile the way another launcher would; returns its id.</summary>
-    public async Task<string> RegisterAsync(string username, string edition = "Standard")
+    public Task<string> RegisterAsync(string username, string edition = "Standard") => Task.Run(async () =>
     {
+        Console.Error.WriteLine("DBG put");
         using var answer = await Http.PutAsJsonAsync($"{Address}/launcher/v2/register", new { Edition = edition, Username = username });
+        Console.Error.WriteLine("DBG put done " + answer.StatusCode);
         return (await ProfilesAsync()).First(p => p.Username == username).ProfileId;
-    }
+    });
 
-    public async Task<List<MiniProfile>> ProfilesAsync()
+    public Task<List<MiniProfile>> ProfilesAsync() => Task.Run(async () =>
     {
         var answer = await Http.GetFromJsonAsync<JsonElement>($"{Address}/launcher/v2/profiles");
+        Console.Error.WriteLine("DBG got " + answer);
         return answer.GetProperty("response").Deserialize<List<MiniProfile>>(new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
-    }
+    });
 
     public Server AsServer(string name = "Stand-in") => new() { ServerId = name, Name = name, IpAddress = Address };
 
@@ -173,12 +176,14 @@ public abstract class LauncherTest
     protected static async Task<T> PageAsync<T>(MainWindow window) where T : class
     {
         await Until(() => Page<T>(window) is not null && Dialog<Control>(window) is null);
+        window.UpdateLayout();
         return Page<T>(window)!;
     }
 
     protected static async Task<T> DialogAsync<T>(MainWindow window) where T : class
     {
         await Until(() => Dialog<T>(window) is not null);
+        window.UpdateLayout();
         return Dialog<T>(window)!;
     }
 

@@ -124,6 +124,7 @@ public class ProfilesTests
         Assert.Equal("Prestige 1 granted", page.LastMessage);
         Assert.Equal(1, (int)Pmc(page)["Info"]!["PrestigeLevel"]!);
         Assert.Single(Pmc(page)["Prestige"]!.AsObject());
+        Assert.Equal(["64b0a4f3c5d2e1a9b8c7d711"], Pmc(page)["Achievements"]!.AsObject().Select(achievement => achievement.Key));
 
         await page.GrantPrestigeAsync(1, fullWipe: false);
         Assert.Equal("The prestige level must be above the current one", page.LastMessage);
@@ -135,6 +136,7 @@ public class ProfilesTests
         Assert.Equal(3, (int)saved["alderel"]!["PendingPrestige"]!["PrestigeLevel"]!);
         Assert.True((bool)saved["info"]!["wipe"]!);
         Assert.Equal(3, Pmc(page)["Prestige"]!.AsObject().Count);
+        Assert.Equal(3, Pmc(page)["Achievements"]!.AsObject().Count);
         Assert.Equal(1, (int)Pmc(page)["Info"]!["PrestigeLevel"]!);
     }
 

@@ -45,7 +45,7 @@ public partial class Home : ComponentBase
     {
         _serverList = ConfigHelper.GetServers();
 
-        App.MainWindow.SetMinimized(false);
+        Launcher.App.MainWindow.SetMinimized(false);
 
         // Check if this is running on Linux and its first startup
         if (OperatingSystem.IsLinux() && ConfigHelper.GetConfig().FirstRun)

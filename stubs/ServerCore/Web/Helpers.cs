@@ -61,10 +61,11 @@ namespace CydeLia.Server.Core.Helpers.Profile
     }
 
     [Injectable]
-    public partial class PrestigeHelper
+    public partial class PrestigeHelper(TemplateTable templateTable)
     {
-        /// <summary>The achievement granted with each prestige level, in level order.</summary>
-        public List<MongoId> PrestigeLevelAchievements { get; } = [];
+        /// <summary>The achievement granted with each prestige level, in level order (named by the prestige table's elements).</summary>
+        public List<MongoId> PrestigeLevelAchievements =>
+            templateTable.Prestige?.Elements.Where(element => element.AchievementId != null).Select(element => element.AchievementId!.Value).ToList() ?? [];
 
         /// <summary>Moves the profile to the pending prestige level at once.</summary>
         public void ProcessPendingPrestige(AlderelProfile oldProfile, AlderelProfile newProfile, PendingPrestige prestige)

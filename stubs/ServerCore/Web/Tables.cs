@@ -113,6 +113,10 @@ namespace CydeLia.Server.Core.Models.Alderel.Tables
         [JsonPropertyName("id")]
         public string Id { get; set; } = string.Empty;
 
+        /// <summary>The achievement granted on reaching this level.</summary>
+        [JsonPropertyName("achievementId")]
+        public MongoId? AchievementId { get; set; }
+
         [JsonExtensionData]
         public Dictionary<string, JsonElement>? ExtensionData { get; set; }
     }

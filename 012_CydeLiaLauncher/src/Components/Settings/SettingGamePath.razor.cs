@@ -133,7 +133,7 @@ public class SettingGamePath : ComponentBase
     {
         // The picker opens at a start folder derived from the current text, which may be an
         // unsaved edit.
-        var result = await App.MainWindow.ShowOpenFolderAsync(
+        var result = await Launcher.App.MainWindow.ShowOpenFolderAsync(
             "Choose Folder",
             FilePickerHelper.StartDirectory(NewValue)
         );

@@ -148,7 +148,7 @@ public class SettingLinuxProtonComponent : ComponentBase
     /// </summary>
     private bool Save()
     {
-        var addSuccessfully = ConfigHelper.AddLinuxProtonPath(NewValue);
+        var addSuccessfully = ConfigHelper.AddLinuxProtonSearchPath(NewValue);
         if (!addSuccessfully)
         {
             Snackbar.Add(LocaleHelper.Get("setting_save_path_error_2"), Severity.Warning);

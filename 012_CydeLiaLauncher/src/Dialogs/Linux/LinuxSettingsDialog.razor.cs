@@ -231,7 +231,7 @@ public class LinuxSettingsDialog : ComponentBase
 
     private async Task SetUmuPath()
     {
-        var result = await App.MainWindow.ShowOpenFileAsync("Choose umu-run", Core.Helpers.FilePickerHelper.StartDirectory(LinuxSettings.UmuPath), false);
+        var result = await Launcher.App.MainWindow.ShowOpenFileAsync("Choose umu-run", Core.Helpers.FilePickerHelper.StartDirectory(LinuxSettings.UmuPath), false);
 
         // An empty result means the picker was dismissed, so the current path is kept.
         if (!result.Any())
@@ -248,7 +248,7 @@ public class LinuxSettingsDialog : ComponentBase
 
     private async Task SetPrefixPath()
     {
-        var result = await App.MainWindow.ShowOpenFolderAsync("Choose Folder", Core.Helpers.FilePickerHelper.StartDirectory(LinuxSettings.PrefixPath), false);
+        var result = await Launcher.App.MainWindow.ShowOpenFolderAsync("Choose Folder", Core.Helpers.FilePickerHelper.StartDirectory(LinuxSettings.PrefixPath), false);
 
         if (!result.Any())
         {

@@ -297,11 +297,26 @@ public partial class Profile : ComponentBase
         }
 
         Snackbar.Add(LocaleHelper.Get("profile_page_task_3"), Severity.Normal);
-        if (!GameHelper.LaunchGame())
+
+        // Launch is platform-specific. On an OS that is neither Windows nor Linux no launch is
+        // attempted, yet the steps after it still run.
+        if (OperatingSystem.IsWindows())
         {
-            string errorMessageLaunch = GameHelper.ErrorMessage;
-            Snackbar.Add($"{LocaleHelper.Get("profile_page_task_3_fail")}: {errorMessageLaunch}", Severity.Error);
-            return;
+            if (!GameHelper.LaunchGame())
+            {
+                string errorMessageLaunch = GameHelper.ErrorMessage;
+                Snackbar.Add($"{LocaleHelper.Get("profile_page_task_3_fail")}: {errorMessageLaunch}", Severity.Error);
+                return;
+            }
+        }
+        else if (OperatingSystem.IsLinux())
+        {
+            if (!GameHelper.LaunchGameLinux())
+            {
+                string errorMessageLaunch = GameHelper.ErrorMessage;
+                Snackbar.Add($"{LocaleHelper.Get("profile_page_task_3_fail")}: {errorMessageLaunch}", Severity.Error);
+                return;
+            }
         }
 
         // The preferred profile is saved only after a successful launch.

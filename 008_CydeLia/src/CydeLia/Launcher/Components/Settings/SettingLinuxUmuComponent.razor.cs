@@ -58,7 +58,7 @@ public partial class SettingLinuxUmuComponent : ComponentBase
 
     private async Task SetUmuPath()
     {
-        var path = await App.MainWindow.ShowOpenFileAsync("Choose umu-run",
+        var path = await Launcher.App.MainWindow.ShowOpenFileAsync("Choose umu-run",
             FilePickerHelper.StartDirectory(NewValue)
         );
 

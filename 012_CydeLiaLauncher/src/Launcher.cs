@@ -1,0 +1,90 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using MudBlazor.Services;
+using Photino.Blazor;
+using CydeLia.Core.Helpers;
+using CydeLia.Launcher.Helpers;
+using CydeLia.Launcher.Platform;
+
+namespace CydeLia.Launcher;
+
+/// <summary>
+/// Start of the Blazor launcher: one instance per user, the services the pages inject, and the
+/// Photino window that hosts the App component.
+/// </summary>
+public static class Launcher
+{
+    public static PhotinoBlazorApp App { get; private set; }
+
+    public static SingleInstanceGuard InstanceGuard { get; } = new();
+
+    [STAThread]
+    public static void Main(string[] args)
+    {
+        if (!InstanceGuard.TryClaimPrimary())
+        {
+            InstanceGuard.Dispose();
+            return;
+        }
+
+        try
+        {
+            var builder = PhotinoBlazorAppBuilder.CreateDefault(args);
+            AddServices(builder.Services);
+            builder.RootComponents.Add<global::CydeLia.Launcher.App>("#app");
+
+            App = builder.Build();
+
+            var config = App.Services.GetRequiredService<ConfigHelper>();
+            var settings = config.GetConfig();
+            App.MainWindow
+                .SetTitle(WindowTitle.AppName)
+                .SetSize(settings.StartSize.Width, settings.StartSize.Height)
+                .SetMinSize(960, 600)
+                .SetTopMost(settings.AlwaysTop)
+                .Center();
+
+            // The size is kept for the next start, and the first-run setup is not shown again.
+            App.MainWindow.WindowClosing += (_, _) =>
+            {
+                config.SetClientSize(App.MainWindow.Size.Height, App.MainWindow.Size.Width);
+                config.SetFirstRun(false);
+                return false;
+            };
+
+            App.Run();
+        }
+        finally
+        {
+            InstanceGuard.Dispose();
+        }
+    }
+
+    /// <summary>Everything the pages and components inject.</summary>
+    public static void AddServices(IServiceCollection services)
+    {
+        services.AddLogging(logging => logging.AddConsole());
+        services.AddMudServices();
+
+        services.AddSingleton<ConfigHelper>();
+        services.AddSingleton<StateHelper>();
+        services.AddSingleton<HttpHelper>();
+        services.AddSingleton<SessionHelper>();
+        services.AddSingleton<LocaleHelper>();
+        services.AddSingleton<GameHelper>();
+        services.AddSingleton<LinuxHelper>();
+        services.AddSingleton<TroubleshootingHelper>();
+        services.AddSingleton<BackgroundHelper>();
+        services.AddSingleton<WindowTitle>();
+        services.AddSingleton<WindowsClipboard>();
+
+        services.AddSingleton<BrowserBridge>();
+        services.AddSingleton<TitleHelper>();
+    }
+
+    /// <summary>Closes the window, which ends Run and so the launcher.</summary>
+    public static void RequestExit()
+    {
+        App.MainWindow.Close();
+    }
+}
