@@ -279,6 +279,8 @@ public partial class Profile : ComponentBase
         // through InvokeAsync.
         Progress<BundleProgress> progress = new(state =>
         {
+            // A report that arrives after the download ended (and the card was cleared) is dropped.
+            if (BundleProgressState == null) return;
             BundleProgressState = state;
             InvokeAsync(StateHasChanged);
         });
