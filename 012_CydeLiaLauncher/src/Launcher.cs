@@ -6,6 +6,8 @@ using CydeLia.Core.Helpers;
 using CydeLia.Launcher.Helpers;
 using CydeLia.Launcher.Platform;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("CydeLia.Launcher.Blazor.Tests")]
+
 namespace CydeLia.Launcher;
 
 /// <summary>
@@ -14,7 +16,7 @@ namespace CydeLia.Launcher;
 /// </summary>
 public static class Launcher
 {
-    public static PhotinoBlazorApp App { get; private set; }
+    public static PhotinoBlazorApp App { get; internal set; }
 
     public static SingleInstanceGuard InstanceGuard { get; } = new();
 

@@ -31,6 +31,9 @@ public partial class ServerLoginDialog : ComponentBase
             InvokeAsync(StateHasChanged);
         });
 
+        // Lets the dialog render before the connect starts, so a fast connect doesn't flash it.
+        await Task.Delay(250);
+
         var result = await SessionHelper.ConnectToServerAsync(Server, progress, _token.Token);
 
         if (result.Success)
