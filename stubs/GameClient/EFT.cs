@@ -132,7 +132,6 @@ namespace EFT
     {
         public Item Weapon;
         public float Damage;
-        public EDamageType DamageType = EDamageType.Bullet;
     }
 
     public class Player : MonoBehaviour, IPlayer

@@ -7,6 +7,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
+using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using CydeLia.Core.ALDEREL;
@@ -30,7 +31,8 @@ using Server = CydeLia.Core.Configuration.Server;
 public static class TestApp
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+        AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+            .WithInterFont().With(new FontManagerOptions { DefaultFamilyName = "fonts:Inter#Inter" });
 }
 
 /// <summary>
@@ -104,34 +106,36 @@ public sealed class StandIn : IAsyncDisposable
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
 
-        var app = await StandInServer.BuildAsync(["--port", port.ToString(), "--data", data, "--Logging:LogLevel:Default", "Warning"]);
-        await app.StartAsync();
-        return new StandIn(app, $"http://127.0.0.1:{port}");
+        // Off the UI thread: the server's own awaits must not wait for the window's dispatcher.
+        return await Task.Run(async () =>
+        {
+            var app = await StandInServer.BuildAsync(["--port", port.ToString(), "--data", data, "--Logging:LogLevel:Default", "Warning"]);
+            await app.StartAsync();
+            return new StandIn(app, $"http://127.0.0.1:{port}");
+        });
     }
 
     /// <summary>Makes a profile the way another launcher would; returns its id.</summary>
     public Task<string> RegisterAsync(string username, string edition = "Standard") => Task.Run(async () =>
     {
-        Console.Error.WriteLine("DBG put");
         using var answer = await Http.PutAsJsonAsync($"{Address}/launcher/v2/register", new { Edition = edition, Username = username });
-        Console.Error.WriteLine("DBG put done " + answer.StatusCode);
         return (await ProfilesAsync()).First(p => p.Username == username).ProfileId;
     });
 
     public Task<List<MiniProfile>> ProfilesAsync() => Task.Run(async () =>
     {
         var answer = await Http.GetFromJsonAsync<JsonElement>($"{Address}/launcher/v2/profiles");
-        Console.Error.WriteLine("DBG got " + answer);
         return answer.GetProperty("response").Deserialize<List<MiniProfile>>(new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
     });
 
     public Server AsServer(string name = "Stand-in") => new() { ServerId = name, Name = name, IpAddress = Address };
 
-    public async ValueTask DisposeAsync()
+    public async ValueTask DisposeAsync() => await Task.Run(async () =>
     {
-        await _app.StopAsync();
+        using var patience = new CancellationTokenSource(TimeSpan.FromSeconds(2));
+        await _app.StopAsync(patience.Token);
         await _app.DisposeAsync();
-    }
+    });
 }
 
 /// <summary>Each test gets its own settings folder and App (one per test), and drives the real window.</summary>
@@ -194,7 +198,7 @@ public abstract class LauncherTest
         {
             if (clock.ElapsedMilliseconds > milliseconds)
             {
-                throw new TimeoutException("The launcher did not get there in time");
+                throw new TimeoutException("The launcher did not get there in time; toasts: " + string.Join(" | ", Toasts()));
             }
 
             Dispatcher.UIThread.RunJobs();

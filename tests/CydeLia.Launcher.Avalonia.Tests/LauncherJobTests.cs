@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using Avalonia;
 using Avalonia.Headless;
@@ -113,12 +115,21 @@ public class LauncherJobTests : LauncherTest
     public async Task Connecting_shows_progress_and_can_be_cancelled()
     {
         await using var server = await StandIn.StartAsync();
-        var window = await OpenAsync(server.AsServer());
+        // A server that takes the connection and never answers, so the connect waits for the user.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        using var held = silent.AcceptTcpClientAsync();
+        var window = await OpenAsync(server.AsServer(),
+            new Server { ServerId = "silent", Name = "Silent", IpAddress = $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}" });
 
-        Tap(Card(await PageAsync<HomeView>(window), "Stand-in"));
-        Tap(ButtonWith(await DialogAsync<ProgressDialog>(window), Upper("server_login_cancel")));
+        Tap(Card(await PageAsync<HomeView>(window), "Silent"));
+        var progress = await DialogAsync<ProgressDialog>(window);
+        await Until(() => progress.Step == L("server_login_task_1"));
+        Tap(ButtonWith(progress, Upper("server_login_cancel")));
         await PageAsync<HomeView>(window);
         Assert.Null(State.SelectedServer);
+        Assert.Empty(Toasts());
+        silent.Stop();
 
         Tap(Card(await PageAsync<HomeView>(window), "Stand-in"));
         await DialogAsync<ProgressDialog>(window);

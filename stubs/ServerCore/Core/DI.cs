@@ -14,8 +14,6 @@ public partial interface IOnLoad
 /// <summary>A set of routes answered by exact URL; the server dispatches each POST to the route with that URL.</summary>
 public abstract partial class StaticRouter(JsonUtil jsonUtil, List<RouteAction> routes)
 {
-    public IReadOnlyList<RouteAction> Actions => routes;
-
     public bool CanHandle(string url) => routes.Any(r => r.Url == url);
 
     /// <summary>Reads the body into the route's request type and runs it; null when no route has the URL.</summary>

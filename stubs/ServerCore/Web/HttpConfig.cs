@@ -26,8 +26,6 @@ namespace CydeLia.Server.Core.Models.Alderel.Config
 {
     public partial class HttpConfig
     {
-        public string Ip { get; set; } = "127.0.0.1";
-        public int Port { get; set; }
         public WebAuthenticationConfig? WebAuthenticationConfig { get; set; }
     }
 
