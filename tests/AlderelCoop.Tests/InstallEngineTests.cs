@@ -123,6 +123,28 @@ namespace AlderelCoop.Tests
         }
 
         [Fact]
+        public void InstallInfo_SavesAndLoads()
+        {
+            var dir = Fake.Dir();
+            Assert.Null(InstallInfo.TryLoad(dir));
+
+            new InstallInfo
+            {
+                PackVersion = "1.2.0", EftVersion = "0.16.9", Mode = "Join", Address = "127.0.0.9", Port = 6970,
+                Components = new List<string> { "alderel" }, SourceGame = @"C:\Games\EFT",
+                Pins = new Dictionary<string, PinFile> { ["EscapeFromTarkov.exe"] = new PinFile { Sha256 = "ab", Size = 3 } },
+            }.Save(dir);
+            var info = InstallInfo.TryLoad(dir);
+
+            Assert.Equal(PlayMode.Join, info.PlayMode);
+            Assert.Equal("127.0.0.9", info.Address);
+            Assert.Equal(6970, info.Port);
+            Assert.Equal(@"C:\Games\EFT", info.SourceGame);
+            Assert.Equal(3, info.Pins["EscapeFromTarkov.exe"].Size);
+            Assert.DoesNotContain("PlayMode", File.ReadAllText(Path.Combine(dir, "install.json")));
+        }
+
+        [Fact]
         public void ManifestLoad_RefusesAFileThatDoesNotMatchTheBuiltInChecksum()
         {
             var payload = Fake.Dir();

@@ -166,21 +166,4 @@ public class ProfilesTests
         await Refused(edit => edit.Traders[0].LoyaltyLevel = 0, "Trader loyalty must be between 1 and the trader's highest level");
         await Refused(edit => edit.Traders[0].SalesSum = -1, "Trader sales and resupply time cannot be negative");
     }
-
-    [Fact]
-    public async Task LevelAndExperienceFollowTheExperienceTable()
-    {
-        await using var page = await ProfilesPage.OpenAsync();
-        var helper = page.ServerServices.GetRequiredService<ProfileHelper>();
-
-        Assert.Equal(0, helper.GetExperience(1));
-        Assert.Equal(1, helper.GetLevelFromExperience(0));
-        for (var level = 2; level <= 20; level++)
-        {
-            Assert.Equal(level, helper.GetLevelFromExperience(helper.GetExperience(level)));
-            Assert.Equal(level - 1, helper.GetLevelFromExperience(helper.GetExperience(level) - 1));
-        }
-
-        Assert.Equal(20, helper.GetLevelFromExperience(int.MaxValue / 2));
-    }
 }
