@@ -27,7 +27,7 @@ public static partial class StandInServer
         {
             Version = typeof(SaveServer).Assembly.GetName().Version?.ToString() ?? "",
             Editions = Editions(templates, locales),
-            ModPages = mods.SelectMany(ModPages).ToList()
+            ModPages = mods.SelectMany(ModPages).Concat(ModPages(SainPages)).ToList()
         }));
 
         launcher.MapGet("/profiles", (SaveServer save, JsonUtil json, GlobalTable globals) => Answer(Profiles(save, json, globals)));
@@ -137,16 +137,24 @@ public static partial class StandInServer
     }
 
     /// <summary>A mod's web pages: the routes without parameters of the pages its assemblies hold, the shortest being its home.</summary>
-    private static IEnumerable<object> ModPages(LoadedMod mod)
+    private static IEnumerable<object> ModPages(LoadedMod mod) =>
+        ModPages(mod.Assemblies, mod.Metadata.Name, $"{mod.Metadata.Author} · {mod.Metadata.Version}");
+
+    /// <summary>The pages of an assembly the host hands to the web UI itself (the SAIN pages): named by the assembly.</summary>
+    private static IEnumerable<object> ModPages(Assembly pages) =>
+        ModPages([pages], pages.GetName().Name!, pages.GetName().Version?.ToString(3) ?? "");
+
+    private static IEnumerable<object> ModPages(IEnumerable<Assembly> assemblies, string name, string description)
     {
-        var home = mod.Assemblies
+        var home = assemblies
             .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.OfType<Type>().ToArray(); } })
             .SelectMany(t => t.GetCustomAttributes<RouteAttribute>())
             .Select(r => r.Template)
             .Where(t => !t.Contains('{'))
             .OrderBy(t => t.Length)
+            .ThenBy(t => t, StringComparer.Ordinal)
             .FirstOrDefault();
-        return home == null ? [] : [new { mod.Metadata.Name, Description = $"{mod.Metadata.Author} · {mod.Metadata.Version}", HomePage = home }];
+        return home == null ? [] : [new { Name = name, Description = description, HomePage = home }];
     }
 
     private static IEnumerable<object> Bundles(LoadedMod mod)

@@ -1,4 +1,5 @@
 using Bunit;
+using Microsoft.Extensions.DependencyInjection;
 using MudBlazor;
 using SAINServerMod.Web.Pages;
 using SAINServerMod.Web.Updates;
@@ -57,6 +58,23 @@ public class UpdatesPageTests : IAsyncLifetime
 
         page.WaitForAssertion(() => Assert.Equal(2, page.FindAll(".sain-timeline-item").Count));
         Assert.Contains("v4.5.1 is available", page.Find(".sain-update-banner").TextContent);
+    }
+
+    [Fact]
+    public async Task A_failed_refresh_keeps_the_releases_shown()
+    {
+        _ctx.FeedJson = Feed(Release("v4.5.0"));
+        _ctx.UseFeed(reachable: true);
+        var page = _ctx.Render<SainUpdatesPage>();
+        page.WaitForAssertion(() => Assert.Single(page.FindAll(".sain-timeline-item")));
+
+        _ctx.UseFeed(reachable: false);
+        var service = _ctx.Services.GetRequiredService<GitHubReleaseService>();
+        await service.RefreshAsync(force: true);
+
+        Assert.Equal(ReleaseFeedState.Loaded, service.State);
+        page.WaitForAssertion(() => Assert.Single(page.FindAll(".sain-timeline-item")));
+        Assert.DoesNotContain("Couldn't reach GitHub", page.Markup);
     }
 
     [Fact]

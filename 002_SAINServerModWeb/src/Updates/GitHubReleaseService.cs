@@ -128,9 +128,8 @@ public class GitHubReleaseService
         }
         catch (Exception)
         {
-            // Unreachable, refused or not a release list: the page says the feed is unavailable.
-            if (State != ReleaseFeedState.Loaded)
-                State = ReleaseFeedState.Unavailable;
+            // Unreachable, refused or not a release list: the releases held stay; with none, the page says the feed is unavailable.
+            State = Releases.Count > 0 ? ReleaseFeedState.Loaded : ReleaseFeedState.Unavailable;
         }
 
         FeedChanged?.Invoke();
