@@ -46,6 +46,7 @@ public static partial class StandInServer
         var app = builder.Build();
         app.Use(GameRoutesAsync);
         MapLauncherRoutes(app); // launcher routes
+        MapCharacterRoutes(app); // the game's character creation
         UseWeb(app, mods); // the web join (pages)
 
         await ModLoader.RunOnLoadAsync(app.Services);
@@ -63,6 +64,9 @@ public static partial class StandInServer
 
     /// <summary>Implemented in LauncherRoutes.cs: maps the launchers' HTTP calls.</summary>
     static partial void MapLauncherRoutes(WebApplication app);
+
+    /// <summary>Implemented in CharacterRoutes.cs: makes a profile's characters when the game asks.</summary>
+    static partial void MapCharacterRoutes(WebApplication app);
 
     /// <summary>The server's certificate, <data>/certs/certificate.pem with its key; made self-signed on first start.</summary>
     private static X509Certificate2 ServerCertificate(string dataDirectory)
