@@ -1,7 +1,9 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using MudBlazor.Services;
+using NReco.Logging.File;
 using Photino.Blazor;
+using CydeLia.Core.ALDEREL;
 using CydeLia.Core.Helpers;
 using CydeLia.Launcher.Helpers;
 using CydeLia.Launcher.Platform;
@@ -65,7 +67,8 @@ public static class Launcher
     /// <summary>Everything the pages and components inject.</summary>
     public static void AddServices(IServiceCollection services)
     {
-        services.AddLogging(logging => logging.AddConsole());
+        var level = new ConfigHelper().GetConfig().DebugLogging ? LogLevel.Debug : LogLevel.Information;
+        services.AddLogging(logging => logging.SetMinimumLevel(level).AddConsole().AddFile(Paths.LauncherLog));
         services.AddMudServices();
 
         services.AddSingleton<ConfigHelper>();

@@ -2,6 +2,9 @@ using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using NReco.Logging.File;
+using CydeLia.Core.ALDEREL;
 using CydeLia.Core.Helpers;
 
 namespace CydeLia.Launcher;
@@ -13,8 +16,13 @@ public partial class App : Application
 
     public override void Initialize()
     {
+        // The log file is opened on first use, at the config folder and Debug logging switch then in use.
         Services = new ServiceCollection()
-            .AddLogging()
+            .AddLogging(logging => logging.SetMinimumLevel(LogLevel.Debug))
+            .AddSingleton<ILoggerProvider>(s => new FileLoggerProvider(Paths.LauncherLog, new FileLoggerOptions
+            {
+                MinLevel = s.GetRequiredService<ConfigHelper>().GetConfig().DebugLogging ? LogLevel.Debug : LogLevel.Information
+            }))
             .AddSingleton<ConfigHelper>()
             .AddSingleton<LocaleHelper>()
             .AddSingleton<StateHelper>()
