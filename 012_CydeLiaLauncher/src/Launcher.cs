@@ -38,6 +38,9 @@ public static class Launcher
             builder.RootComponents.Add<global::CydeLia.Launcher.App>("#app");
 
             App = builder.Build();
+            // Made here, the file logger's writer loop gets a thread of its own; made on Photino's first message
+            // it would take that message's task scheduler, which runs it on the UI thread, forever.
+            App.Services.GetRequiredService<ILoggerFactory>();
 
             var config = App.Services.GetRequiredService<ConfigHelper>();
             var settings = config.GetConfig();
