@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using MudBlazor.Services;
+using CydeLia.Server.Core.Models.Alderel.Config;
 using CydeLia.Server.Core.Models.Common;
 using CydeLia.Server.Core.Servers;
 using CydeLia.Server.Core.Utils;
@@ -96,12 +97,12 @@ public static class ALDERELWeb
         return Results.File(Encoding.UTF8.GetBytes(jsonUtil.Serialize(profile, true)), "application/json", $"{id}.json");
     }
 
-    private static async Task<IResult> SignInAsync(HttpContext context, IFormCollection form)
+    private static async Task<IResult> SignInAsync(HttpContext context, IFormCollection form, ConfigServer configServer)
     {
         var returnUrl = AuthService.GetSafeReturnUrl(form["returnUrl"]);
         var failureUrl = AuthService.GetSafeReturnUrl(form["failureUrl"]);
-        var principal = AuthService.CheckCredentials(
-            context.RequestServices, form["username"].ToString(), form["password"].ToString(), context.Connection.RemoteIpAddress);
+        var principal = AuthService.CheckCredentials(configServer.GetConfig<HttpConfig>().WebAuthenticationConfig,
+            form["username"].ToString(), form["password"].ToString(), context.Connection.RemoteIpAddress);
         if (principal is null)
         {
             return Results.LocalRedirect(failureUrl + (failureUrl.Contains('?') ? "&" : "?") + "authError=true");

@@ -20,51 +20,42 @@ public static class Launcher
 {
     public static PhotinoBlazorApp App { get; internal set; }
 
-    public static SingleInstanceGuard InstanceGuard { get; } = new();
-
     [STAThread]
     public static void Main(string[] args)
     {
-        if (!InstanceGuard.TryClaimPrimary())
+        using var instance = new SingleInstanceGuard();
+        if (!instance.TryClaimPrimary())
         {
-            InstanceGuard.Dispose();
             return;
         }
 
-        try
+        var builder = PhotinoBlazorAppBuilder.CreateDefault(args);
+        AddServices(builder.Services);
+        builder.RootComponents.Add<global::CydeLia.Launcher.App>("#app");
+
+        App = builder.Build();
+        // Made here, the file logger's writer loop gets a thread of its own; made on Photino's first message
+        // it would take that message's task scheduler, which runs it on the UI thread, forever.
+        App.Services.GetRequiredService<ILoggerFactory>();
+
+        var config = App.Services.GetRequiredService<ConfigHelper>();
+        var settings = config.GetConfig();
+        App.MainWindow
+            .SetTitle(WindowTitle.AppName)
+            .SetSize(settings.StartSize.Width, settings.StartSize.Height)
+            .SetMinSize(960, 600)
+            .SetTopMost(settings.AlwaysTop)
+            .Center();
+
+        // The size is kept for the next start, and the first-run setup is not shown again.
+        App.MainWindow.WindowClosing += (_, _) =>
         {
-            var builder = PhotinoBlazorAppBuilder.CreateDefault(args);
-            AddServices(builder.Services);
-            builder.RootComponents.Add<global::CydeLia.Launcher.App>("#app");
+            config.SetClientSize(App.MainWindow.Size.Height, App.MainWindow.Size.Width);
+            config.SetFirstRun(false);
+            return false;
+        };
 
-            App = builder.Build();
-            // Made here, the file logger's writer loop gets a thread of its own; made on Photino's first message
-            // it would take that message's task scheduler, which runs it on the UI thread, forever.
-            App.Services.GetRequiredService<ILoggerFactory>();
-
-            var config = App.Services.GetRequiredService<ConfigHelper>();
-            var settings = config.GetConfig();
-            App.MainWindow
-                .SetTitle(WindowTitle.AppName)
-                .SetSize(settings.StartSize.Width, settings.StartSize.Height)
-                .SetMinSize(960, 600)
-                .SetTopMost(settings.AlwaysTop)
-                .Center();
-
-            // The size is kept for the next start, and the first-run setup is not shown again.
-            App.MainWindow.WindowClosing += (_, _) =>
-            {
-                config.SetClientSize(App.MainWindow.Size.Height, App.MainWindow.Size.Width);
-                config.SetFirstRun(false);
-                return false;
-            };
-
-            App.Run();
-        }
-        finally
-        {
-            InstanceGuard.Dispose();
-        }
+        App.Run();
     }
 
     /// <summary>Everything the pages and components inject.</summary>

@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using Il2CppInterop.Runtime.Injection;
 using UnityEngine;
 
 namespace BepInEx
@@ -53,7 +52,6 @@ namespace BepInEx.Unity.IL2CPP
 
         public T AddComponent<T>() where T : MonoBehaviour
         {
-            ClassInjector.RegisterTypeInIl2Cpp<T>();
             _manager ??= new GameObject("BepInEx_Manager");
             return _manager.AddComponent<T>();
         }
@@ -66,7 +64,7 @@ namespace BepInEx.Core.Logging.Interpolation { public class BepInExLogInterpolat
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32 }
+    public enum LogLevel { Error = 2, Warning = 4, Info = 16 }
 
     public class LogEventArgs : EventArgs
     {

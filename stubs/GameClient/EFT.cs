@@ -24,7 +24,7 @@ namespace Comfort.Common
 
 namespace JsonType
 {
-    public enum BotDifficulty { easy, normal, hard, impossible }
+    public enum BotDifficulty { normal, hard }
 
     // A map's bot settings, as loaded with the location.
     public class LocationSettings
@@ -40,11 +40,11 @@ namespace EFT
 {
     public enum EPlayerSide { Usec = 1, Bear = 2, Savage = 4 }
     public enum EBodyPart { Head, Chest, Stomach, LeftArm, RightArm, LeftLeg, RightLeg, Common }
-    public enum EDamageType { Undefined, Bullet, Explosion, Melee, Fall }
-    public enum ExitStatus { Survived, Killed, Left, Runner, MissingInAction }
-    public enum EPlayerItems { All, Equipment }
+    public enum EDamageType { Bullet }
+    public enum ExitStatus { Survived, Killed, Left }
+    public enum EPlayerItems { Equipment }
     public enum GameStatus { Created, Started, Stopped }
-    public enum WildSpawnType { marksman, assault, bossKilla, bossPartisan, followerBully, exUsec, assaultGroup, pmcUSEC, pmcBEAR }
+    public enum WildSpawnType { marksman, assault, bossKilla, bossPartisan, exUsec, assaultGroup, pmcUSEC, pmcBEAR }
 
     public static class LocalizationExtensions
     {
@@ -120,12 +120,7 @@ namespace EFT
 
         public void Remove(Item item) { _equipment.Remove(item); item.Parent = null; }
 
-        public Il2CppSystem.Collections.Generic.IEnumerable<Item> GetPlayerItems(EPlayerItems which) => new List<Item>(Enumerate());
-
-        private System.Collections.Generic.IEnumerable<Item> Enumerate()
-        {
-            for (int i = 0; i < _equipment.Count; i++) yield return _equipment[i];
-        }
+        public Il2CppSystem.Collections.Generic.IEnumerable<Item> GetPlayerItems(EPlayerItems which) => new List<Item>(_equipment);
     }
 
     public class DamageInfo
@@ -148,7 +143,6 @@ namespace EFT
         public IPlayer iPlayer => this;
         public Vector3 Position { get => transform.position; set => transform.position = value; }
         public Vector3 LookDirection { get; set; } = Vector3.forward;
-        public ExitStatus? ExitStatus { get; private set; }
 
         // A player or bot standing in a new game object, with a hit collider on a child object.
         public static Player Create(string profileId, string nickname, EPlayerSide side, WildSpawnType role, bool ai, Vector3 position)
@@ -178,7 +172,7 @@ namespace EFT
         public void OnItemAddedOrRemoved(Item item, ItemAddress location, bool added) { }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnGameSessionEnd(ExitStatus exitStatus, string locationId, string exitName) => ExitStatus = exitStatus;
+        public void OnGameSessionEnd(ExitStatus exitStatus, string locationId, string exitName) { }
 
         // Moves an item into one of the player's containers and tells the game about it.
         public void PickUp(global::Interactive.LootItem loot, ItemContainer into)
@@ -467,10 +461,8 @@ namespace EFT.UI
 {
     public class TraderScreensGroup : MonoBehaviour
     {
-        public bool Shown { get; private set; }
-
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Show() => Shown = true;
+        public void Show() { }
     }
 }
 
@@ -480,12 +472,6 @@ namespace EFT.AssetsManager { public class AssetPoolObject : UnityEngine.MonoBeh
 // Loads the bot profiles when a raid starts.
 public class BotProfileClient
 {
-    public int Loaded { get; private set; }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool TryLoadBotsProfilesOnStart()
-    {
-        Loaded++;
-        return true;
-    }
+    public bool TryLoadBotsProfilesOnStart() => true;
 }

@@ -1,7 +1,6 @@
 // Stand-in for Il2CppInterop and the Il2CppSystem proxies: managed objects carry a fake native
 // pointer, casts are plain .NET casts, collections are managed lists. Called members only.
 using System;
-using System.Collections.Generic;
 using System.Threading;
 
 namespace Il2CppInterop.Runtime.InteropTypes
@@ -40,21 +39,8 @@ namespace Il2CppInterop.Runtime
     }
 }
 
-namespace Il2CppInterop.Runtime.Injection
-{
-    // Records the managed types registered for injection (plug-in MonoBehaviours).
-    public static class ClassInjector
-    {
-        private static readonly HashSet<Type> Registered = new();
-
-        public static void RegisterTypeInIl2Cpp<T>()
-        {
-            lock (Registered) Registered.Add(typeof(T));
-        }
-    }
-}
-
-// Only imported by the plug-ins; nothing from it is called.
+// Only imported by the plug-ins; nothing from these namespaces is called.
+namespace Il2CppInterop.Runtime.Injection { public static class ClassInjector { } }
 namespace Il2CppInterop.Runtime.Attributes
 {
     [AttributeUsage(AttributeTargets.All)]
@@ -112,7 +98,7 @@ namespace Il2CppSystem.Collections.Generic
         public List(System.Collections.Generic.IEnumerable<T> items) => _items.AddRange(items);
 
         public int Count => _items.Count;
-        public T this[int index] { get => _items[index]; set => _items[index] = value; }
+        public T this[int index] => _items[index];
         public void Add(T item) => _items.Add(item);
         public bool Remove(T item) => _items.Remove(item);
 

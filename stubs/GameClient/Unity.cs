@@ -25,8 +25,6 @@ namespace UnityEngine
                 go.transform.SetParent(null);
                 GameObject.Live.Remove(go);
             }
-            else if (obj is Component c && c is not Transform)
-                c.gameObject.Components.Remove(c);
         }
     }
 
@@ -93,13 +91,7 @@ namespace UnityEngine
         public T GetComponentInParent<T>() where T : Component => gameObject.GetComponentInParent<T>();
     }
 
-    public class Behaviour : Component
-    {
-        public Behaviour() { }
-        public Behaviour(IntPtr pointer) : base(pointer) { }
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         public MonoBehaviour() { }
         public MonoBehaviour(IntPtr pointer) : base(pointer) { }
@@ -242,8 +234,6 @@ namespace UnityEngine
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 operator *(Vector3 a, float f) => new(a.x * f, a.y * f, a.z * f);
-        public override string ToString() => $"({x:0.00}, {y:0.00}, {z:0.00})";
     }
 
     public struct Quaternion
@@ -327,7 +317,7 @@ namespace UnityEngine.Scripting
     // The game's collector mode; this stand-in build has the incremental collector.
     public static class GarbageCollector
     {
-        public enum Mode { Disabled, Enabled, Manual }
+        public enum Mode { Disabled, Enabled }
         public static Mode GCMode { get; set; } = Mode.Enabled;
         public static bool isIncremental => true;
         public static ulong incrementalTimeSliceNanoseconds { get; set; } = 3_000_000;
@@ -338,7 +328,7 @@ namespace UnityEngine.UI
 {
     public class ScrollRect : MonoBehaviour
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum MovementType { Elastic, Clamped }
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;

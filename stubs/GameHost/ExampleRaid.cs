@@ -11,7 +11,7 @@ public static class ExampleRaid
 {
     public const float Seconds = 8f;
 
-    public static RaidScene Play(string mainProfileId, bool realtime, Action<string> say)
+    public static void Play(string mainProfileId, bool realtime, Action<string> say)
     {
         var location = new LocationSettings
         {
@@ -57,7 +57,7 @@ public static class ExampleRaid
             switch (frame++)
             {
                 case 40:
-                    raid.Shoot(main, scav, weapon, ammo, EBodyPart.Head, kill: true);
+                    raid.Shoot(main, scav, weapon, ammo, EBodyPart.Head);
                     say("the player shoots the scav dead");
                     break;
                 case 120:
@@ -74,6 +74,5 @@ public static class ExampleRaid
         say("the player extracts at Gate 3");
         raid.Unload();
         say($"raid over; {raid.BotsController.ActivatedWaves.Count} scav wave(s) were activated");
-        return raid;
     }
 }

@@ -20,7 +20,6 @@ public sealed class RaidScene
     public BotsController BotsController { get; private set; }
     public NonWavesSpawnScenario Scenario { get; private set; }
     public SpawnSystem SpawnSystem { get; } = new();
-    public BotProfileClient BotProfiles { get; } = new();
     public Player Main { get; private set; }
     private readonly List<GameObject> _objects = new();
 
@@ -36,7 +35,7 @@ public sealed class RaidScene
         int maxBots = 30, LocationSettings location = null)
     {
         var scene = new RaidScene();
-        scene.BotProfiles.TryLoadBotsProfilesOnStart();
+        new BotProfileClient().TryLoadBotsProfilesOnStart();
         scene.World = scene.Add(new GameObject("GameWorld")).AddComponent<ClientGameWorld>();
         scene.World.LocationId = locationId;
         Singleton<GameWorld>.Create(scene.World);
@@ -116,21 +115,18 @@ public sealed class RaidScene
         GarbageCollector.GCMode = GarbageCollector.Mode.Disabled;
     }
 
-    // A shot from shooter (at target, or into the ground); with kill the target dies of it.
-    public Shot Shoot(Player shooter, Player target, Weapon weapon, AmmoItem ammo, EBodyPart part = EBodyPart.Head, bool kill = false)
+    // A shot from shooter that kills target.
+    public void Shoot(Player shooter, Player target, Weapon weapon, AmmoItem ammo, EBodyPart part)
     {
         var up = new Vector3(0, 1.5f, 0);
-        var shot = new Shot
+        World.ShotDelegate(new Shot
         {
             Player = shooter, Weapon = weapon, Ammo = ammo,
             MasterOrigin = shooter.Position + up,
-            HitPoint = target != null ? target.Position + up : shooter.Position + shooter.LookDirection * 30f,
-            HittedBallisticCollider = target?.Collider
-        };
-        World.ShotDelegate(shot);
-        if (target != null && kill)
-            target.OnBeenKilledByAggressor(shooter, new DamageInfo { Weapon = weapon, Damage = 80 }, part, EDamageType.Bullet);
-        return shot;
+            HitPoint = target.Position + up,
+            HittedBallisticCollider = target.Collider
+        });
+        target.OnBeenKilledByAggressor(shooter, new DamageInfo { Weapon = weapon, Damage = 80 }, part, EDamageType.Bullet);
     }
 
     public bool IsValidSpawn(WildSpawnType role, Vector3 position)

@@ -46,7 +46,7 @@ public static class LlmServer
         : string.Join(" ", e.EnumerateArray().Where(b => b.TryGetProperty("text", out _)).Select(b => b.GetProperty("text").GetString()));
 
     /// <summary>A reply built from the prompt: the shout thrown back, then the bot's name and personality.</summary>
-    public static string Reply(string system, string user)
+    private static string Reply(string system, string user)
     {
         string Find(string text, string pattern, string dflt) { var m = Regex.Match(text, pattern); return m.Success ? m.Groups[1].Value.Trim() : dflt; }
         var name = Find(system, @"You are ([^,]+),", "a bot");

@@ -16,12 +16,9 @@ public sealed class Receiver : IDisposable
 
     public Receiver(int port, Action<string> write)
     {
-        Port = port;
         _write = write;
         _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
     }
-
-    public int Port { get; }
 
     public void Start()
     {

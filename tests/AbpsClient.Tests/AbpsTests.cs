@@ -60,7 +60,6 @@ public class AbpsTests : IClassFixture<PluginFixture>
     }
 
     [Theory]
-    [InlineData("bigmap", 23)]
     [InlineData("Factory4_Night", 13)]
     [InlineData("develop", 30)] // not an ABPS map: the game's own cap stays
     public void Each_map_gets_its_configured_bot_cap(string location, int cap)

@@ -68,14 +68,11 @@ namespace AlderelCoop.Tests
                     using (var w = new StreamWriter(za.CreateEntry(nameThenText[i]).Open())) w.Write(nameThenText[i + 1]);
                     bytes += nameThenText[i + 1].Length;
                 }
-            return new ComponentInfo { Id = id, Title = id, Zip = id + ".zip", Sha256 = Hash.Sha256File(zip), UnpackedBytes = bytes, Required = true };
+            return new ComponentInfo { Id = id, Title = id, Zip = id + ".zip", Sha256 = Hash.Sha256File(zip), UnpackedBytes = bytes };
         }
 
-        public static Manifest Manifest(EftPin pin, params ComponentInfo[] components) => new Manifest
-        {
-            Product = "ALDEREL Co-op", Version = "1.2.0", Alderel = "4.0", Fika = "2.0", Eft = pin,
-            Components = components.ToList(),
-        };
+        public static Manifest Manifest(EftPin pin, params ComponentInfo[] components) =>
+            new Manifest { Eft = pin, Components = components.ToList() };
     }
 
     sealed class Sync<T> : IProgress<T>

@@ -31,7 +31,7 @@ namespace AlderelCoop.Tests
                 GameDir = game, InstallDir = Path.Combine(Fake.Dir(), "ALDEREL Co-op"),
                 Components = new List<ComponentInfo> { server, voices },
                 Mode = mode, Address = "127.0.0.5", Port = 7070,
-                DesktopShortcut = false, StartMenu = false, Firewall = false,
+                DesktopShortcut = false, StartMenu = false,
             };
             return (Fake.Manifest(pin, server, voices), payload, options);
         }

@@ -72,7 +72,7 @@ namespace AlderelCoop.Tests
             other.Start();
             try
             {
-                var host = new ServerHost(dir, "/nonexistent/server");
+                var host = new ServerHost(dir);
                 var status = new Sync<string>();
                 Assert.True(await host.StartAsync(port, status, CancellationToken.None));
                 Assert.False(host.OwnsServer);

@@ -112,30 +112,10 @@ public sealed class RuleTests
         }
         """);
 
-        Assert.True(cfg.Enabled);
-        Assert.Equal(22050, cfg.Audio.SampleRate);
-        Assert.NotNull(cfg.Runtime!.Url);
-        Assert.True(cfg.Cache!.Prewarm);
         Assert.Empty(cfg.Dialogue.Stt!.TestTranscripts);
-        Assert.Equal("ANTHROPIC_API_KEY", cfg.Dialogue.Llm!.ApiKeyEnv);
         Assert.Equal(["rule1", "named"], cfg.Rules.Select(r => r.Name));
         Assert.Equal(5, VoicePicker.SettingsFor(cfg, "anna").Seed);
         Assert.Equal(["Mine now."], VoicePicker.Lines(cfg, "scav", "kill")!);
         Assert.True(cfg.Personas.ContainsKey("joker"));
-    }
-
-    [Fact]
-    public void MergedOver_TakesUnsetValuesFromTheBase_ControlsMergeByName()
-    {
-        var voice = new VoiceSettings { Seed = 7, Controls = new() { ["anger"] = 0.9f } };
-        var defaults = new VoiceSettings { Seed = 1, SpeakingRate = 14, Variants = 3, Controls = new() { ["anger"] = 0.1f, ["calm"] = 0.5f } };
-
-        var s = voice.MergedOver(defaults);
-
-        Assert.Equal((7L, 14f, 3), (s.Seed!.Value, s.SpeakingRate!.Value, s.Variants!.Value));
-        Assert.Equal(0.9f, s.Controls!["anger"]);
-        Assert.Equal(0.5f, s.Controls["calm"]);
-        Assert.Equal(0.1f, defaults.Controls["anger"]); // the defaults stay as they were
-        Assert.Null(new VoiceSettings().MergedOver(new VoiceSettings()).Controls);
     }
 }

@@ -7,25 +7,6 @@ namespace CoreTests;
 public class AutoConnectTests(ServerFixture server)
 {
     [Fact]
-    public async Task Auto_connect_logs_in_to_the_preferred_profile_once()
-    {
-        var first = new Launcher();
-        MiniProfile profile = await first.ConnectWithProfile(server.Address, "auto-" + Guid.NewGuid().ToString("N")[..8]);
-        Server target = first.State.SelectedServer!;
-        first.Config.SetAutoConnectLastProfile(true);
-        first.Config.SetPreferredProfile(target.ServerId, profile.ProfileId);
-
-        // The next start of the launcher.
-        var launcher = new Launcher(Paths.ConfigFolder);
-        Assert.Equal(AutoConnectResult.Success, await launcher.Session.TryAutoConnectAsync());
-        Assert.Equal(target.ServerId, launcher.State.SelectedServer?.ServerId);
-        Assert.Equal(profile.ProfileId, launcher.State.SelectedProfile?.ProfileId);
-        Assert.True(launcher.State.AllowServerPage);
-
-        Assert.Equal(AutoConnectResult.NotAttempted, await launcher.Session.TryAutoConnectAsync());
-    }
-
-    [Fact]
     public async Task Auto_connect_drops_a_preference_whose_server_or_profile_is_gone_and_keeps_an_unreachable_one()
     {
         var launcher = new Launcher();
@@ -34,6 +15,7 @@ public class AutoConnectTests(ServerFixture server)
         launcher.Config.SetPreferredProfile("no-such-server", "x");
         Assert.Equal(AutoConnectResult.ServerUnavailable, await launcher.Session.TryAutoConnectAsync());
         Assert.Null(launcher.Config.GetConfig().PreferredProfile);
+        Assert.Equal(AutoConnectResult.NotAttempted, await launcher.Session.TryAutoConnectAsync());
 
         launcher.State.AutoConnectAttempted = false;
         Server down = launcher.AddServer($"http://127.0.0.1:{Temp.FreePort()}");

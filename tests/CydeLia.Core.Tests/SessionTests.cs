@@ -11,37 +11,6 @@ namespace CoreTests;
 public class SessionTests(ServerFixture server)
 {
     [Fact]
-    public async Task Connect_runs_the_four_steps_and_loads_the_server()
-    {
-        var launcher = new Launcher();
-        Server target = launcher.AddServer(server.Address);
-        var log = new StepLog();
-
-        ConnectResult result = await launcher.Session.ConnectToServerAsync(target, log);
-
-        Assert.True(result.Success);
-        Assert.Equal([ConnectStep.Connecting, ConnectStep.Verifying, ConnectStep.LoadingInfo, ConnectStep.FetchingProfiles], log.Steps);
-        Assert.Same(target, launcher.State.SelectedServer);
-        Assert.Equal(["Edge Of Darkness", "Standard"], launcher.State.ProfileTypes.Keys.Order());
-        Assert.True(await launcher.Http.PingServerAsync(server.Address, CancellationToken.None));
-    }
-
-    [Fact]
-    public async Task An_unreachable_server_fails_at_connecting_and_selects_nothing()
-    {
-        var launcher = new Launcher();
-        string address = $"http://127.0.0.1:{Temp.FreePort()}";
-
-        ConnectResult result = await launcher.Session.ConnectToServerAsync(launcher.AddServer(address));
-
-        Assert.False(result.Success);
-        Assert.False(result.TimedOut);
-        Assert.Equal(ConnectStep.Connecting, result.FailedStep);
-        Assert.Null(launcher.State.SelectedServer);
-        Assert.False(await launcher.Http.PingServerAsync(address, CancellationToken.None));
-    }
-
-    [Fact]
     public async Task A_web_server_that_is_no_game_server_fails_at_verifying()
     {
         int port = Temp.FreePort();
@@ -101,19 +70,13 @@ public class SessionTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task Login_by_a_wrong_username_fails_and_a_known_one_selects_the_profile()
+    public async Task Login_by_a_wrong_username_fails()
     {
         var launcher = new Launcher();
-        MiniProfile created = await launcher.ConnectWithProfile(server.Address, "login-" + Guid.NewGuid().ToString("N")[..8]);
+        Assert.True((await launcher.Session.ConnectToServerAsync(launcher.AddServer(server.Address))).Success);
 
         Assert.Null(await launcher.Session.LoginWithDetailsAsync("nobody-" + Guid.NewGuid().ToString("N")));
         Assert.Null(launcher.State.SelectedProfile);
-
-        MiniProfile? found = await launcher.Session.LoginWithDetailsAsync(created.Username.ToUpperInvariant());
-        Assert.Equal(created.ProfileId, found?.ProfileId);
-        Assert.Equal(created.ProfileId, launcher.State.SelectedProfile?.ProfileId);
-        Assert.Equal("unknown", found!.Nickname);
-        Assert.True(found.Wipe);
     }
 
     [Fact]

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using AngleSharp.Dom;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
@@ -8,59 +6,10 @@ using Photino.Blazor;
 using CydeLia.Core.ALDEREL;
 using CydeLia.Core.Helpers;
 using CydeLia.Launcher;
-using CydeLia.Server.StandIn;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace LauncherTests;
-
-/// <summary>The stand-in game server, started once on a free loopback port with its data in a temp folder.</summary>
-public sealed class ServerFixture : IAsyncLifetime
-{
-    public string Address { get; private set; } = "";
-    private Microsoft.AspNetCore.Builder.WebApplication _app;
-
-    public async Task InitializeAsync()
-    {
-        string data = Temp.Folder("server");
-        Directory.CreateDirectory(Path.Join(data, "database"));
-        await File.WriteAllTextAsync(Path.Join(data, "database", "templates.json"),
-            """{ "profiles": { "Standard": { "bear": {}, "usec": {} }, "Edge Of Darkness": { "bear": {}, "usec": {} } } }""");
-
-        int port = Temp.FreePort();
-        _app = await StandInServer.BuildAsync(["--port", port.ToString(), "--data", data, "--mods", Path.Join(data, "mods")]);
-        await _app.StartAsync();
-        Address = $"http://127.0.0.1:{port}";
-    }
-
-    public async Task DisposeAsync()
-    {
-        await _app.StopAsync();
-        await _app.DisposeAsync();
-    }
-}
-
-[CollectionDefinition("server")]
-public class ServerCollection : ICollectionFixture<ServerFixture>;
-
-public static class Temp
-{
-    public static string Folder(string name)
-    {
-        string folder = Path.Join(Path.GetTempPath(), "cydelia-blazor-tests", $"{name}-{Guid.NewGuid():N}");
-        Directory.CreateDirectory(folder);
-        return folder;
-    }
-
-    public static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-}
 
 /// <summary>
 /// A launcher as Launcher.Main wires it (its services, its Photino app, not shown), over a fresh

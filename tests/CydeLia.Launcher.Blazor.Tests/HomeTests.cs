@@ -32,7 +32,7 @@ public class HomeTests(ServerFixture server) : LauncherTest
     }
 
     [Fact]
-    public void A_server_is_added_edited_and_removed_and_each_change_is_saved()
+    public void A_server_is_refused_without_a_name_then_added_edited_and_removed_and_each_change_is_saved()
     {
         TwoServers();
         var dialogs = Hosts();
@@ -41,8 +41,15 @@ public class HomeTests(ServerFixture server) : LauncherTest
         Button(home, "home_add_server").Click();
         dialogs.WaitForAssertion(() => dialogs.Find(".form-dialog"));
         var inputs = dialogs.FindAll("input");
-        inputs[0].Input("Second");
+
+        // Without a name the server is refused, by the button and by Enter.
+        inputs[0].Input("   ");
         inputs[1].Input(" https://127.0.0.1:5 ");
+        Assert.True(Button(dialogs, "server_add_confirm").HasAttribute("disabled"));
+        dialogs.FindAll("input")[1].KeyDown(new KeyboardEventArgs { Key = "Enter" });
+        Assert.Equal(2, Config.GetServers().Count);
+
+        dialogs.FindAll("input")[0].Input("Second");
         Button(dialogs, "server_add_confirm").Click();
 
         home.WaitForAssertion(() => Assert.Equal(3, home.FindAll(".card-container").Count));
@@ -60,25 +67,6 @@ public class HomeTests(ServerFixture server) : LauncherTest
         Click(() => Button(dialogs, "server_remove_confirm"));
         home.WaitForAssertion(() => Assert.Equal(2, home.FindAll(".card-container").Count));
         Assert.DoesNotContain(Config.GetServers(), s => s.Name == "Renamed");
-    }
-
-    [Fact]
-    public void A_server_without_a_name_is_refused()
-    {
-        TwoServers();
-        var dialogs = Hosts();
-        var home = Render<Home>();
-
-        Button(home, "home_add_server").Click();
-        dialogs.WaitForAssertion(() => dialogs.Find(".form-dialog"));
-        var inputs = dialogs.FindAll("input");
-        inputs[0].Input("   ");
-        inputs[1].Input("127.0.0.1:7");
-        Assert.True(Button(dialogs, "server_add_confirm").HasAttribute("disabled"));
-
-        dialogs.FindAll("input")[1].KeyDown(new KeyboardEventArgs { Key = "Enter" });
-        Assert.Single(dialogs.FindAll(".form-dialog"));
-        Assert.Equal(2, Config.GetServers().Count);
     }
 
     [Fact]

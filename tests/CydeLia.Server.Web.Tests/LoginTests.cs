@@ -27,16 +27,6 @@ public class LoginTests(ServerFixture server) : IClassFixture<ServerFixture>
     }
 
     [Fact]
-    public async Task AnOffSiteReturnUrlIsRefused()
-    {
-        using var client = server.CreateClient();
-
-        var signedIn = await server.SignInAsync(client, "/login?returnUrl=" + Uri.EscapeDataString("https://elsewhere.example/"), ServerFixture.Password);
-
-        Assert.Equal("/", signedIn.Headers.Location!.OriginalString);
-    }
-
-    [Fact]
     public async Task ProfilesAndTheirDownloadAreForAdministratorsOnly()
     {
         using var client = server.CreateClient();

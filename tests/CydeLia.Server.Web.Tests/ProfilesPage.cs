@@ -38,9 +38,7 @@ public sealed class ProfilesPage : IAsyncDisposable
 
     public IServiceProvider ServerServices => _server.Services;
 
-    public IEnumerable<string> Messages => _context.Services.GetRequiredService<ISnackbar>().ShownSnackbars.Select(snackbar => snackbar.Message);
-
-    public string LastMessage => Messages.Last();
+    public string LastMessage => _context.Services.GetRequiredService<ISnackbar>().ShownSnackbars.Last().Message;
 
     /// <summary>Closes the shown messages (MudBlazor shows a few at a time and queues the rest).</summary>
     public void ClearMessages() => _context.Services.GetRequiredService<ISnackbar>().Clear();

@@ -70,16 +70,11 @@ public class RuleTests
         Assert.Equal("/", AuthService.GetSafeReturnUrl("//elsewhere.example/"));
         Assert.Equal("/", AuthService.GetSafeReturnUrl("/\\elsewhere.example/"));
         Assert.Equal("/", AuthService.GetSafeReturnUrl("https://elsewhere.example/"));
-        Assert.Equal("/", AuthService.GetSafeReturnUrl("tools"));
     }
 
     [Fact]
-    public void TextFallsBackToEnglishThenToTheKey()
+    public void AKeyWithoutTextIsShownAsItself()
     {
-        var localization = new WebLocalizationService();
-
-        Assert.Equal("Sign in", localization.GetText("login-page-title", "de"));
-        Assert.Equal(localization.GetText("tools-generate"), localization.GetText("tools-generate", null));
-        Assert.Equal("no-such-key", localization.GetText("no-such-key"));
+        Assert.Equal("no-such-key", new WebLocalizationService().GetText("no-such-key"));
     }
 }

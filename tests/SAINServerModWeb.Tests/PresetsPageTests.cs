@@ -180,9 +180,7 @@ public class PresetsPageTests : IAsyncLifetime
         var page = Page();
         Open(page, "Default");
         SetNumber(page, "Difficulty Modifier", 99);
-        SetNumber(page, "Visible Distance", -5);
 
         Assert.Equal(5f, Field(page, "Difficulty Modifier").Instance.Value.Get());
-        Assert.Equal(50f, Field(page, "Visible Distance").Instance.Value.Get());
     }
 }

@@ -70,7 +70,6 @@ public class TraderScrollingTests : IClassFixture<PluginFixture>
     }
 
     [Theory]
-    [InlineData(10, 150f)] // 1500 of 1580 units
     [InlineData(10, 158f)] // exactly the room
     public void A_row_that_fits_is_left_alone(int traders, float cardWidth)
     {

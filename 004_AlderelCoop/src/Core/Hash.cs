@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Security.Cryptography;
-using System.Text;
 
 namespace AlderelCoop.Core
 {
@@ -21,15 +20,8 @@ namespace AlderelCoop.Core
                     progress?.Invoke(n);
                 }
                 sha.TransformFinalBlock(buf, 0, 0);
-                return Hex(sha.Hash);
+                return BitConverter.ToString(sha.Hash).Replace("-", "").ToLowerInvariant();
             }
-        }
-
-        public static string Hex(byte[] bytes)
-        {
-            var sb = new StringBuilder(bytes.Length * 2);
-            foreach (var b in bytes) sb.Append(b.ToString("x2"));
-            return sb.ToString();
         }
     }
 }

@@ -11,8 +11,6 @@ namespace AlderelCoop.Core
     /// </summary>
     public class InstallInfo
     {
-        public const string FileName = "install.json";
-
         public string PackVersion { get; set; }
         public string EftVersion { get; set; }
         public string Mode { get; set; }
@@ -32,14 +30,14 @@ namespace AlderelCoop.Core
         /// Null when the folder holds no install.json.
         public static InstallInfo TryLoad(string dir)
         {
-            var path = Path.Combine(dir, FileName);
+            var path = Path.Combine(dir, "install.json");
             if (!File.Exists(path)) return null;
             return Json.Serializer.Deserialize<InstallInfo>(File.ReadAllText(path, Encoding.UTF8));
         }
 
         public void Save(string dir)
         {
-            File.WriteAllText(Path.Combine(dir, FileName), Json.Serializer.Serialize(this), new UTF8Encoding(false));
+            Json.WriteObject(Path.Combine(dir, "install.json"), this);
         }
     }
 }

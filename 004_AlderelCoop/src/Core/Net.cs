@@ -17,8 +17,6 @@ namespace AlderelCoop.Core
 
     public static class Net
     {
-        public const int DefaultPort = 6969;
-
         /// True when a TCP connection to host:port opens within the timeout.
         public static async Task<bool> CanConnect(string host, int port, int timeoutMs)
         {
@@ -42,12 +40,12 @@ namespace AlderelCoop.Core
         public static bool TryParseEndpoint(string text, out string host, out int port)
         {
             host = null;
-            port = DefaultPort;
+            port = 6969;
             var t = (text ?? "").Trim();
             int colon = t.LastIndexOf(':');
             if (colon >= 0)
             {
-                if (!int.TryParse(t.Substring(colon + 1), out port) || port < 1 || port > 65535) { port = DefaultPort; return false; }
+                if (!int.TryParse(t.Substring(colon + 1), out port) || port < 1 || port > 65535) { port = 6969; return false; }
                 t = t.Substring(0, colon);
             }
             if (t.Length == 0 || t.Any(char.IsWhiteSpace)) return false;

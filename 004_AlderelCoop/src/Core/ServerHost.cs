@@ -13,20 +13,17 @@ namespace AlderelCoop.Core
     /// </summary>
     public sealed class ServerHost
     {
-        readonly string _dir;
+        readonly string _dir, _serverExe;
         Process _proc;
         StreamWriter _log;
 
-        /// serverExe and launcherExe default to the install's own copies; a build kept elsewhere can be named instead.
-        public ServerHost(string installDir, string serverExe = null, string launcherExe = null)
+        /// serverExe defaults to the install's own copy; a build kept elsewhere can be named instead.
+        public ServerHost(string installDir, string serverExe = null)
         {
             _dir = installDir;
-            ServerExe = serverExe ?? Path.Combine(installDir, @"ALDEREL_Runtime\ALDEREL.Server.exe");
-            LauncherExe = launcherExe ?? Path.Combine(installDir, @"ALDEREL_Runtime\ALDEREL.Launcher.exe");
+            _serverExe = serverExe ?? Path.Combine(installDir, @"ALDEREL_Runtime\ALDEREL.Server.exe");
         }
 
-        public string ServerExe { get; }
-        public string LauncherExe { get; }
         string RuntimeDir => Path.Combine(_dir, "ALDEREL_Runtime");
         public string LogPath => Path.Combine(_dir, @"ALDEREL_Runtime\user\logs\coop-server.log");
 
@@ -49,11 +46,11 @@ namespace AlderelCoop.Core
             }
             if (!OwnsServer)
             {
-                if (!File.Exists(ServerExe)) { status?.Report("The server is missing: " + ServerExe); return false; }
+                if (!File.Exists(_serverExe)) { status?.Report("The server is missing: " + _serverExe); return false; }
                 Directory.CreateDirectory(Path.GetDirectoryName(LogPath));
                 _log?.Dispose();
                 _log = new StreamWriter(LogPath, false) { AutoFlush = true };
-                var psi = new ProcessStartInfo(ServerExe)
+                var psi = new ProcessStartInfo(_serverExe)
                 {
                     WorkingDirectory = RuntimeDir,
                     UseShellExecute = false, CreateNoWindow = true,
@@ -109,7 +106,7 @@ namespace AlderelCoop.Core
         /// Opens ALDEREL's launcher, which the install set up to point at the chosen server.
         public void StartAlderelLauncher()
         {
-            Process.Start(new ProcessStartInfo(LauncherExe) { WorkingDirectory = RuntimeDir, UseShellExecute = false });
+            Process.Start(new ProcessStartInfo(Path.Combine(RuntimeDir, "ALDEREL.Launcher.exe")) { WorkingDirectory = RuntimeDir, UseShellExecute = false });
         }
     }
 }

@@ -1,9 +1,7 @@
 using System.Net;
 using System.Security.Claims;
 using Microsoft.AspNetCore.Authentication.Cookies;
-using Microsoft.Extensions.DependencyInjection;
 using CydeLia.Server.Core.Models.Alderel.Config;
-using CydeLia.Server.Core.Servers;
 
 namespace CydeLia.Server.Web.Services;
 
@@ -26,17 +24,9 @@ public static class AuthService
         return returnUrl;
     }
 
-    /// <summary>Checks a sign-in against the web users of the server's http.json.</summary>
-    public static ClaimsPrincipal? CheckCredentials(IServiceProvider services, string username, string password, IPAddress? remoteAddress) =>
-        CheckCredentials(
-            services.GetRequiredService<ConfigServer>().GetConfig<HttpConfig>().WebAuthenticationConfig,
-            username,
-            password,
-            remoteAddress);
-
     /// <summary>
-    /// The default user is the server's administrator. Unless the config allows it from any
-    /// address, it may only sign in from this machine.
+    /// Checks a sign-in against the web users of the server's http.json. The default user is the server's
+    /// administrator. Unless the config allows it from any address, it may only sign in from this machine.
     /// </summary>
     public static ClaimsPrincipal? CheckCredentials(WebAuthenticationConfig? config, string username, string password, IPAddress? remoteAddress)
     {

@@ -36,9 +36,9 @@ public class GameHelper
     public string ErrorMessage { get; private set; } = "";
 
     /// <summary>How long MonitorGame waits for the game to show up before it gives up watching.</summary>
-    internal TimeSpan StartTimeout { get; set; } = TimeSpan.FromMinutes(2);
+    private static readonly TimeSpan StartTimeout = TimeSpan.FromMinutes(2);
 
-    internal TimeSpan PollInterval { get; set; } = TimeSpan.FromMilliseconds(500);
+    private static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(500);
 
     /// <summary>The game folder exists, holds the game, and the game isn't running already.</summary>
     public Task<bool> CheckGame()

@@ -10,13 +10,10 @@
         dialog = dotNetRef;
     };
 
-    window.shopSignTransaction = function (transactionId) {
+    window.shopSignTransaction = function () {
         const counter = document.querySelector('.countdown__value[data-countdown-ms]');
         const total = counter ? Number(counter.dataset.countdownMs) : 2000;
         const start = performance.now();
-        if (counter) {
-            counter.dataset.transaction = transactionId;
-        }
 
         const tick = function () {
             const left = Math.max(0, total - (performance.now() - start));

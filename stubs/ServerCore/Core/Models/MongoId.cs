@@ -42,8 +42,6 @@ public readonly partial struct MongoId : IEquatable<MongoId>
         _value = id!.ToLowerInvariant();
     }
 
-    public static MongoId Empty => default;
-
     public bool IsEmpty => _value == null;
 
     public static bool IsValidMongoId(string? id) => id is { Length: 24 } && id.All(Uri.IsHexDigit);

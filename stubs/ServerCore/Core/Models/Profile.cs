@@ -75,14 +75,6 @@ namespace CydeLia.Server.Core.Models.Eft.Profile
 
         [JsonPropertyName("messages")]
         public List<Message> Messages { get; set; } = [];
-
-        /// <summary>Unread messages.</summary>
-        [JsonPropertyName("new")]
-        public int New { get; set; }
-
-        /// <summary>Unread messages with items.</summary>
-        [JsonPropertyName("attachmentsNew")]
-        public int AttachmentsNew { get; set; }
     }
 
     public partial class Message
@@ -105,9 +97,6 @@ namespace CydeLia.Server.Core.Models.Eft.Profile
 
         [JsonPropertyName("hasRewards")]
         public bool HasRewards { get; set; }
-
-        [JsonPropertyName("rewardCollected")]
-        public bool RewardCollected { get; set; }
 
         [JsonPropertyName("items")]
         public MessageItems? Items { get; set; }

@@ -56,11 +56,9 @@ namespace CydeLia.Server.Core.Services
                 mail.Items = new MessageItems { Stash = stash, Data = items };
                 mail.HasRewards = true;
                 mail.MaxStorageTime = maxStorageTimeSeconds;
-                dialogue.AttachmentsNew++;
             }
 
             dialogue.Messages.Add(mail);
-            dialogue.New++;
             saveServer.SaveProfileAsync(sessionId).GetAwaiter().GetResult();
         }
     }

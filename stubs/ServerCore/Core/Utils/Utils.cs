@@ -33,9 +33,6 @@ namespace CydeLia.Server.Core.Utils
         public T? Deserialize<T>(string? json) =>
             string.IsNullOrWhiteSpace(json) ? default : JsonSerializer.Deserialize<T>(json, ReadOptions);
 
-        public object? Deserialize(string? json, Type type) =>
-            string.IsNullOrWhiteSpace(json) ? null : JsonSerializer.Deserialize(json, type, ReadOptions);
-
         public string Serialize<T>(T? obj, bool indented = false) =>
             JsonSerializer.Serialize(obj, indented ? WriteIndentedOptions : WriteOptions);
     }
