@@ -52,8 +52,8 @@ public class ToolsTests
         var id = page.Find(".tools-id-row .tools-mongo-id").TextContent;
         Assert.Matches("^[0-9a-f]{24}$", id);
         page.Find(".tools-id-row").Click();
-        Assert.Equal(id, copy.VerifyInvoke("navigator.clipboard.writeText").Arguments[0]);
         page.WaitForAssertion(() => Assert.Single(page.FindAll(".tools-id-row-used")));
+        Assert.Equal(id, copy.VerifyInvoke("navigator.clipboard.writeText").Arguments[0]);
 
         page.Find(".tools-section-toolbar button").Click();
         Rows(104);
