@@ -51,22 +51,8 @@ public abstract class LauncherTest : BunitContext, IAsyncLifetime
     protected IElement Button<T>(IRenderedComponent<T> cut, string key) where T : IComponent =>
         cut.FindAll("button").First(b => b.TextContent.Trim().Equals(Text(key), StringComparison.OrdinalIgnoreCase));
 
-    /// <summary>Clicks, again if the page re-rendered between finding the element and the click.</summary>
-    protected static void Click(Func<IElement> find)
-    {
-        for (var i = 0; ; i++)
-        {
-            try
-            {
-                find().Click();
-                return;
-            }
-            catch (Bunit.Rendering.UnknownEventHandlerIdException) when (i < 20)
-            {
-                Thread.Sleep(50);
-            }
-        }
-    }
+    /// <summary>Runs on the renderer, so no render from a server's reply comes between finding an element and acting on it.</summary>
+    protected void Act(Action action) => Renderer.Dispatcher.InvokeAsync(action).GetAwaiter().GetResult();
 
     protected bool SnackbarShows(string text) => Snackbar.ShownSnackbars.Any(s => s.Message.Contains(text));
 

@@ -38,33 +38,32 @@ public class HomeTests(ServerFixture server) : LauncherTest
         var dialogs = Hosts();
         var home = Render<Home>();
 
-        Button(home, "home_add_server").Click();
+        Act(() => Button(home, "home_add_server").Click());
         dialogs.WaitForAssertion(() => dialogs.Find(".form-dialog"));
-        var inputs = dialogs.FindAll("input");
 
         // Without a name the server is refused, by the button and by Enter.
-        inputs[0].Input("   ");
-        inputs[1].Input(" https://127.0.0.1:5 ");
+        Act(() => dialogs.FindAll("input")[0].Input("   "));
+        Act(() => dialogs.FindAll("input")[1].Input(" https://127.0.0.1:5 "));
         Assert.True(Button(dialogs, "server_add_confirm").HasAttribute("disabled"));
-        dialogs.FindAll("input")[1].KeyDown(new KeyboardEventArgs { Key = "Enter" });
+        Act(() => dialogs.FindAll("input")[1].KeyDown(new KeyboardEventArgs { Key = "Enter" }));
         Assert.Equal(2, Config.GetServers().Count);
 
-        dialogs.FindAll("input")[0].Input("Second");
-        Button(dialogs, "server_add_confirm").Click();
+        Act(() => dialogs.FindAll("input")[0].Input("Second"));
+        Act(() => Button(dialogs, "server_add_confirm").Click());
 
         home.WaitForAssertion(() => Assert.Equal(3, home.FindAll(".card-container").Count));
         Server added = Config.GetServers()[2];
         Assert.Equal(("Second", "127.0.0.1:5"), (added.Name, added.IpAddress));
 
-        home.FindAll(".card-actions")[1].QuerySelector("button")!.Click();
+        Act(() => home.FindAll(".card-actions")[1].QuerySelector("button")!.Click());
         dialogs.WaitForAssertion(() => dialogs.Find(".form-dialog"));
-        dialogs.FindAll("input")[0].Input("Renamed");
-        Button(dialogs, "server_edit_confirm").Click();
+        Act(() => dialogs.FindAll("input")[0].Input("Renamed"));
+        Act(() => Button(dialogs, "server_edit_confirm").Click());
         home.WaitForAssertion(() => Assert.Equal("Renamed", Config.GetServers()[2].Name));
 
-        home.FindAll(".card-action-delete")[1].Click();
+        Act(() => home.FindAll(".card-action-delete")[1].Click());
         dialogs.WaitForAssertion(() => Button(dialogs, "server_remove_confirm"));
-        Click(() => Button(dialogs, "server_remove_confirm"));
+        Act(() => Button(dialogs, "server_remove_confirm").Click());
         home.WaitForAssertion(() => Assert.Equal(2, home.FindAll(".card-container").Count));
         Assert.DoesNotContain(Config.GetServers(), s => s.Name == "Renamed");
     }
@@ -76,12 +75,12 @@ public class HomeTests(ServerFixture server) : LauncherTest
         var dialogs = Hosts();
         var home = Render<Home>();
 
-        home.FindAll(".card-interactive")[0].Click();
+        Act(() => home.FindAll(".card-interactive")[0].Click());
         home.WaitForAssertion(() => Assert.True(SnackbarShows(Text("server_login_default"))), TimeSpan.FromSeconds(15));
         Assert.Null(State.SelectedServer);
         Assert.DoesNotContain("Profiles", Nav.Uri);
 
-        home.FindAll(".card-interactive")[1].Click();
+        Act(() => home.FindAll(".card-interactive")[1].Click());
         home.WaitForAssertion(() => Assert.EndsWith("/Profiles", Nav.Uri), TimeSpan.FromSeconds(15));
         Assert.Equal("Stand-in", State.SelectedServer!.Name);
         Assert.True(State.AllowServerPage);

@@ -17,23 +17,22 @@ public class ProfileTests(ServerFixture server) : LauncherTest
         Assert.Contains(first.Username, page.Markup);
 
         string created = Name("new");
-        Button(page, "profiles_create").Click();
+        Act(() => Button(page, "profiles_create").Click());
         dialogs.WaitForAssertion(() => dialogs.Find(".form-dialog"));
-        dialogs.Find("input").Input(created);
-        Click(() => Button(dialogs, "profile_add_confirm"));
+        Act(() => dialogs.Find("input").Input(created));
+        Act(() => Button(dialogs, "profile_add_confirm").Click());
         page.WaitForAssertion(() => Assert.Contains(created, page.Markup), TimeSpan.FromSeconds(10));
 
-        var card = page.FindAll(".card-container").First(c => c.TextContent.Contains(created));
-        card.QuerySelector(".card-action-delete")!.Click();
+        Act(() => page.FindAll(".card-container").First(c => c.TextContent.Contains(created)).QuerySelector(".card-action-delete")!.Click());
         dialogs.WaitForAssertion(() => Button(dialogs, "profile_remove_confirm"));
-        Click(() => Button(dialogs, "profile_remove_confirm"));
+        Act(() => Button(dialogs, "profile_remove_confirm").Click());
         page.WaitForAssertion(() => Assert.DoesNotContain(created, page.Markup), TimeSpan.FromSeconds(10));
         Assert.DoesNotContain(State.ProfileList, p => p.Username == created);
 
-        Click(() => Button(page, "profiles_login"));
+        Act(() => Button(page, "profiles_login").Click());
         dialogs.WaitForAssertion(() => dialogs.Find("input"));
-        dialogs.Find("input").Input(first.Username);
-        Click(() => Button(dialogs, "profile_login_confirm"));
+        Act(() => dialogs.Find("input").Input(first.Username));
+        Act(() => Button(dialogs, "profile_login_confirm").Click());
         page.WaitForAssertion(() => Assert.EndsWith("/Profile", Nav.Uri), TimeSpan.FromSeconds(10));
         Assert.Equal(first.ProfileId, State.SelectedProfile!.ProfileId);
     }
@@ -45,7 +44,7 @@ public class ProfileTests(ServerFixture server) : LauncherTest
         var dialogs = Hosts();
         var list = Render<Profiles>();
 
-        list.FindAll(".card-interactive").First(c => c.TextContent.Contains(profile.Username)).Click();
+        Act(() => list.FindAll(".card-interactive").First(c => c.TextContent.Contains(profile.Username)).Click());
         list.WaitForAssertion(() => Assert.EndsWith("/Profile", Nav.Uri), TimeSpan.FromSeconds(10));
 
         var page = Render<Profile>();
@@ -54,7 +53,7 @@ public class ProfileTests(ServerFixture server) : LauncherTest
         Assert.Contains("GP: 0", page.Markup);
         Assert.Empty(page.FindAll(".card-action-delete"));
 
-        Button(page, "profile_logout").Click();
+        Act(() => Button(page, "profile_logout").Click());
         Assert.EndsWith("/ServerPageWrapper/false", Nav.Uri);
         Assert.Null(State.SelectedProfile);
     }
@@ -68,7 +67,7 @@ public class ProfileTests(ServerFixture server) : LauncherTest
 
         var dialogs = Hosts();
         var page = Render<Profile>();
-        Button(page, "profile_start_game").Click();
+        Act(() => Button(page, "profile_start_game").Click());
         Assert.False(State.AllowNavigation);
 
         page.WaitForAssertion(() => Assert.True(SnackbarShows(Text("profile_page_game_closed"))), TimeSpan.FromSeconds(60));
@@ -91,7 +90,7 @@ public class ProfileTests(ServerFixture server) : LauncherTest
 
         Hosts();
         var page = Render<Profile>();
-        Button(page, "profile_start_game").Click();
+        Act(() => Button(page, "profile_start_game").Click());
 
         page.WaitForAssertion(() => Assert.True(SnackbarShows(Text("profile_page_task_1_fail"))), TimeSpan.FromSeconds(20));
         Assert.False(SnackbarShows(Text("profile_page_task_2")));
@@ -107,15 +106,15 @@ public class ProfileTests(ServerFixture server) : LauncherTest
         var dialogs = Hosts();
         var page = Render<Profile>();
 
-        page.Find(".wipe-checkbox input").Change(true);
+        Act(() => page.Find(".wipe-checkbox input").Change(true));
         dialogs.WaitForAssertion(() => Button(dialogs, "profile_wipe_cancel_button"));
-        Click(() => Button(dialogs, "profile_wipe_cancel_button"));
+        Act(() => Button(dialogs, "profile_wipe_cancel_button").Click());
         page.WaitForAssertion(() => Assert.Empty(dialogs.FindAll(".wipe-dialog")));
         Assert.Contains(Text("profile_start_game"), page.Markup);
 
-        page.Find(".wipe-checkbox input").Change(true);
+        Act(() => page.Find(".wipe-checkbox input").Change(true));
         dialogs.WaitForAssertion(() => Button(dialogs, "profile_wipe_confirm_button"));
-        Click(() => Button(dialogs, "profile_wipe_confirm_button"));
+        Act(() => Button(dialogs, "profile_wipe_confirm_button").Click());
         page.WaitForAssertion(() => Assert.Contains(Text("profile_wipe_and_start"), page.Markup));
         Assert.Single(page.FindAll(".danger-button"));
     }

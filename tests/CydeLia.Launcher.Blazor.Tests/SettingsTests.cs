@@ -22,12 +22,12 @@ public class SettingsTests : LauncherTest
 
         foreach (string key in new[] { "setting_auto_connect", "setting_option_clear_cache", "setting_minimize", "setting_option_background", "setting_debug_logging" })
         {
-            Row(page, key).Click();
+            Act(() => Row(page, key).Click());
         }
 
-        Row(page, "setting_close").Click();
-        Row(page, "setting_always_top").Click();
-        page.FindAll("input").First(i => i.GetAttribute("type") == "number").Change(45);
+        Act(() => Row(page, "setting_close").Click());
+        Act(() => Row(page, "setting_always_top").Click());
+        Act(() => page.FindAll("input").First(i => i.GetAttribute("type") == "number").Change(45));
 
         LauncherSettings saved = Saved();
         Assert.True(saved.AutoConnectLastProfile);
@@ -49,19 +49,18 @@ public class SettingsTests : LauncherTest
     {
         Hosts();
         var page = Render<Settings>();
-        Row(page, "setting_set_game_path").Click();
+        Act(() => Row(page, "setting_set_game_path").Click());
         Assert.True(Saved().EnableGamePath);
 
-        var field = page.FindAll("input").First(i => i.GetAttribute("type") == "text");
         string missing = Path.Join(Temp.Folder("games"), "missing");
-        field.Input(missing);
-        SaveButton(page).Click();
+        Act(() => page.FindAll("input").First(i => i.GetAttribute("type") == "text").Input(missing));
+        Act(() => SaveButton(page).Click());
         Assert.True(SnackbarShows(Text("setting_save_path_error_2")));
         Assert.Equal("", Saved().GamePath);
 
         string folder = Temp.Folder("games");
-        page.FindAll("input").First(i => i.GetAttribute("type") == "text").Input(folder);
-        SaveButton(page).Click();
+        Act(() => page.FindAll("input").First(i => i.GetAttribute("type") == "text").Input(folder));
+        Act(() => SaveButton(page).Click());
         Assert.Equal(folder, Saved().GamePath);
     }
 
@@ -78,13 +77,13 @@ public class SettingsTests : LauncherTest
         var home = Render<Home>();
         dialogs.WaitForAssertion(() => Assert.Contains(Text("linux_add_warning"), dialogs.Markup));
 
-        Click(() => Button(dialogs, "linux_add_confirm"));
+        Act(() => Button(dialogs, "linux_add_confirm").Click());
         Assert.True(SnackbarShows(Text("setting_confirm_error_1")));
         Assert.Contains(Text("linux_add_warning"), dialogs.Markup);
 
         // The dialog's rows edit the live settings; here they are filled as a user would pick them.
         StandInGame.Install(Config);
-        Click(() => Button(dialogs, "linux_add_confirm"));
+        Act(() => Button(dialogs, "linux_add_confirm").Click());
         dialogs.WaitForAssertion(() => Assert.DoesNotContain(Text("linux_add_warning"), dialogs.Markup));
         Assert.True(SnackbarShows(Text("linux_add_success")));
     }

@@ -36,11 +36,11 @@ public class ShellTests : LauncherTest
         panel.WaitForAssertion(() => Assert.Equal(["CG", "TR"], panel.FindAll(".mod-pages-panel-badge").Select(b => b.TextContent)));
         Assert.DoesNotContain("is-open", panel.Find("aside").ClassName);
 
-        panel.Find("aside").PointerEnter();
+        Act(() => panel.Find("aside").PointerEnter());
         panel.WaitForAssertion(() => Assert.Contains("is-open", panel.Find("aside").ClassName));
         Assert.Single(panel.FindAll(".mod-pages-panel-entry.is-centered"));
 
-        panel.FindAll(".mod-pages-panel-entry")[0].Click();
+        Act(() => panel.FindAll(".mod-pages-panel-entry")[0].Click());
         Assert.False(State.ModPagesPanelOpen);
         await modServer.StopAsync();
     }
