@@ -282,7 +282,9 @@ public class LauncherJobTests : LauncherTest
         var toggle = Find<ToggleButton>(page, "WipeToggle");
 
         Tap(toggle);
-        Tap(ButtonWith(await DialogAsync<WipeDialog>(window), Upper("profile_wipe_cancel_button")));
+        var dialog = await DialogAsync<WipeDialog>(window);
+        Assert.Equal("Wipe the profile frank?", dialog.GetVisualDescendants().OfType<TextBlock>().First().Inlines!.Text);
+        Tap(ButtonWith(dialog, Upper("profile_wipe_cancel_button")));
         await PageAsync<ProfileView>(window);
         Assert.False(toggle.IsChecked);
         Assert.Equal(Upper("profile_start_game"), Find<TextBlock>(page, "StartText").Text);

@@ -42,3 +42,21 @@ public class LoginTests(ServerFixture server) : IClassFixture<ServerFixture>
         Assert.Contains("\"username\": \"alice\"", await file.Content.ReadAsStringAsync());
     }
 }
+
+public sealed class EmptyDataServerFixture : ServerFixture
+{
+    protected override bool Seeded => false;
+}
+
+public class FreshServerLoginTests(EmptyDataServerFixture server) : IClassFixture<EmptyDataServerFixture>
+{
+    [Fact]
+    public async Task AnEmptyDataFolderSignsInTheShippedDefaultUser()
+    {
+        using var client = server.CreateClient();
+
+        var signedIn = await server.SignInAsync(client, "/login?returnUrl=%2Fprofiles", "admin");
+        Assert.Equal("/profiles", signedIn.Headers.Location!.OriginalString);
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/profiles")).StatusCode);
+    }
+}

@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Builder;
 namespace CydeLia.Server.Web.Tests;
 
 /// <summary>The stand-in server, started with the web join on a free loopback port and a data folder whose http.json names the web user.</summary>
-public sealed class ServerFixture : IAsyncLifetime
+public class ServerFixture : IAsyncLifetime
 {
     public const string Username = "admin";
     public const string Password = "s3cret-pass";
@@ -17,13 +17,20 @@ public sealed class ServerFixture : IAsyncLifetime
 
     public Uri BaseAddress { get; private set; } = null!;
 
+    /// <summary>False: the data folder starts empty, and the server reads the configs shipped beside it.</summary>
+    protected virtual bool Seeded => true;
+
     public async Task InitializeAsync()
     {
-        Directory.CreateDirectory(Path.Combine(_data, "configs"));
-        Directory.CreateDirectory(Path.Combine(_data, "profiles"));
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "data", ProfilesPage.AliceId + ".json"), Path.Combine(_data, "profiles", ProfilesPage.AliceId + ".json"));
-        await File.WriteAllTextAsync(Path.Combine(_data, "configs", "http.json"),
-            $$"""{ "webAuthenticationConfig": { "allowDefaultUserFromAnyIp": false, "defaultUser": { "username": "{{Username}}", "password": "{{Password}}" } } }""");
+        Directory.CreateDirectory(_data);
+        if (Seeded)
+        {
+            Directory.CreateDirectory(Path.Combine(_data, "configs"));
+            Directory.CreateDirectory(Path.Combine(_data, "profiles"));
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "data", ProfilesPage.AliceId + ".json"), Path.Combine(_data, "profiles", ProfilesPage.AliceId + ".json"));
+            await File.WriteAllTextAsync(Path.Combine(_data, "configs", "http.json"),
+                $$"""{ "webAuthenticationConfig": { "allowDefaultUserFromAnyIp": false, "defaultUser": { "username": "{{Username}}", "password": "{{Password}}" } } }""");
+        }
 
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();

@@ -1,5 +1,5 @@
 // Stand-in for CydeLia.Server.Core's config server and http.json (called members only): configs are
-// read from <data>/configs/<name>.json (HttpConfig → http.json) when first asked for.
+// read from <data>/configs/<name>.json (HttpConfig → http.json) when first asked for, else from the copy shipped beside the server.
 using System.Collections.Concurrent;
 using CydeLia.DI.Annotations;
 using CydeLia.Server.Core.Utils;
@@ -16,8 +16,10 @@ namespace CydeLia.Server.Core.Servers
             (T)_configs.GetOrAdd(typeof(T), type =>
             {
                 var name = type.Name.EndsWith("Config", StringComparison.Ordinal) ? type.Name[..^"Config".Length] : type.Name;
-                var path = Path.Combine(settings.DataDirectory, "configs", name.ToLowerInvariant() + ".json");
-                return (File.Exists(path) ? jsonUtil.Deserialize<T>(File.ReadAllText(path)) : null) ?? new T();
+                var path = new[] { settings.DataDirectory, AppContext.BaseDirectory }
+                    .Select(dir => Path.Combine(dir, "configs", name.ToLowerInvariant() + ".json"))
+                    .FirstOrDefault(File.Exists);
+                return (path != null ? jsonUtil.Deserialize<T>(File.ReadAllText(path)) : null) ?? new T();
             });
     }
 }
