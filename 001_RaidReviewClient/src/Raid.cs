@@ -22,13 +22,13 @@ internal static class Raid
     {
         Player main = world.MainPlayer;
         World = world.Pointer;
-        SessionId = main?.ProfileId;
+        SessionId = Guid.NewGuid().ToString();
         Players.Clear();
         Clock.Restart();
         Current = new TrackingRaid
         {
             sessionId = SessionId,
-            profileId = SessionId,
+            profileId = main?.ProfileId,
             time = DateTime.Now,
             detectedMods = DetectedMods,
             location = world.LocationId,

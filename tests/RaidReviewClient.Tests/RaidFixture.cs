@@ -44,15 +44,17 @@ public sealed class RaidFixture : IDisposable
 
     public record Frame(string Action, JsonElement Payload);
 
-    // The frames of one raid, in the order received, once its END has arrived.
-    public List<Frame> Session(string sessionId)
+    // The frames of the main player's raids, in the order received, once their count of ENDs has arrived.
+    public List<Frame> Session(string profileId, int raids = 1)
     {
         var until = DateTime.UtcNow.AddSeconds(20);
         while (true)
         {
-            var frames = Lines.Select(Parse).Where(f => f.Action != "WS_CONNECTED" && SessionOf(f.Payload) == sessionId).ToList();
-            if (frames.Any(f => f.Action == "END")) return frames;
-            if (DateTime.UtcNow > until) throw new TimeoutException($"no END for {sessionId}; got {frames.Count} frames");
+            var all = Lines.Select(Parse).Where(f => f.Action != "WS_CONNECTED").ToList();
+            var sessions = all.Where(f => f.Action == "START" && f.Payload.GetProperty("profileId").GetString() == profileId).Select(f => SessionOf(f.Payload)).ToList();
+            var frames = all.Where(f => sessions.Contains(SessionOf(f.Payload))).ToList();
+            if (frames.Count(f => f.Action == "END") >= raids) return frames;
+            if (DateTime.UtcNow > until) throw new TimeoutException($"no END for {profileId}; got {frames.Count} frames");
             Thread.Sleep(50);
         }
     }

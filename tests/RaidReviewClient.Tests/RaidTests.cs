@@ -76,6 +76,22 @@ public class RaidTests : IClassFixture<RaidFixture>
     }
 
     [Fact]
+    public void Each_raid_of_the_same_player_is_its_own_session()
+    {
+        for (int i = 0; i < 2; i++)
+        {
+            var raid = RaidScene.Load("woods", "twice-pmc");
+            raid.Start();
+            UntilRecording();
+            raid.End(ExitStatus.Survived, "Bridge");
+            raid.Unload();
+        }
+
+        var starts = _fx.Session("twice-pmc", 2).Where(f => f.Action == "START").ToList();
+        Assert.Equal(2, starts.Select(f => S(f.Payload, "sessionId")).Distinct().Count());
+    }
+
+    [Fact]
     public void Positions_follow_the_sampling_rate_face_the_look_direction_and_stop_at_death()
     {
         var raid = RaidScene.Load("woods", "hz-pmc");
