@@ -232,6 +232,8 @@ public class SainFieldEditor : ComponentBase
         >= 1000f => 3,
         >= 100f => 2,
         >= 10f => 1,
+        > 1f => 3,
+        <= 0f => 2,
         _ => 0,
     };
 
