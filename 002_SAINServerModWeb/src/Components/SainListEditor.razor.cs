@@ -191,7 +191,7 @@ namespace SAINServerMod.Web.Components
             return string.IsNullOrWhiteSpace(name) ? $"Item {index + 1}" : name;
         }
 
-        private Task RemoveAt(int index) { _list?.RemoveAt(index); return Changed(); }
+        private Task RemoveAt(int index) { if (_list == null || _list.IsFixedSize) return Task.CompletedTask; _list.RemoveAt(index); return Changed(); }
 
         private Task AddNested()
         {
