@@ -20,7 +20,7 @@ public class UpdatesPageTests : IAsyncLifetime
         $$"""
         { "tag_name": "{{tag}}", "name": null, "prerelease": {{(prerelease ? "true" : "false")}}, "draft": {{(draft ? "true" : "false")}},
           "published_at": "2026-11-01T10:00:00Z", "html_url": "http://127.0.0.1/{{tag}}",
-          "body": "## Notes\n- Changes of {{tag}}.\n\n## Version compatibility\n| Platform | Version |\n|---|---|\n| {{platform ?? "ALDEREL"}} | ~{{GitHubReleaseService.RunningPlatformVersion}} |\n" }
+          "body": "## Notes\n- Changes of {{tag}}, see http://127.0.0.1/{{tag}}.\n\n## Version compatibility\n| Platform | Version |\n|---|---|\n| {{platform ?? "ALDEREL"}} | ~{{GitHubReleaseService.RunningPlatformVersion}} |\n" }
         """;
 
     private static string Feed(params string[] releases) => "[" + string.Join(",", releases) + "]";
@@ -37,6 +37,7 @@ public class UpdatesPageTests : IAsyncLifetime
         page.WaitForAssertion(() => Assert.Equal(4, page.FindAll(".sain-timeline-item").Count));
         Assert.Contains("v4.9.0 is available", page.Find(".sain-update-banner").TextContent);
         Assert.Contains("Running", page.Find(".sain-timeline-item-current").TextContent);
+        Assert.Contains("see 127.0.0.1/v9.0.0.", page.Find(".sain-timeline-item").TextContent);
         var chips = page.FindComponents<MudChip<string>>().Where(c => c.Instance.Text is null && c.Markup.Contains("~")).ToList();
         Assert.Equal(Color.Default, chips[0].Instance.Color);
         Assert.Equal(Color.Success, chips[1].Instance.Color);

@@ -90,7 +90,7 @@ public partial class ReleaseNotes : ComponentBase
                 segments.Add(new Segment(Clean(line[index..match.Index])));
 
             segments.Add(linked);
-            index = match.Index + match.Length;
+            index = match.Index + (match.Groups["url"].Success ? linked.Href!.Length : match.Length);
         }
 
         if (index < line.Length)
