@@ -32,6 +32,7 @@ namespace AlderelCoop.Core
         readonly string _root, _dir;
         Process _proc;
         CancellationTokenSource _watch;
+        readonly object _gate = new object();
 
         public HeadlessHost(string installDir)
         {
@@ -191,7 +192,11 @@ namespace AlderelCoop.Core
                             if (pid == null) Status?.Invoke("Background bots: waiting for the server to create its profile");
                             else
                             {
-                                Launch(pid, port);
+                                lock (_gate)
+                                {
+                                    if (ct.IsCancellationRequested) break;
+                                    Launch(pid, port);
+                                }
                                 restarts++;
                             }
                         }
@@ -215,15 +220,22 @@ namespace AlderelCoop.Core
                     || k.StartsWith("ALDEREL_", StringComparison.OrdinalIgnoreCase))
                     psi.EnvironmentVariables.Remove(k);
             psi.EnvironmentVariables["DOTNET_TieredCompilation"] = "0";
+            var old = _proc;
             _proc = Process.Start(psi);
+            old?.Dispose();
             Status?.Invoke("Background bots: started");
         }
 
         public void Stop()
         {
             _watch?.Cancel(); _watch = null;
-            try { if (Running) { _proc.Kill(); _proc.WaitForExit(5000); } } catch { }
-            _proc = null;
+            lock (_gate)
+            {
+                try { if (Running) { _proc.Kill(); _proc.WaitForExit(5000); } } catch { }
+                var p = _proc;
+                _proc = null;
+                p?.Dispose();
+            }
         }
     }
 }
