@@ -24,6 +24,7 @@ namespace AlderelCoop
         private string HeadlessStatus { get; set; }
         private bool _filesOk;
         private bool _busy;
+        private bool _lineHooked;
         private readonly CancellationTokenSource _cts = new CancellationTokenSource();
 
         public LauncherWindow(string dir, InstallInfo info)
@@ -191,11 +192,15 @@ namespace AlderelCoop
                 {
                     PlayText.Text = "STARTING";
                     var progress = new Progress<string>(s => PlayStatus.Text = s);
-                    _server.Line += line => Dispatcher.BeginInvoke(new Action(() =>
+                    if (!_lineHooked)
                     {
-                        if (_busy && line.Length > 0)
-                            PlayStatus.Text = line.Length > 70 ? line.Substring(0, 70) + "…" : line;
-                    }));
+                        _lineHooked = true;
+                        _server.Line += line => Dispatcher.BeginInvoke(new Action(() =>
+                        {
+                            if (_busy && line.Length > 0)
+                                PlayStatus.Text = line.Length > 70 ? line.Substring(0, 70) + "…" : line;
+                        }));
+                    }
                     if (!await _server.StartAsync(_info.Port, progress, _cts.Token))
                     {
                         PlayStatus.Text = "The server didn't start. Open \"Server log\" for details.";
