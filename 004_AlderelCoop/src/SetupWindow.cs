@@ -83,6 +83,11 @@ namespace AlderelCoop
         /// </summary>
         bool _gameOk, _checking, _installing, _installSucceeded;
         /// <summary>
+        /// Incremented by each game check; a check whose number is no longer current discards its
+        /// results.
+        /// </summary>
+        int _checkRun;
+        /// <summary>
         /// Created fresh for each install run; OnClosing cancels it when the user agrees to stop.
         /// </summary>
         CancellationTokenSource _cts;
@@ -460,6 +465,7 @@ namespace AlderelCoop
             // passes, even if an earlier check had succeeded.
             _checking = true;
             _gameOk = false;
+            var run = ++_checkRun;
             UpdateNext();
 
             var rows = new List<FrameworkElement>();
@@ -488,6 +494,11 @@ namespace AlderelCoop
                     _manifest.Eft,
                     (i, res) => Dispatcher.Invoke(() =>
                     {
+                        if (run != _checkRun)
+                        {
+                            return;
+                        }
+
                         // A row is rebuilt whole instead of edited, because CheckRow bakes the
                         // state into its colours and glyph.
                         var fresh = CheckRow(new CheckResult { Title = res.Title, Detail = res.Detail, State = res.State });
@@ -497,7 +508,19 @@ namespace AlderelCoop
                         // Running; any later report for another row hides it again.
                         HashBar.Visibility = i == 2 && res.State == CheckState.Running ? Visibility.Visible : Visibility.Collapsed;
                     }),
-                    frac => Dispatcher.BeginInvoke(new Action(() => HashBar.Value = frac))));
+                    frac => Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        if (run == _checkRun)
+                        {
+                            HashBar.Value = frac;
+                        }
+                    }))));
+
+            // A newer check has started since this one began; its results take over.
+            if (run != _checkRun)
+            {
+                return;
+            }
 
             // After the await the method is back on the UI thread, so it can update fields and
             // controls directly.
@@ -1144,14 +1167,15 @@ namespace AlderelCoop
             Summary.Children.Clear();
             Summary.RowDefinitions.Clear();
 
-            // Each row is a label and a value. The host line shows the typed address with ":6969"
-            // appended; the port actually used is the one Install parses from the same text.
+            // Each row is a label and a value. The host line shows the address and port parsed
+            // from the host box, the same way Install parses them.
+            Net.TryParseEndpoint(HostAddress.Text, out var hostAddr, out var hostPort);
             var rows = new List<string[]>
             {
                 new[] { "Game", GamePath.Text.Trim() + "  ·  " + _manifest.Eft.Display },
                 new[] { "Install to", InstallPath.Text.Trim() },
                 new[] { "Components", string.Join(", ", SelectedComponents().Select(c => c.Title)) },
-                new[] { "Play style", Mode == PlayMode.Host ? "Host for friends  ·  friends connect to " + HostAddress.Text.Trim() + ":6969" : Mode == PlayMode.Join ? "Join a friend at " + JoinAddress.Text.Trim() : "Just me (server on this PC)" },
+                new[] { "Play style", Mode == PlayMode.Host ? "Host for friends  ·  friends connect to " + hostAddr + ":" + hostPort : Mode == PlayMode.Join ? "Join a friend at " + JoinAddress.Text.Trim() : "Just me (server on this PC)" },
                 new[] { "Disk space", "about " + Fmt.Bytes(NeededBytes()) },
             };
 
