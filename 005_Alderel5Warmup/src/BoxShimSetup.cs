@@ -232,6 +232,7 @@ internal static class BoxShimSetup
         }
         catch (Exception e)
         {
+            BoxShim.SetEnabled(false);
             return e.GetType().Name + ": " + e.Message;
         }
     }
