@@ -76,7 +76,7 @@ public class WarmupPlugin : BasePlugin
         if (!File.Exists(path)) return;
         var sw = System.Diagnostics.Stopwatch.StartNew();
         int ok = 0, unresolved = 0, dynamic = 0, dynOk = 0;
-        IL2CPP.il2cpp_thread_attach(IL2CPP.il2cpp_domain_get());
+        var il2cppThread = IL2CPP.il2cpp_thread_attach(IL2CPP.il2cpp_domain_get());
         var lines = File.ReadAllLines(path);
         long before = System.Runtime.JitInfo.GetCompiledMethodCount(true);
         foreach (var line in lines)
@@ -129,6 +129,7 @@ public class WarmupPlugin : BasePlugin
             $"{detourCount} Harmony detour trampolines/replacements compiled; " +
             $"{ok}/{lines.Length} recorded methods prepared, {unresolved} unresolved, " +
             $"{dynamic} dynamic ({dynOk} Il2CppInterop initializers pre-built), {sw.ElapsedMilliseconds} ms");
+        IL2CPP.il2cpp_thread_detach(il2cppThread);
     }
 
     private static readonly Type InitializerStore = typeof(Il2CppObjectBase)
@@ -151,6 +152,8 @@ public class WarmupPlugin : BasePlugin
             RuntimeHelpers.PrepareMethod(m.MethodHandle);
     }
 
+    private static bool _detourPassFailed;
+
     private static int DetourCount() =>
         Type.GetType("Il2CppInterop.HarmonySupport.Il2CppDetourMethodPatcher, Il2CppInterop.HarmonySupport")
             ?.GetField("DelegateCache", BindingFlags.Static | BindingFlags.NonPublic)
@@ -162,6 +165,7 @@ public class WarmupPlugin : BasePlugin
     private static int WarmHarmonyDetours()
     {
         int n = 0;
+        _detourPassFailed = false;
         try
         {
             // DelegateCache is internal to Il2CppInterop.HarmonySupport: found by name
@@ -196,7 +200,7 @@ public class WarmupPlugin : BasePlugin
             if (cache == null || originals == null)
                 Logger.LogWarning($"warm-up: detour cache {(cache == null ? "not found" : "ok")}, Harmony originals {(originals == null ? "not found" : "ok")}");
         }
-        catch (Exception ex) { Logger.LogWarning($"warm-up: Harmony detours: {ex.Message}"); }
+        catch (Exception ex) { _detourPassFailed = true; Logger.LogWarning($"warm-up: Harmony detours: {ex.Message}"); }
         return n;
     }
 
@@ -242,9 +246,16 @@ public class WarmupPlugin : BasePlugin
                 foreach (var t in types)
                 {
                     if (t.ContainsGenericParameters) continue;
-                    foreach (MethodBase m in t.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly)
-                                              .Cast<MethodBase>()
-                                              .Concat(t.GetConstructors(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly)))
+                    MethodBase[] members;
+                    try
+                    {
+                        members = t.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly)
+                                   .Cast<MethodBase>()
+                                   .Concat(t.GetConstructors(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly))
+                                   .ToArray();
+                    }
+                    catch { skipped++; continue; }
+                    foreach (MethodBase m in members)
                     {
                         if (m.IsAbstract || m.ContainsGenericParameters || m.GetMethodBody() == null) continue;
                         try
@@ -273,7 +284,7 @@ public class WarmupPlugin : BasePlugin
                     {
                         int again = WarmHarmonyDetours();
                         Logger.LogInfo($"warm-up: {now - last} new Harmony detours, recompiled set ({again})");
-                        last = now;
+                        if (!_detourPassFailed) last = now;
                     }
                 }
             }) { IsBackground = true, Name = "Alderel5WarmupDetours", Priority = ThreadPriority.BelowNormal };

@@ -24,12 +24,13 @@ namespace Il2CppInterop.Runtime.InteropTypes
 
 namespace Il2CppInterop.Runtime
 {
-    // There is no IL2CPP runtime here: one fake domain, and attaching a thread is a no-op.
+    // There is no IL2CPP runtime here: one fake domain, and attaching or detaching a thread is a no-op.
     public static class IL2CPP
     {
         private static readonly IntPtr Domain = (IntPtr)0x1000;
         public static IntPtr il2cpp_domain_get() => Domain;
         public static IntPtr il2cpp_thread_attach(IntPtr domain) => domain;
+        public static void il2cpp_thread_detach(IntPtr thread) { }
     }
 
     // No native IL2CPP classes exist here, so every class pointer stays zero.
