@@ -557,7 +557,7 @@ public sealed class BotVoicesService : IDisposable
         int llmMs = (int)sw.ElapsedMilliseconds;
         text = CleanReply(text, ctx.MaxWords);
         if (string.IsNullOrEmpty(text)) return new TalkResponse { Status = "none", Message = "generator stayed silent", Transcript = transcript };
-        lock (memory) memory.Add(text);
+        lock (memory) { memory.Add(text); if (memory.Count > 2) memory.RemoveRange(0, memory.Count - 2); }
 
         VoiceEntry? v;
         lock (_lock) _voices.TryGetValue(voice, out v);
@@ -621,7 +621,8 @@ public sealed class BotVoicesService : IDisposable
         };
         var totals = new { cacheHits = CacheHits, cacheMisses = CacheMisses, generated = Generated, failed = Failed,
                            audioSeconds = Math.Round(AudioSecondsTotal, 1), generatingSeconds = Math.Round(GenSecondsTotal, 1), realtimeFactor = Math.Round(rtf, 3) };
-        return new { enabled, runtime, ffmpeg, voices, queue, dialogue, totals, revision = JsonDocument.Parse(ClientConfigJson).RootElement.TryGetProperty("revision", out var r) ? r.GetString() : null };
+        using var doc = JsonDocument.Parse(ClientConfigJson);
+        return new { enabled, runtime, ffmpeg, voices, queue, dialogue, totals, revision = doc.RootElement.TryGetProperty("revision", out var r) ? r.GetString() : null };
     }
 
     public static string Sha(string s) => Sha(System.Text.Encoding.UTF8.GetBytes(s));
