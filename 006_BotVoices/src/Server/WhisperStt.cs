@@ -107,6 +107,17 @@ public sealed class WhisperStt : IDisposable
                 await Task.Delay(500, ct);
             }
 
+            try
+            {
+                if (!_proc.HasExited)
+                {
+                    _proc.Kill(entireProcessTree: true);
+                }
+            }
+            catch
+            {
+            }
+
             LastError = "whisper-server did not start";
             _warn(LastError);
             return false;
