@@ -91,7 +91,7 @@ public class LinuxPanelComponent : ComponentBase
             CreateNoWindow = true,
         };
 
-        Process? process;
+        Process? process = null;
 
         try
         {
@@ -100,11 +100,13 @@ public class LinuxPanelComponent : ComponentBase
         }
         catch (Exception)
         {
+            process?.Dispose();
             process = null;
         }
 
         if (process is null || process.ExitCode != 0)
         {
+            process?.Dispose();
             GameModeIsInstalled = false;
             GameModeSwitch = false;
             // Persisting false keeps the saved setting from claiming a mode that cannot run on
@@ -113,6 +115,7 @@ public class LinuxPanelComponent : ComponentBase
             return;
         }
 
+        process.Dispose();
         GameModeIsInstalled = true;
     }
     #endregion
