@@ -118,8 +118,8 @@ public class SettingGamePath : ComponentBase
     {
         var builder = new CssBuilder().AddClass("d-flex").AddClass("justify-center").AddClass("align-center").AddClass("py-2").AddClass("pl-5");
 
-        // Hover and pointer classes are added only while the row is disabled.
-        if (!Enabled)
+        // Hover and pointer classes are added only while the row is enabled.
+        if (Enabled)
         {
             builder.AddClass("cursor-pointer").AddClass("setting-on-hover");
         }
