@@ -98,8 +98,8 @@ public class LinuxSettingsDialog : ComponentBase
         !ConfigHelper.IsProtonVersionValid(LinuxSettings.ProtonVersion);
 
     /// <summary>
-    /// Runs again whenever parameters are set, and each run resets the Proton version to the first
-    /// installed one, discarding the user's selection.
+    /// Runs again whenever parameters are set, and each run keeps an installed Proton version and
+    /// otherwise falls back to the first installed one.
     /// </summary>
     protected override async Task OnParametersSetAsync()
     {
@@ -107,7 +107,8 @@ public class LinuxSettingsDialog : ComponentBase
         LinuxSettings = ConfigHelper.GetConfig().LinuxSettings;
         // With no Proton versions installed this sets an empty string, which the validity check
         // must then reject to block submission.
-        LinuxSettings.ProtonVersion = ProtonList.FirstOrDefault("");
+        if (!ProtonList.Contains(LinuxSettings.ProtonVersion))
+            LinuxSettings.ProtonVersion = ProtonList.FirstOrDefault("");
         await base.OnParametersSetAsync();
     }
 
