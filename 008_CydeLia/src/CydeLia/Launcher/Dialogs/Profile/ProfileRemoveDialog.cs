@@ -261,7 +261,7 @@ public class ProfileRemoveDialog : ComponentBase
             Token.Dispose();
             return true;
         }
-        catch (Exception)
+        catch (Exception e) when (e is not TaskCanceledException || !Token.IsCancellationRequested)
         {
             AbortOrFail();
             return false;
