@@ -69,10 +69,14 @@ public class LauncherJobTests : LauncherTest
         home = await PageAsync<HomeView>(window);
         Assert.Equal("Renamed", Config.GetServers().Single(s => s.IpAddress == server.Address).Name);
 
+        // Removing another server keeps the connected one's session.
+        var connected = new Server { ServerId = "x", Name = "x", IpAddress = "127.0.0.1:1" };
+        State.SetSelectedServer(connected);
         Tap(Card(home, "Renamed").GetVisualDescendants().OfType<Button>().Last());
         Tap(ButtonWith(await DialogAsync<RemoveDialog>(window), Upper("server_remove_confirm")));
         await PageAsync<HomeView>(window);
         Assert.DoesNotContain(Config.GetServers(), s => s.IpAddress == server.Address);
+        Assert.Same(connected, State.SelectedServer);
         Assert.Contains(Config.GetServers(), s => s.Name == "Local");
     }
 

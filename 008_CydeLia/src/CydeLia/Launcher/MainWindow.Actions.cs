@@ -65,15 +65,15 @@ public partial class MainWindow
 
     private async Task RemoveServerAsync(Server server)
     {
-        if (_state.SelectedServer is not null)
-        {
-            _state.LogoutAndDispose();
-        }
-
         RemoveDialog dialog = ServerRemoval(server);
         if (!await ShowDialogAsync(dialog, dialog.Result))
         {
             return;
+        }
+
+        if (_state.SelectedServer?.ServerId == server.ServerId)
+        {
+            _state.LogoutAndDispose();
         }
 
         _config.SetServers(_config.GetServers().Where(s => s.ServerId != server.ServerId).ToList());
