@@ -165,7 +165,7 @@ public partial class Profile : ComponentBase
     /// </summary>
     private async Task<bool> GetUpdatedProfile()
     {
-        CancellationTokenSource token = new(TimeSpan.FromSeconds(10));
+        using CancellationTokenSource token = new(TimeSpan.FromSeconds(10));
         try
         {
             ALDERELLoginRequest request = new()
@@ -198,7 +198,7 @@ public partial class Profile : ComponentBase
     /// </summary>
     private async Task<bool> GetUpdatedProfiles()
     {
-        CancellationTokenSource token = new(TimeSpan.FromSeconds(10));
+        using CancellationTokenSource token = new(TimeSpan.FromSeconds(10));
         try
         {
             ALDERELProfilesResponse? response = await HttpHelper.GameServerGet<ALDERELProfilesResponse>("/launcher/v2/profiles", token.Token);
@@ -250,8 +250,7 @@ public partial class Profile : ComponentBase
         // profile.
         if (CheckboxForWipe && !await WipeProfile())
         {
-            string errorMessageWipe = GameHelper.ErrorMessage;
-            Snackbar.Add($"{LocaleHelper.Get("profile_unable_wipe")}: {errorMessageWipe}", Severity.Error);
+            Snackbar.Add(LocaleHelper.Get("profile_unable_wipe"), Severity.Error);
             return;
         }
 
@@ -368,7 +367,7 @@ public partial class Profile : ComponentBase
     {
         Snackbar.Add(LocaleHelper.Get("profile_wipe"), Severity.Normal);
 
-        CancellationTokenSource token = new(TimeSpan.FromSeconds(10));
+        using CancellationTokenSource token = new(TimeSpan.FromSeconds(10));
         try
         {
             ALDERELRegisterRequest request = new()
@@ -392,8 +391,9 @@ public partial class Profile : ComponentBase
             token.Dispose();
             return true;
         }
-        catch (Exception)
+        catch (Exception e)
         {
+            Logger.LogError("Exception occured in wiping profile: {e}", e);
             await token.CancelAsync();
             return false;
         }
