@@ -31,7 +31,7 @@ public partial class ModPagesPanel : UserControl
         RenderTransform = Avalonia.Media.Transformation.TransformOperations.Parse(open ? "none" : "translate(-12px, 0px)");
         IsHitTestVisible = open;
 
-        if (Entries.Children.Count != _state.ModPages.Count)
+        if (!Entries.Children.Select(c => c.Tag).SequenceEqual(_state.ModPages.Cast<object?>()))
         {
             Entries.Children.Clear();
 
@@ -102,7 +102,7 @@ public partial class ModPagesPanel : UserControl
         panel.Children.Add(icon);
         panel.Children.Add(content);
 
-        var border = new Border() { Child = panel };
+        var border = new Border() { Child = panel, Tag = page };
         border.Classes.Add("entry");
         border.Tapped += (_, _) =>
         {
