@@ -141,7 +141,7 @@ public class ProductCard : ComponentBase
             builder.AddContent(60, ShopFormat.Price(Price.AmountWithDiscount));
             builder.CloseElement();
 
-            if (ShopFormat.DiscountPercent(Price) is int discount && Price.AmountWithDiscount > 0)
+            if (ShopFormat.DiscountPercent(Price) is int discount)
             {
                 builder.OpenElement(61, "span");
                 builder.AddAttribute(62, "class", "product-card__price-old");
