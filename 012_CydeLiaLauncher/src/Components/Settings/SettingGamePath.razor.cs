@@ -119,8 +119,8 @@ public class SettingGamePath : ComponentBase
             .AddClass("py-2")
             .AddClass("pl-5");
 
-        // The pointer and hover classes are added only while the row is disabled.
-        if (!Enabled)
+        // The pointer and hover classes are added only while the row is enabled.
+        if (Enabled)
         {
             cssBuilder = cssBuilder.AddClass("cursor-pointer")
                 .AddClass("setting-on-hover");
@@ -147,7 +147,7 @@ public class SettingGamePath : ComponentBase
         // Only the first selected folder is used.
         NewValue = result.FirstOrDefault();
         // The error is cleared before Save runs, because Save sets it again if the folder does not
-        // exist. This is the only place HasError is reset.
+        // exist. Save also resets HasError when the folder exists.
         HasError = false;
 
         // A folder chosen in the picker is stored at once, with no separate press of the save
@@ -177,6 +177,7 @@ public class SettingGamePath : ComponentBase
             return;
         }
 
+        HasError = false;
         ConfigHelper.SetGamePath(NewValue);
         // Requests a re-render so IsSaved updates the save button after the stored path has
         // changed.
