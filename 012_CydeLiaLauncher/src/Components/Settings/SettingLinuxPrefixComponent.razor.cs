@@ -62,7 +62,7 @@ public class SettingLinuxPrefixComponent : ComponentBase
                     "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M10 4H4c-1.1 0-1.99.9-1.99 2L2 18c0 1.1.9 2 2 2h16c1.1 0 2-.9 2-2V8c0-1.1-.9-2-2-2h-8l-2-2z\"/>");
                 linkBuilder.AddComponentParameter(16, "AdornmentColor", Color.Info);
                 linkBuilder.AddComponentParameter(17, "OnAdornmentClick", EventCallback.Factory.Create<MouseEventArgs>(this, SetPrefixPath));
-                // Save never clears HasError, so the error is shown only while the text differs
+                // A successful save clears HasError, and the error is shown only while the text differs
                 // from the stored path. Once the text matches the stored path again, the red state
                 // goes away.
                 linkBuilder.AddComponentParameter(18, "Error", !IsSaved && HasError);
@@ -138,6 +138,7 @@ public class SettingLinuxPrefixComponent : ComponentBase
             return;
         }
 
+        HasError = false;
         ConfigHelper.SetLinuxPrefixPath(NewValue);
         StateHasChanged();
     }
