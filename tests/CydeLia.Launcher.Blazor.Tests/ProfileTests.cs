@@ -31,6 +31,9 @@ public class ProfileTests(ServerFixture server) : LauncherTest
 
         Act(() => Button(page, "profiles_login").Click());
         dialogs.WaitForAssertion(() => dialogs.Find("input"));
+        // Without a username nothing is sent and the form stays.
+        Act(() => Button(dialogs, "profile_login_confirm").Click());
+        dialogs.Find("input");
         Act(() => dialogs.Find("input").Input(first.Username));
         Act(() => Button(dialogs, "profile_login_confirm").Click());
         page.WaitForAssertion(() => Assert.EndsWith("/Profile", Nav.Uri), TimeSpan.FromSeconds(10));

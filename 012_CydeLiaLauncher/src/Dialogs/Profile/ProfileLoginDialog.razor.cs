@@ -157,6 +157,11 @@ public class ProfileLoginDialog : ComponentBase
 
     private async Task RunLoginTask()
     {
+        if (MiniProfile == null && string.IsNullOrWhiteSpace(Request.Username))
+        {
+            return;
+        }
+
         _requestInProgress = true;
         _taskText = LocaleHelper.Get("profile_login_task_1");
         StateHasChanged();
