@@ -85,6 +85,7 @@ public partial class SettingLinuxPrefixComponent : ComponentBase
             return;
         }
 
+        HasError = false;
         ConfigHelper.SetLinuxPrefixPath(NewValue);
         StateHasChanged();
     }

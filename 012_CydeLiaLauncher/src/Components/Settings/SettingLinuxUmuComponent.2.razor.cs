@@ -83,6 +83,7 @@ public partial class SettingLinuxUmuComponent : ComponentBase
             return;
         }
 
+        HasError = false;
         ConfigHelper.SetLinuxUmuPath(NewValue);
         StateHasChanged();
     }

@@ -144,6 +144,7 @@ public class SettingLinuxUmuComponent : ComponentBase
             return;
         }
 
+        HasError = false;
         ConfigHelper.SetLinuxUmuPath(NewValue);
         // Re-renders so IsSaved is recomputed against the stored path and the save button is
         // disabled again.

@@ -171,6 +171,7 @@ public class SettingGamePath : ComponentBase
             return;
         }
 
+        HasError = false;
         ConfigHelper.SetGamePath(NewValue);
 
         // Needed because Save also runs from the picker callback after an await, where the button
