@@ -115,7 +115,7 @@ public partial class ProfileRemoveDialog
             Token.Dispose();
             return true;
         }
-        catch (Exception)
+        catch (Exception e) when (e is not TaskCanceledException || !Token.IsCancellationRequested)
         {
             AbortOrFail();
             return false;
