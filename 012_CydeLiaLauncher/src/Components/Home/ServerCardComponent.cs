@@ -408,12 +408,6 @@ public class ServerCardComponent : ComponentBase, IDisposable
 
     private async Task RunDeleteTask()
     {
-        // If there's a server set in the state, logout and dispose
-        if (StateHelper.SelectedServer != null)
-        {
-            StateHelper.LogoutAndDispose();
-        }
-
         var dialogParameters = new DialogParameters
         {
             {"Server", Server}
@@ -424,6 +418,12 @@ public class ServerCardComponent : ComponentBase, IDisposable
 
         if (dialogResponse?.Canceled == false)
         {
+            // If this server is the one set in the state, logout and dispose
+            if (StateHelper.SelectedServer?.ServerId == Server.ServerId)
+            {
+                StateHelper.LogoutAndDispose();
+            }
+
             // Remove server
             ServerList.Remove(Server);
 
