@@ -260,7 +260,8 @@ public partial class ProfileView : UserControl
             ToastHost.Show(_locale.Get("profile_wipe"), ToastSeverity.Normal);
             if (await _session.WipeProfileAsync(_profile) != ProfileRequestResult.Success)
             {
-                return Fail("profile_unable_wipe");
+                ToastHost.Show(_locale.Get("profile_unable_wipe"), ToastSeverity.Error);
+                return false;
             }
         }
 
