@@ -413,9 +413,7 @@ public class Profile : ComponentBase
 
         if (CheckboxForWipe && !await WipeProfile())
         {
-            var message = GameHelper.ErrorMessage;
-
-            Snackbar.Add($"{LocaleHelper.Get("profile_unable_wipe")}: {message}", Severity.Error);
+            Snackbar.Add(LocaleHelper.Get("profile_unable_wipe"), Severity.Error);
             return;
         }
 

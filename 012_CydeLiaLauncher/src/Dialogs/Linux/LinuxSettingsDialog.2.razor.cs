@@ -33,9 +33,10 @@ public partial class LinuxSettingsDialog
     protected override async Task OnParametersSetAsync()
     {
         ProtonList = await LinuxHelper.GetProtonVersions();
-        // Falls back to "GE-Proton11-1" only when no versions are found; otherwise the first
-        // listed version replaces any previous choice each time parameters are set.
-        LinuxSettings.ProtonVersion = ProtonList.FirstOrDefault("GE-Proton11-1");
+        // Keeps an installed previous choice; otherwise the first listed version, and
+        // "GE-Proton11-1" only when no versions are found.
+        if (!ProtonList.Contains(LinuxSettings.ProtonVersion))
+            LinuxSettings.ProtonVersion = ProtonList.FirstOrDefault("GE-Proton11-1");
         await base.OnParametersSetAsync();
     }
 

@@ -204,10 +204,10 @@ public class LinuxSettingsDialog : ComponentBase
     {
         // The version list is reloaded every time parameters are set, not only on first render.
         ProtonList = await LinuxHelper.GetProtonVersions();
-        // With an empty version list this falls back to "GE-Proton11-1"; otherwise the first
-        // listed version is chosen. Because it runs on every parameter set, it replaces any
-        // ProtonVersion already held in LinuxSettings.
-        LinuxSettings.ProtonVersion = ProtonList.FirstOrDefault("GE-Proton11-1");
+        // An installed ProtonVersion already held in LinuxSettings is kept. Otherwise the first
+        // listed version is chosen, and with an empty version list this falls back to "GE-Proton11-1".
+        if (!ProtonList.Contains(LinuxSettings.ProtonVersion))
+            LinuxSettings.ProtonVersion = ProtonList.FirstOrDefault("GE-Proton11-1");
 
         await base.OnParametersSetAsync();
     }
