@@ -19,7 +19,7 @@ public class LinuxSettingsDialog : ComponentBase
     private const string FolderIcon =
         "<path d=\"M0 0h24v24H0z\" fill=\"none\"/><path d=\"M10 4H4c-1.1 0-1.99.9-1.99 2L2 18c0 1.1.9 2 2 2h16c1.1 0 2-.9 2-2V8c0-1.1-.9-2-2-2h-8l-2-2z\"/>";
 
-    private bool _success;
+    private bool _formValid;
     private MudForm? _form;
 
     [CascadingParameter]
@@ -77,10 +77,10 @@ public class LinuxSettingsDialog : ComponentBase
             content.OpenComponent<MudForm>(4);
             content.AddComponentParameter(5, "Model", LinuxSettings);
             content.AddComponentParameter(6, "Class", "gap-2 mt-3");
-            // IsValid and IsValidChanged form a two-way binding that keeps _success in step with
+            // IsValid and IsValidChanged form a two-way binding that keeps _formValid in step with
             // the form's own validation.
-            content.AddComponentParameter(7, "IsValid", _success);
-            content.AddComponentParameter(8, "IsValidChanged", EventCallback.Factory.Create<bool>(this, value => _success = value));
+            content.AddComponentParameter(7, "IsValid", _formValid);
+            content.AddComponentParameter(8, "IsValidChanged", EventCallback.Factory.Create<bool>(this, value => _formValid = value));
             content.AddComponentParameter(9, "ChildContent", (RenderFragment)BuildFormContent);
             content.AddComponentReferenceCapture(10, form => _form = (MudForm)form);
             content.CloseComponent();
@@ -96,7 +96,7 @@ public class LinuxSettingsDialog : ComponentBase
                 // Form validity alone only covers the Required rules, which accept any non-empty
                 // text, so the file-system checks are added here to disable saving for paths that
                 // do not exist.
-                buttons.AddComponentParameter(4, "Disabled", !_success || UmuError || PrefixError);
+                buttons.AddComponentParameter(4, "Disabled", !_formValid || UmuError || PrefixError);
                 buttons.AddComponentParameter(5, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, Submit));
                 buttons.AddComponentParameter(6, "ChildContent", (RenderFragment)(text => text.AddContent(0, LocaleHelper.Get("linux_add_confirm"))));
                 buttons.CloseComponent();
@@ -241,7 +241,7 @@ public class LinuxSettingsDialog : ComponentBase
 
         LinuxSettings.UmuPath = result.FirstOrDefault()!;
         // Setting the model directly does not raise the field's ValueChanged, so the form is
-        // revalidated here to refresh _success and the button state. _form is set by then, since
+        // revalidated here to refresh _formValid and the button state. _form is set by then, since
         // the picker opens from a rendered field.
         await _form!.Validate();
     }

@@ -26,7 +26,7 @@ public partial class LinuxSettingsDialog
     [Inject] private ISnackbar Snackbar { get; set; } = null!;
 
     private MudForm _form = null!;
-    private bool _success;
+    private bool _formValid;
     private List<string> ProtonList { get; set; } = [];
     public LinuxSettings LinuxSettings { get; set; } = new();
 

@@ -26,7 +26,7 @@ public class ProfileLoginDialog : ComponentBase
     private string _taskText = "";
     private bool UserCancel { get; set; } = false;
 
-    private bool _success;
+    private bool _formValid;
     private bool _requestInProgress;
 
     private ALDERELLoginRequest Request { get; } = new();
@@ -88,9 +88,9 @@ public class ProfileLoginDialog : ComponentBase
         builder.OpenComponent<MudForm>(17);
         builder.AddComponentParameter(18, "Model", Request);
         builder.AddComponentParameter(19, "Class", "gap-2 mt-3");
-        // _success mirrors the form's validity through IsValidChanged.
-        builder.AddComponentParameter(20, "IsValid", _success);
-        builder.AddComponentParameter(21, "IsValidChanged", EventCallback.Factory.Create<bool>(this, value => _success = value));
+        // _formValid mirrors the form's validity through IsValidChanged.
+        builder.AddComponentParameter(20, "IsValid", _formValid);
+        builder.AddComponentParameter(21, "IsValidChanged", EventCallback.Factory.Create<bool>(this, value => _formValid = value));
         builder.AddAttribute(22, "ChildContent", (RenderFragment)(form =>
         {
             form.OpenComponent<MudTextField<string>>(23);
