@@ -24,12 +24,12 @@ namespace RaidReviewClient
             var enable = sain?.GetType("SAIN.SAINEnableClass");
             _getSain = enable?.GetMethod("GetSAIN", BindingFlags.Public | BindingFlags.Static, null,
                 new[] { typeof(string), sain.GetType("SAIN.Components.BotComponent").MakeByRefType() }, null);
-            var sc = sain?.GetType("SAIN.Components.BotComponent");
-            _decision = sc?.GetProperty("Decision");
-            var d = _decision?.PropertyType;
-            _combat = d?.GetProperty("CurrentCombatDecision");
-            _squad = d?.GetProperty("CurrentSquadDecision");
-            _self = d?.GetProperty("CurrentSelfDecision");
+            var botComponentType = sain?.GetType("SAIN.Components.BotComponent");
+            _decision = botComponentType?.GetProperty("Decision");
+            var decisionType = _decision?.PropertyType;
+            _combat = decisionType?.GetProperty("CurrentCombatDecision");
+            _squad = decisionType?.GetProperty("CurrentSquadDecision");
+            _self = decisionType?.GetProperty("CurrentSelfDecision");
             RaidReviewPlugin.Logger.LogInfo($"[RAID-REVIEW] SAIN decisions: "
                 + (_getSain != null && _combat != null ? "available" : "not available"));
         }
@@ -42,12 +42,12 @@ namespace RaidReviewClient
             if (_getSain == null || _combat == null) return null;
             try
             {
-                var mod = new object[] { profileId, null };
-                if (!(bool)_getSain.Invoke(null, mod) || mod[1] == null) return null;
-                var dec = _decision.GetValue(mod[1]);
+                var args = new object[] { profileId, null };
+                if (!(bool)_getSain.Invoke(null, args) || args[1] == null) return null;
+                var decision = _decision.GetValue(args[1]);
                 foreach (var prop in new[] { _self, _squad, _combat })
                 {
-                    var v = prop?.GetValue(dec)?.ToString();
+                    var v = prop?.GetValue(decision)?.ToString();
                     // Enum.ToString -> name ("Retreat"); boxed values or int-backed
                     // enums come back as numbers ("0"). None is SAIN's default.
                     if (string.IsNullOrEmpty(v) || v == "None" || v == "0") continue;

@@ -291,11 +291,11 @@ public class Tracker : MonoBehaviour
                 // container's position with the container's short name; containers whose root is
                 // not compound are skipped.
                 var container = obj.TryCast<Interactive.LootableContainer>();
-                var plant = container?.ItemOwner?.RootItem?.TryCast<CompoundItem>();
-                if (plant == null) continue;
+                var root = container?.ItemOwner?.RootItem?.TryCast<CompoundItem>();
+                if (root == null) continue;
                 Vector3 position = container.transform.position;
-                string name = RaidReviewPlugin.ShortName(plant);
-                foreach (Grid grid in plant.Grids)
+                string name = RaidReviewPlugin.ShortName(root);
+                foreach (Grid grid in root.Grids)
                     foreach (Item item in Enumerate(grid.Items))
                         if (item != null && seen.Add(item.Id.ToString()))
                             items.Add(Loose(item, position, true, name));

@@ -54,7 +54,7 @@ internal static class Hooks
                 return;
             var smallMap = AbpsPlugin.SmallMap(locationId);
             // Labyrinth has no scav distance setting; fall back to 20m.
-            var pmcDistance = isPmc
+            var humanDistance = isPmc
                 ? AbpsPlugin.PmcDistance[label].Value
                 : (AbpsPlugin.ScavDistance.TryGetValue(label, out var sd) ? sd.Value : 20f);
             var scavDistance = isPmc ? (smallMap ? 20f : 50f) : (smallMap ? 20f : 40f);
@@ -63,7 +63,7 @@ internal static class Hooks
             foreach (var player in PlayerCache.Get())
             {
                 var distance = (player.Pos - position).sqrMagnitude;
-                if (player.HumanPmc && distance < pmcDistance * pmcDistance)
+                if (player.HumanPmc && distance < humanDistance * humanDistance)
                 {
                     __result = false;
                     Count(isPmc ? "rejectPmcNearHuman" : "rejectScavNearHuman");

@@ -197,16 +197,16 @@ internal static class BoxShimSetup
             }
 
             // The inflated GetComponent<Transform> method info is taken from the pointer cached in its managed wrapper.
-            var gac = typeof(Component).GetNestedTypes(BindingFlags.Public | BindingFlags.NonPublic)
+            var getComponentStore = typeof(Component).GetNestedTypes(BindingFlags.Public | BindingFlags.NonPublic)
                    .FirstOrDefault(t => t.Name == "MethodInfoStoreGeneric_GetComponent_Public_T_0`1");
-            var gacPtr = (nint)(gac?.MakeGenericType(typeof(Transform)).GetField("Pointer", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null)
+            var getComponentMethodPtr = (nint)(getComponentStore?.MakeGenericType(typeof(Transform)).GetField("Pointer", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null)
                                 ?? nint.Zero);
-            if (gacPtr == nint.Zero)
+            if (getComponentMethodPtr == nint.Zero)
             {
                 return "GetComponent<T> method info not found";
             }
 
-            if ((((byte*)gacPtr)[0x53] & 3) == 0)
+            if ((((byte*)getComponentMethodPtr)[0x53] & 3) == 0)
             {
                 return "GetComponent<Transform> not marked generic/inflated";
             }

@@ -380,11 +380,11 @@ internal sealed class JitTrace : System.Diagnostics.Tracing.EventListener
         string ns = e.Payload.Count > 4 ? e.Payload[4]?.ToString() ?? "?" : "?";
         string name = e.Payload.Count > 5 ? e.Payload[5]?.ToString() ?? "?" : "?";
         // payload [4] owning type, [5] method name, [6] method signature
-        string cls = e.Payload.Count > 6 ? e.Payload[6]?.ToString() ?? "" : "";
-        if (e.OSThreadId == (long)WarmupPlugin.MainThreadOsId)
+        string signature = e.Payload.Count > 6 ? e.Payload[6]?.ToString() ?? "" : "";
+        if (e.OSThreadId == WarmupPlugin.MainThreadOsId)
         {
             Interlocked.Increment(ref _mainCount);
-            _record.Enqueue($"{ns}\t{name}\t{cls}");
+            _record.Enqueue($"{ns}\t{name}\t{signature}");
         }
         else Interlocked.Increment(ref _otherCount);
         string owner = ns.Contains('.') ? ns.Substring(0, Math.Min(ns.Length, ns.IndexOf('.', ns.IndexOf('.') + 1) > 0 ? ns.IndexOf('.', ns.IndexOf('.') + 1) : ns.Length)) : ns;
