@@ -29,7 +29,7 @@ public sealed class BotVoicesMetadata : IModMetadata
 /// Resolves the real mod folder via the server's ModHelper (correct for any install
 /// name) and hands it to the plain service that does the actual work.
 /// </summary>
-[Injectable(InjectionType.Singleton, 2147483647)]
+[Injectable(InjectionType.Singleton, int.MaxValue)]
 public sealed class BotVoicesHost
 {
     public BotVoicesService Service { get; }
@@ -45,7 +45,7 @@ public sealed class BotVoicesHost
 }
 
 /// <summary>Starts the service after all mods have finished loading.</summary>
-[Injectable(InjectionType.Scoped, 2147483647, TypePriority = 1000002)]
+[Injectable(InjectionType.Scoped, int.MaxValue, TypePriority = 1000002)]
 public sealed class BotVoicesLoad : IOnLoad
 {
     private readonly BotVoicesHost _host;

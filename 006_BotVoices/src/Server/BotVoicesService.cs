@@ -221,13 +221,13 @@ public sealed class BotVoicesService : IDisposable
         foreach (var v in found.Values)
         {
             var settings = PickerSettings(v.Name);
-            double perSec = settings.MaxReferenceSeconds ?? 20;
+            double maxReferenceSeconds = settings.MaxReferenceSeconds ?? 20;
             string mode = (settings.SpeakerMode ?? "embedding").ToLowerInvariant();
             string referenceHash;
             try { referenceHash = Sha(File.ReadAllBytes(v.Source)); }
             catch (IOException) { v.State = "error"; v.Error = "file busy (still copying?)"; continue; }
             v.Mode = mode;
-            v.Fingerprint = Sha($"{referenceHash}|{perSec}").Substring(0, 16);
+            v.Fingerprint = Sha($"{referenceHash}|{maxReferenceSeconds}").Substring(0, 16);
             v.CleanNpy = Path.Combine(CacheDir, "voices", v.Name + "." + v.Fingerprint + ".pcm.npy");
 
             lock (_lock)
@@ -242,14 +242,14 @@ public sealed class BotVoicesService : IDisposable
                 {
                     var mono = AudioUtil.DecodeToMono44k(v.Source, Ffmpeg, out var reason)
                         ?? throw new InvalidDataException(reason);
-                    var clean = AudioUtil.CleanReference(mono, perSec);
-                    if (clean.Length < 44100) throw new InvalidDataException($"only {clean.Length / 44100.0:F1} s of sound after trimming silence (need at least 1 s, 5-20 s is best)");
+                    var clean = AudioUtil.CleanReference(mono, maxReferenceSeconds);
+                    if (clean.Length < AudioUtil.ModelRate) throw new InvalidDataException($"only {clean.Length / (double)AudioUtil.ModelRate:F1} s of sound after trimming silence (need at least 1 s, 5-20 s is best)");
                     AudioUtil.WriteNpyF32(v.CleanNpy, clean);
-                    AudioUtil.WriteWav16(Path.ChangeExtension(v.CleanNpy, null) + ".wav", clean, 44100);
-                    v.Seconds = clean.Length / 44100.0;
+                    AudioUtil.WriteWav16(Path.ChangeExtension(v.CleanNpy, null) + ".wav", clean, AudioUtil.ModelRate);
+                    v.Seconds = clean.Length / (double)AudioUtil.ModelRate;
                     _info($"voice '{v.Name}': {Path.GetFileName(v.Source)} -> {v.Seconds:F1} s clean reference");
                 }
-                else v.Seconds = (new FileInfo(v.CleanNpy).Length - 128) / 4.0 / 44100.0;
+                else v.Seconds = (new FileInfo(v.CleanNpy).Length - 128) / 4.0 / AudioUtil.ModelRate;
                 v.State = "decoded";
             }
             catch (Exception x)
@@ -432,13 +432,13 @@ public sealed class BotVoicesService : IDisposable
         var genSeconds = sw.Elapsed.TotalSeconds;
         var outSr = Config.Audio.SampleRate;
         var wire = AudioUtil.ForWire(audio, outSr);
-        int wireRate = outSr >= 44100 ? 44100 : 44100 / (44100 / Math.Max(1, outSr));
+        int wireRate = outSr >= AudioUtil.ModelRate ? AudioUtil.ModelRate : AudioUtil.ModelRate / (AudioUtil.ModelRate / Math.Max(1, outSr));
         var path = LinePath(v.Name, job.Key);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var tmp = path + ".tmp";
         AudioUtil.WriteWav16(tmp, wire, wireRate);
         File.Move(tmp, path, true); // the client polls for this file, it must never read a half written one
-        var sec = audio.Length / 44100.0;
+        var sec = audio.Length / (double)AudioUtil.ModelRate;
         Interlocked.Increment(ref Generated);
         lock (_lock) { GenSecondsTotal += genSeconds; AudioSecondsTotal += sec; }
         if (job.Live || Generated % 25 == 0)

@@ -103,9 +103,7 @@ public sealed class CloudReplyGenerator : IReplyGenerator
 
         var message = await _client.Beta.Messages.Create(request, cts.Token);
 
-        var text = message.Content.Select(b => b.Value);
-        var spoken = string.Join(" ", text.OfType<BetaTextBlock>().Select(t => t.Text));
-
-        return spoken;
+        var blocks = message.Content.Select(b => b.Value);
+        return string.Join(" ", blocks.OfType<BetaTextBlock>().Select(t => t.Text));
     }
 }

@@ -21,12 +21,12 @@ public sealed class NotConfiguredGenerator : IReplyGenerator
 
     public Task<string> ReplyAsync(DialogueContext ctx, CancellationToken ct)
     {
-        var pools = _config().Dialogue;
-        if (ctx.Persona != null && pools.CannedReplies.TryGetValue(ctx.Persona, out var pool) && pool is { Count: > 0 })
+        var dialogue = _config().Dialogue;
+        if (ctx.Persona != null && dialogue.CannedReplies.TryGetValue(ctx.Persona, out var pool) && pool is { Count: > 0 })
         {
             return Task.FromResult(pool[Interlocked.Increment(ref _n) % pool.Count]);
         }
 
-        return Task.FromResult(pools.NotConfiguredLine);
+        return Task.FromResult(dialogue.NotConfiguredLine);
     }
 }

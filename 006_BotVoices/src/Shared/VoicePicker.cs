@@ -263,15 +263,15 @@ public static class VoicePicker
 
         var settings = SettingsFor(cfg, voice);
         var variants = Math.Max(1, settings.Variants ?? 1);
-        var lh = Hash($"{profileId}|{trigger}|{clipIndex}|line");
+        var lineHash = Hash($"{profileId}|{trigger}|{clipIndex}|line");
 
         return new VoiceDecision
         {
             Rule = rule.Name!,
             Voice = voice!,
             Event = evt,
-            Text = pool[(int)(lh % (ulong)pool.Count)],
-            Variant = (int)((lh / (ulong)pool.Count) % (ulong)variants),
+            Text = pool[(int)(lineHash % (ulong)pool.Count)],
+            Variant = (int)((lineHash / (ulong)pool.Count) % (ulong)variants),
             ReplaceStock = rule.ReplaceStock ?? cfg.Audio.ReplaceStock,
             Volume = cfg.Audio.Volume * (settings.Volume ?? 1f),
         };
