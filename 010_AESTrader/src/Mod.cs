@@ -123,7 +123,7 @@ public class AesTraders(
     RagfairConfig ragfairConfig,
     AesQuestLoader questLoader) : IOnLoad
 {
-    private static readonly (string Dir, string Id, string Description)[] Defs =
+    private static readonly (string Dir, string Name, string Description)[] Defs =
     [
         ("anastasia", "Anastasia", "A Russian girl that provides the best weapons accessories in Tarkov. She doesn't care if you're BEAR or USEC."),
         ("evelyn", "Evelyn", "A trained American soldier who leads a small USEC group and seeks to join the High Command at the Military Base."),
@@ -134,11 +134,11 @@ public class AesTraders(
     {
         var modDir = modHelper.GetAbsolutePathToModFolder(Assembly.GetExecutingAssembly());
 
-        foreach (var (dir, imgName, description) in Defs)
+        foreach (var (dir, name, description) in Defs)
         {
             var baseJson = modHelper.GetJsonDataFromFile<TraderBase>(modDir, "db/" + dir + "Base.json");
             var assort = modHelper.GetJsonDataFromFile<TraderAssort>(modDir, "db/" + dir + "Assort.json");
-            var imagePath = Path.Combine(modDir, "db/" + imgName + ".jpg");
+            var imagePath = Path.Combine(modDir, "db/" + name + ".jpg");
 
             imageRouter.AddRoute(baseJson.Avatar.Replace(".jpg", ""), imagePath);
 
@@ -163,8 +163,8 @@ public class AesTraders(
                 Dialogue = []
             });
 
-            AddTraderLocales(baseJson, imgName, description);
-            logger.Info($"AES: added trader {imgName} ({baseJson.Id}) with {assort.Items?.Count ?? 0} assort items");
+            AddTraderLocales(baseJson, name, description);
+            logger.Info($"AES: added trader {name} ({baseJson.Id}) with {assort.Items?.Count ?? 0} assort items");
         }
 
         questLoader.Load(Path.Combine(modDir, "db", "CustomQuests"));
