@@ -156,8 +156,7 @@ public partial class SainPresetsPage : IDisposable
     private async System.Threading.Tasks.Task DeleteAsync(string name)
     {
         _pendingDelete = null;
-        var ok = await Presets.DeleteAsync(name);
-        if (ok)
+        if (await Presets.DeleteAsync(name))
         {
             if (string.Equals(_selectedName, name, StringComparison.Ordinal))
             {

@@ -145,11 +145,11 @@ public partial class ReleaseNotes : ComponentBase
         if (compare.Success)
             return compare.Groups["range"].Value;
 
-        var host = new Uri(url).GetComponents(UriComponents.Host | UriComponents.Path | UriComponents.Query, UriFormat.Unescaped);
-        if (host.StartsWith("www.", StringComparison.OrdinalIgnoreCase))
-            host = host[4..];
+        var shortUrl = new Uri(url).GetComponents(UriComponents.Host | UriComponents.Path | UriComponents.Query, UriFormat.Unescaped);
+        if (shortUrl.StartsWith("www.", StringComparison.OrdinalIgnoreCase))
+            shortUrl = shortUrl[4..];
 
-        return host.Length <= 52 ? host : host[..49] + "...";
+        return shortUrl.Length <= 52 ? shortUrl : shortUrl[..49] + "...";
     }
 
     /// <summary>
