@@ -72,13 +72,13 @@ namespace AlderelCoop
             {
                 // An existing install: this exe acts as the launcher.
                 var launcher = new LauncherWindow(here, info);
-                int snap = Array.IndexOf(args, "--snapshot");
-                if (snap >= 0 && snap + 1 < args.Length)
+                int launcherSnapshotAt = Array.IndexOf(args, "--snapshot");
+                if (launcherSnapshotAt >= 0 && launcherSnapshotAt + 1 < args.Length)
                 {
                     launcher.Loaded += async (_, _) =>
                     {
                         await System.Threading.Tasks.Task.Delay(2500);
-                        Snapshots.Render(launcher, Path.Combine(args[snap + 1], "launcher.png"));
+                        Snapshots.Render(launcher, Path.Combine(args[launcherSnapshotAt + 1], "launcher.png"));
                         launcher.Close();
                     };
                 }
@@ -87,21 +87,21 @@ namespace AlderelCoop
             }
 
             // No install here yet: show the setup window.
-            int snap2 = Array.IndexOf(args, "--snapshot");
+            int setupSnapshotAt = Array.IndexOf(args, "--snapshot");
 
             var setup = new SetupWindow(here, args.Contains("--dev-skip-assets"));
-            if (snap2 >= 0 && snap2 + 2 < args.Length)
+            if (setupSnapshotAt >= 0 && setupSnapshotAt + 2 < args.Length)
             {
                 setup.Loaded += async (_, _) =>
                 {
                     try
                     {
-                        await setup.Snapshot(args[snap2 + 1], args[snap2 + 2]);
+                        await setup.Snapshot(args[setupSnapshotAt + 1], args[setupSnapshotAt + 2]);
                     }
                     catch (Exception ex)
                     {
-                        Directory.CreateDirectory(args[snap2 + 1]);
-                        File.WriteAllText(Path.Combine(args[snap2 + 1], "error.txt"), ex.ToString());
+                        Directory.CreateDirectory(args[setupSnapshotAt + 1]);
+                        File.WriteAllText(Path.Combine(args[setupSnapshotAt + 1], "error.txt"), ex.ToString());
                         Shutdown(3);
                     }
                 };
@@ -135,7 +135,7 @@ namespace AlderelCoop
                 string err;
                 var manifest = Manifest.Load(payload, out err) ?? throw new Exception(err);
                 bool ok = GameCheck.Validate(game, manifest.Eft,
-                    (_, r) => Log(log, $"check {_} {r.State} {r.Title}: {r.Detail}"), null);
+                    (row, r) => Log(log, $"check {row} {r.State} {r.Title}: {r.Detail}"), null);
                 Log(log, "validate: " + ok);
                 var opts = new InstallOptions
                 {

@@ -168,10 +168,10 @@ namespace AlderelCoop
                 PlayStatus.Foreground = (Brush)FindResource("Bad");
                 return false;
             }
-            string message;
-            var state = TlsTrust.Check(_dir, endpoint, fp, out message);
+            string pinnedBase64;
+            var state = TlsTrust.Check(_dir, endpoint, fp, out pinnedBase64);
             if (state == TrustState.Trusted) return true;
-            var ask = new TrustWindow(endpoint, fp, state, message) { Owner = this };
+            var ask = new TrustWindow(endpoint, fp, state, pinnedBase64) { Owner = this };
             if (ask.ShowDialog() != true)
             {
                 PlayStatus.Text = "Not connected: server not trusted.";

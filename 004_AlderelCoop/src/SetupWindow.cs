@@ -908,7 +908,7 @@ namespace AlderelCoop
                 };
                 // The headless component is forced off and locked when HeadlessHost.RamOk fails;
                 // the tooltip reports the machine's RAM as a whole number of GB.
-                if (comp.Id == "headless" && !HeadlessHost.RamOk())
+                if (comp.Id == HeadlessHost.ComponentId && !HeadlessHost.RamOk())
                 {
                     box.IsChecked = false;
                     box.IsEnabled = false;

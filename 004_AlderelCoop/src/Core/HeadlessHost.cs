@@ -188,14 +188,14 @@ namespace AlderelCoop.Core
                                 Status?.Invoke("Background bots stopped: it exited 5 times in 10 minutes. See instances\\headless\\BepInEx\\LogOutput.log.");
                                 break;
                             }
-                            var pid = ProfileId();
-                            if (pid == null) Status?.Invoke("Background bots: waiting for the server to create its profile");
+                            var profileId = ProfileId();
+                            if (profileId == null) Status?.Invoke("Background bots: waiting for the server to create its profile");
                             else
                             {
                                 lock (_gate)
                                 {
                                     if (ct.IsCancellationRequested) break;
-                                    Launch(pid, port);
+                                    Launch(profileId, port);
                                 }
                                 restarts++;
                             }

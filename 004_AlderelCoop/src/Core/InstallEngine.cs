@@ -49,7 +49,7 @@ namespace AlderelCoop.Core
     {
         readonly Manifest _manifest;
         readonly string _payloadDir;
-        readonly InstallOptions _o;
+        readonly InstallOptions _options;
         readonly IProgress<InstallProgress> _progress;
         readonly CancellationToken _ct;
 
@@ -58,7 +58,7 @@ namespace AlderelCoop.Core
 
         public InstallEngine(Manifest manifest, string payloadDir, InstallOptions o, IProgress<InstallProgress> progress, CancellationToken ct)
         {
-            _manifest = manifest; _payloadDir = payloadDir; _o = o; _progress = progress; _ct = ct;
+            _manifest = manifest; _payloadDir = payloadDir; _options = o; _progress = progress; _ct = ct;
         }
 
         public InstallResult Run()
@@ -66,11 +66,11 @@ namespace AlderelCoop.Core
             var result = new InstallResult();
             try
             {
-                if (!Directory.Exists(_o.InstallDir)) { Directory.CreateDirectory(_o.InstallDir); _createdDir = true; }
-                else if (Directory.EnumerateFileSystemEntries(_o.InstallDir).Any())
+                if (!Directory.Exists(_options.InstallDir)) { Directory.CreateDirectory(_options.InstallDir); _createdDir = true; }
+                else if (Directory.EnumerateFileSystemEntries(_options.InstallDir).Any())
                     throw new InvalidOperationException("The install folder is not empty.");
                 else _createdDir = true;
-                File.WriteAllText(Path.Combine(_o.InstallDir, ".sptcoop"), "ALDEREL Co-op install folder\n");
+                File.WriteAllText(Path.Combine(_options.InstallDir, ".sptcoop"), "ALDEREL Co-op install folder\n");
 
                 CopyGame();
                 VerifyPins();
@@ -95,16 +95,16 @@ namespace AlderelCoop.Core
 
         List<KeyValuePair<string, long>> GameFiles()
         {
-            var gameDir = _o.GameDir.TrimEnd('\\') + '\\';
+            var gameDir = _options.GameDir.TrimEnd('\\') + '\\';
             var list = new List<KeyValuePair<string, long>>();
-            foreach (var f in Directory.EnumerateFiles(_o.GameDir, "*", SearchOption.AllDirectories))
+            foreach (var f in Directory.EnumerateFiles(_options.GameDir, "*", SearchOption.AllDirectories))
             {
                 var rel = f.Substring(gameDir.Length).Replace('\\', '/');
                 if (Glob.Match(rel, _manifest.Eft.Skip)) continue;   // files the manifest leaves out of the install
                 var len = new FileInfo(f).Length;
                 // DEVELOPMENT ONLY: streaming assets, and unpinned files over 64 MB, can be left out for a
                 // faster iteration copy.
-                if (_o.DevSkipAssets && (rel.StartsWith("EscapeFromTarkov_Data/StreamingAssets/", StringComparison.OrdinalIgnoreCase) || len > 64L*1048576 && !_manifest.Eft.Files.ContainsKey(rel)))
+                if (_options.DevSkipAssets && (rel.StartsWith("EscapeFromTarkov_Data/StreamingAssets/", StringComparison.OrdinalIgnoreCase) || len > 64L*1048576 && !_manifest.Eft.Files.ContainsKey(rel)))
                     continue;
                 list.Add(new KeyValuePair<string, long>(rel, len));
             }
@@ -126,8 +126,8 @@ namespace AlderelCoop.Core
             {
                 _ct.ThrowIfCancellationRequested();
                 var rel = kv.Key; var len = kv.Value;
-                var src = Path.Combine(_o.GameDir, rel.Replace('/', '\\'));
-                var dst = Path.Combine(_o.InstallDir, rel.Replace('/', '\\'));
+                var src = Path.Combine(_options.GameDir, rel.Replace('/', '\\'));
+                var dst = Path.Combine(_options.InstallDir, rel.Replace('/', '\\'));
                 Directory.CreateDirectory(Path.GetDirectoryName(dst));
 
                 using (var s = new FileStream(src, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, FileOptions.SequentialScan))
@@ -150,8 +150,7 @@ namespace AlderelCoop.Core
                         }
                     }
                 }
-                var st = File.GetLastWriteTimeUtc(src);
-                File.SetLastWriteTimeUtc(dst, st);
+                File.SetLastWriteTimeUtc(dst, File.GetLastWriteTimeUtc(src));
             }
         }
 
@@ -164,7 +163,7 @@ namespace AlderelCoop.Core
             foreach (var kv in _manifest.Eft.Files)
             {
                 _ct.ThrowIfCancellationRequested();
-                var path = Path.Combine(_o.InstallDir, kv.Key.Replace('/', '\\'));
+                var path = Path.Combine(_options.InstallDir, kv.Key.Replace('/', '\\'));
                 var sha = Hash.Sha256File(path, n => { done += n; Report("Verifying the copy", kv.Key, WCopy + WVerify * done / total); });
                 if (sha != kv.Value.Sha256)
                     throw new InvalidOperationException("The copied " + kv.Key + " does not match the pinned build. Your disk may be failing; nothing was kept.");
@@ -175,10 +174,10 @@ namespace AlderelCoop.Core
 
         void ExtractComponents()
         {
-            var comps = _o.Components;
+            var comps = _options.Components;
             long total = Math.Max(1, comps.Sum(c => c.UnpackedBytes));
             long done = 0;
-            var root = Path.GetFullPath(_o.InstallDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            var root = Path.GetFullPath(_options.InstallDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
             foreach (var c in comps)
             {
@@ -194,7 +193,7 @@ namespace AlderelCoop.Core
                 {
                     _ct.ThrowIfCancellationRequested();
                     if (string.IsNullOrEmpty(e.Name)) continue;
-                    var dest = Path.GetFullPath(Path.Combine(_o.InstallDir, e.FullName.Replace('/', '\\')));
+                    var dest = Path.GetFullPath(Path.Combine(_options.InstallDir, e.FullName.Replace('/', '\\')));
                     if (!dest.StartsWith(root, StringComparison.OrdinalIgnoreCase))
                         throw new InvalidOperationException("Package contains an unsafe path: " + e.FullName);
                     Directory.CreateDirectory(Path.GetDirectoryName(dest));
@@ -210,19 +209,19 @@ namespace AlderelCoop.Core
         string Configure()
         {
             Report("Configuring", "Server and launcher settings", WCopy + WVerify + WExtract);
-            var srtDir = Path.Combine(_o.InstallDir, "ALDEREL_Runtime");
+            var runtimeDir = Path.Combine(_options.InstallDir, "ALDEREL_Runtime");
             var password = NewPassword();
 
             // ALDEREL server: bound to all interfaces when hosting so a friend can reach it, admin account locked to this PC.
-            var http = Path.Combine(srtDir, @"ALDEREL_Data\configs\http.json");
+            var http = Path.Combine(runtimeDir, @"ALDEREL_Data\configs\http.json");
             if (File.Exists(http))
             {
                 var cfg = Json.ReadObject(http);
-                var host = _o.Mode == PlayMode.Host;
+                var host = _options.Mode == PlayMode.Host;
                 cfg["ip"] = host ? "0.0.0.0" : "127.0.0.1";
-                cfg["port"] = _o.Port;
-                cfg["backendIp"] = host ? _o.Address : "127.0.0.1";
-                cfg["backendPort"] = _o.Port;
+                cfg["port"] = _options.Port;
+                cfg["backendIp"] = host ? _options.Address : "127.0.0.1";
+                cfg["backendPort"] = _options.Port;
                 if (cfg.TryGetValue("webAuthenticationConfig", out var waObj) && waObj is Dictionary<string, object> wa)
                 {
                     wa["allowDefaultUserFromAnyIp"] = false;
@@ -233,16 +232,16 @@ namespace AlderelCoop.Core
             }
 
             // Launcher: fresh configuration pointing at the chosen server, so the pack is pre-set-up.
-            var launcherDir = Path.Combine(srtDir, @"user\Launcher");
+            var launcherDir = Path.Combine(runtimeDir, @"user\Launcher");
             Directory.CreateDirectory(launcherDir);
-            var name = _o.Mode == PlayMode.Join ? "Friend's server" : "My server";
-            var ip = _o.Mode == PlayMode.Join ? _o.Address + ":" + _o.Port : (_o.Mode == PlayMode.Host ? _o.Address + ":" + _o.Port : "127.0.0.1:" + _o.Port);
+            var name = _options.Mode == PlayMode.Join ? "Friend's server" : "My server";
+            var ip = _options.Mode == PlayMode.Join ? _options.Address + ":" + _options.Port : (_options.Mode == PlayMode.Host ? _options.Address + ":" + _options.Port : "127.0.0.1:" + _options.Port);
             var launcher = new Dictionary<string, object>
             {
                 ["Servers"] = new object[] { new Dictionary<string, object> { ["Name"] = name, ["IpAddress"] = ip, ["ServerId"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString() } },
                 ["FirstRun"] = false,
                 ["EnableGamePath"] = false,
-                ["GamePath"] = _o.InstallDir,
+                ["GamePath"] = _options.InstallDir,
                 ["CloseToTray"] = false,
                 ["MinimizeOnLaunch"] = true,     // keep the launcher window available to reopen, but out of the way
                 ["CloseOnGameStart"] = false,
@@ -256,9 +255,9 @@ namespace AlderelCoop.Core
             Json.WriteObject(Path.Combine(launcherDir, "LauncherSettings.json"), launcher);
 
             // Bot voices: switch the text-to-speech setting on when that component is installed.
-            if (_o.Components.Any(c => c.Id == "botvoices"))
+            if (_options.Components.Any(c => c.Id == "botvoices"))
             {
-                var tts = Path.Combine(srtDir, @"user\mods\BotVoices\tts.json");
+                var tts = Path.Combine(runtimeDir, @"user\mods\BotVoices\tts.json");
                 if (File.Exists(tts))
                 {
                     var t = File.ReadAllText(tts);
@@ -268,32 +267,32 @@ namespace AlderelCoop.Core
             }
 
             // Hosting: Fika's connection IP must be what joiners were told.
-            if (_o.Mode == PlayMode.Host)
+            if (_options.Mode == PlayMode.Host)
             {
-                var fika = Path.Combine(_o.InstallDir, @"BepInEx\config\com.fika.core.cfg");
+                var fika = Path.Combine(_options.InstallDir, @"BepInEx\config\com.fika.core.cfg");
                 if (File.Exists(fika))
                 {
                     var t = File.ReadAllText(fika);
                     // The value goes in through a lambda so nothing in it is read as a substitution.
-                    t = System.Text.RegularExpressions.Regex.Replace(t, @"(?m)^Force IP = .*$", m => "Force IP = " + _o.Address);
+                    t = System.Text.RegularExpressions.Regex.Replace(t, @"(?m)^Force IP = .*$", m => "Force IP = " + _options.Address);
                     File.WriteAllText(fika, t);
                 }
             }
 
             // The server's headless profile is only turned on when the headless client is installed.
-            if (_o.Mode != PlayMode.Join && _o.Components.Any(c => c.Id == HeadlessHost.ComponentId))
-                HeadlessHost.EnableInServerConfig(_o.InstallDir);
+            if (_options.Mode != PlayMode.Join && _options.Components.Any(c => c.Id == HeadlessHost.ComponentId))
+                HeadlessHost.EnableInServerConfig(_options.InstallDir);
 
             // install.json - source of truth for uninstall
             new InstallInfo {
                 PackVersion = _manifest.Version, EftVersion = _manifest.Eft.Display,
-                Mode = _o.Mode.ToString(), Address = _o.Mode == PlayMode.Solo ? "127.0.0.1" : _o.Address, Port = _o.Port,
-                Components = _o.Components.Select(c => c.Id).ToList(), InstalledAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm"),
-                SourceGame = _o.GameDir, Pins = _manifest.Eft.Files,
-            }.Save(_o.InstallDir);
+                Mode = _options.Mode.ToString(), Address = _options.Mode == PlayMode.Solo ? "127.0.0.1" : _options.Address, Port = _options.Port,
+                Components = _options.Components.Select(c => c.Id).ToList(), InstalledAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm"),
+                SourceGame = _options.GameDir, Pins = _manifest.Eft.Files,
+            }.Save(_options.InstallDir);
 
-            if (_o.Mode != PlayMode.Join)
-                File.WriteAllText(Path.Combine(_o.InstallDir, @"Server admin login.txt"),
+            if (_options.Mode != PlayMode.Join)
+                File.WriteAllText(Path.Combine(_options.InstallDir, @"Server admin login.txt"),
                     "ALDEREL server web admin (only reachable from this PC by default)\r\n\r\n  User:     alderel\r\n  Password: " + password + "\r\n\r\nGenerated by the installer. Keep it private.\r\n");
 
             return password;
@@ -305,22 +304,22 @@ namespace AlderelCoop.Core
         {
             Report("Finishing", "Shortcuts and uninstaller", WCopy + WVerify + WExtract + WConfig * 0.5);
             var self = Process.GetCurrentProcess().MainModule.FileName;
-            var uninstaller = Path.Combine(_o.InstallDir, "ALDEREL Co-op.exe");
+            var uninstaller = Path.Combine(_options.InstallDir, "ALDEREL Co-op.exe");
             File.Copy(self, uninstaller, true);
 
-            if (_o.DesktopShortcut) Shell.CreateShortcut(Shell.DesktopLink, uninstaller, "", _o.InstallDir, "Play ALDEREL Co-op", uninstaller);
-            if (_o.StartMenu)
+            if (_options.DesktopShortcut) Shell.CreateShortcut(Shell.DesktopLink, uninstaller, "", _options.InstallDir, "Play ALDEREL Co-op", uninstaller);
+            if (_options.StartMenu)
             {
-                Shell.CreateShortcut(Path.Combine(Shell.StartMenuDir, "ALDEREL Co-op.lnk"), uninstaller, "", _o.InstallDir, "Play ALDEREL Co-op", uninstaller);
-                Shell.CreateShortcut(Path.Combine(Shell.StartMenuDir, "Uninstall ALDEREL Co-op.lnk"), uninstaller, "--uninstall", _o.InstallDir, "Remove ALDEREL Co-op", uninstaller);
+                Shell.CreateShortcut(Path.Combine(Shell.StartMenuDir, "ALDEREL Co-op.lnk"), uninstaller, "", _options.InstallDir, "Play ALDEREL Co-op", uninstaller);
+                Shell.CreateShortcut(Path.Combine(Shell.StartMenuDir, "Uninstall ALDEREL Co-op.lnk"), uninstaller, "--uninstall", _options.InstallDir, "Remove ALDEREL Co-op", uninstaller);
             }
 
-            long size = Directory.EnumerateFiles(_o.InstallDir, "*", SearchOption.AllDirectories).Sum(f => new FileInfo(f).Length);
-            Shell.RegisterUninstall(_o.InstallDir, _manifest.Version, _manifest.Eft.Display, size);
+            long size = Directory.EnumerateFiles(_options.InstallDir, "*", SearchOption.AllDirectories).Sum(f => new FileInfo(f).Length);
+            Shell.RegisterUninstall(_options.InstallDir, _manifest.Version, _manifest.Eft.Display, size);
 
-            if (_o.Firewall)
+            if (_options.Firewall)
             {
-                result.FirewallAdded = Shell.AddFirewallRules(_o.Mode == PlayMode.Host, _o.Port, 25565);
+                result.FirewallAdded = Shell.AddFirewallRules(_options.Mode == PlayMode.Host, _options.Port, 25565);
                 if (!result.FirewallAdded) result.Notes.Add("Firewall rules were not added (permission declined). Friends may not be able to connect until you allow the ports.");
             }
 
@@ -332,8 +331,8 @@ namespace AlderelCoop.Core
         void Rollback()
         {
             if (!_createdDir) return;
-            try { if (File.Exists(Path.Combine(_o.InstallDir, ".sptcoop"))) Directory.Delete(_o.InstallDir, true); } catch { }
-            Shell.UnregisterUninstall(_o.InstallDir);
+            try { if (File.Exists(Path.Combine(_options.InstallDir, ".sptcoop"))) Directory.Delete(_options.InstallDir, true); } catch { }
+            Shell.UnregisterUninstall(_options.InstallDir);
         }
 
         // ---- helpers ----------------------------------------------------------------------------

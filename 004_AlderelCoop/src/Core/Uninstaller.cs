@@ -9,10 +9,10 @@ namespace AlderelCoop.Core
     public static class Uninstaller
     {
         /// Returns the folder the profiles were copied to, or null when no copy was made.
-        public static string Remove(string _dir, bool keepProfiles, Action<double> progress)
+        public static string Remove(string installDir, bool keepProfiles, Action<double> progress)
         {
             string savedTo = null;
-            string profiles = Path.Combine(_dir, "ALDEREL_Runtime\\user\\profiles");
+            string profiles = Path.Combine(installDir, "ALDEREL_Runtime\\user\\profiles");
             if (keepProfiles && Directory.Exists(profiles) && Directory.EnumerateFiles(profiles, "*.json").Any())
             {
                 savedTo = Path.Combine(
@@ -42,10 +42,10 @@ namespace AlderelCoop.Core
             }
             catch { }
 
-            Shell.UnregisterUninstall(_dir);
+            Shell.UnregisterUninstall(installDir);
 
             // Read-only files would stop the delete, so each one is cleared first.
-            List<string> files = Directory.EnumerateFiles(_dir, "*", SearchOption.AllDirectories).ToList();
+            List<string> files = Directory.EnumerateFiles(installDir, "*", SearchOption.AllDirectories).ToList();
             for (int i = 0; i < files.Count; i++)
             {
                 File.SetAttributes(files[i], FileAttributes.Normal);
@@ -53,7 +53,7 @@ namespace AlderelCoop.Core
                 if (i % 200 == 0)
                     progress((double)i / files.Count);
             }
-            Directory.Delete(_dir, true);
+            Directory.Delete(installDir, true);
             progress(1);
             return savedTo;
         }
