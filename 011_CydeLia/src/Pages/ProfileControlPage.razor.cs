@@ -250,7 +250,7 @@ public partial class ProfileControlPage : ComponentBase
         await RunProfileAction(async () =>
         {
             var profileId = new MongoId();
-            var profileJsonData = new CydeLia.Server.Core.Models.Eft.Profile.Info
+            var profileInfo = new CydeLia.Server.Core.Models.Eft.Profile.Info
             {
                 ProfileId = profileId,
                 ScavengerId = new MongoId(),
@@ -260,7 +260,7 @@ public partial class ProfileControlPage : ComponentBase
                 Edition = _newEdition
             };
 
-            SaveServer.CreateProfile(profileJsonData);
+            SaveServer.CreateProfile(profileInfo);
             await SaveServer.LoadProfileAsync(profileId);
             await SaveServer.SaveProfileAsync(profileId);
 
@@ -376,14 +376,14 @@ public partial class ProfileControlPage : ComponentBase
             {
                 profile.AlderelData ??= ProfileHelper.GetDefaultAlderelDataObject();
 
-                var pmcCopy = Cloner.Clone(profile);
+                var oldProfile = Cloner.Clone(profile);
                 profile.CharacterData.PmcData.Prestige ??= new Dictionary<string, long>();
                 var pendingPrestige = new PendingPrestige
                 {
                     PrestigeLevel = request.TargetLevel
                 };
 
-                PrestigeHelper.ProcessPendingPrestige(pmcCopy, profile, pendingPrestige);
+                PrestigeHelper.ProcessPendingPrestige(oldProfile, profile, pendingPrestige);
 
                 MarkPrestigeTiersAchieved(profile.CharacterData.PmcData, request.TargetLevel);
                 GrantPrestigeAchievements(profile, request.TargetLevel);
@@ -570,7 +570,7 @@ public partial class ProfileControlPage : ComponentBase
             return false;
         }
 
-        if (editModel.Skills.Any(skill => skill.Level is < 0 or > 51 || skill.ProgressInLevel is < 0 or >= 100))
+        if (editModel.Skills.Any(skill => skill.Level is < 0 or > ProfileRecordDetails.MaxSkillLevel || skill.ProgressInLevel is < 0 or >= 100))
         {
             Snackbar.Add(L("profiles-skill-range"), Severity.Warning);
             return false;
@@ -773,7 +773,7 @@ public partial class ProfileControlPage : ComponentBase
         quest.StatusTimers ??= new Dictionary<QuestStatusEnum, double>();
         quest.StatusTimers[QuestStatusEnum.Started] = timestamp;
 
-        foreach (var inactiveStatus in quest.StatusTimers.Keys.Where(status => (int)status > (int)QuestStatusEnum.Started).ToList())
+        foreach (var inactiveStatus in quest.StatusTimers.Keys.Where(status => status > QuestStatusEnum.Started).ToList())
         {
             quest.StatusTimers.Remove(inactiveStatus);
         }
@@ -945,7 +945,7 @@ public partial class ProfileControlPage : ComponentBase
         var info = profile.ProfileInfo;
         var pmc = profile.CharacterData?.PmcData;
         var pmcInfo = pmc?.Info;
-        var isNotLoaded = !string.IsNullOrWhiteSpace(pmcInfo?.Nickname);
+        var hasCharacter = !string.IsNullOrWhiteSpace(pmcInfo?.Nickname);
         var isInvalid = info?.InvalidOrUnloadableProfile == true;
         var isWiped = info?.IsWiped == true;
 
@@ -953,7 +953,7 @@ public partial class ProfileControlPage : ComponentBase
             ? L("profiles-status-invalid")
             : isWiped
                 ? L("profiles-status-wiped")
-                : isNotLoaded
+                : hasCharacter
                     ? L("profiles-status-ready")
                     : L("profiles-status-account");
 
@@ -966,7 +966,7 @@ public partial class ProfileControlPage : ComponentBase
             pmcInfo?.Experience,
             pmc?.Inventory?.Items?.Count ?? 0,
             profile.CharacterData?.ScavData?.Info?.Level,
-            isNotLoaded,
+            hasCharacter,
             isInvalid,
             isWiped,
             status);
@@ -977,7 +977,7 @@ public partial class ProfileControlPage : ComponentBase
         var info = profile.ProfileInfo;
         var pmc = profile.CharacterData?.PmcData;
         var profileJson = JsonUtil.Serialize(profile, true) ?? "{}";
-        var professionals = JsonPropertyFlattener.BuildProperties(profileJson);
+        var properties = JsonPropertyFlattener.BuildProperties(profileJson);
         var sections = new List<DatabaseDetailSection>
         {
             new("Account",
@@ -1022,7 +1022,7 @@ public partial class ProfileControlPage : ComponentBase
             summary,
             BuildProfileEditModel(summary, profile),
             sections,
-            professionals,
+            properties,
             profileJson,
             BuildPrestigeInfo(pmc));
     }
@@ -1043,7 +1043,7 @@ public partial class ProfileControlPage : ComponentBase
                                  Id = skill.Id.ToString(),
                                  Label = FormatSkillName(skill.Id.ToString()),
                                  Level = level,
-                                 ProgressInLevel = level >= 51
+                                 ProgressInLevel = level >= ProfileRecordDetails.MaxSkillLevel
                                      ? 0
                                      : Math.Round(Math.Clamp(skill.Progress - (level * 100d), 0, 99.99), 2)
                              };
@@ -1352,7 +1352,7 @@ public partial class ProfileControlPage : ComponentBase
             .ToList();
         var highestSkill = progressSkills.First();
         var averageLevel = progressSkills.Average(skill => skill.Level);
-        var eliteCount = progressSkills.Count(skill => skill.Level >= 51);
+        var eliteCount = progressSkills.Count(skill => skill.Level >= ProfileRecordDetails.MaxSkillLevel);
 
         var values = new List<DatabaseDetailValue>
         {
@@ -1522,7 +1522,7 @@ public partial class ProfileControlPage : ComponentBase
     private static string FormatSkillLevel(CommonSkill skill)
     {
         var level = GetSkillLevel(skill.Progress);
-        if (level >= 51)
+        if (level >= ProfileRecordDetails.MaxSkillLevel)
         {
             return "Level 51 - elite";
         }
@@ -1533,7 +1533,7 @@ public partial class ProfileControlPage : ComponentBase
 
     private static int GetSkillLevel(double progress)
     {
-        return Math.Clamp((int)Math.Floor(Math.Max(0, progress) / 100), 0, 51);
+        return Math.Clamp((int)Math.Floor(Math.Max(0, progress) / 100), 0, ProfileRecordDetails.MaxSkillLevel);
     }
 
     private static string FormatSkillName(string value)

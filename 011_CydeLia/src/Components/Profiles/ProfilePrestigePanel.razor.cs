@@ -229,9 +229,7 @@ public class ProfilePrestigePanel : ComponentBase
 
     private List<int> GetAvailablePrestigeLevels()
     {
-        var prestigeLevels = Enumerable.Range(Details.PrestigeInfo.CurrentLevel + 1, Math.Max(0, Details.PrestigeInfo.MaxLevel - Details.PrestigeInfo.CurrentLevel)).ToList();
-
-        return prestigeLevels;
+        return Enumerable.Range(Details.PrestigeInfo.CurrentLevel + 1, Math.Max(0, Details.PrestigeInfo.MaxLevel - Details.PrestigeInfo.CurrentLevel)).ToList();
     }
 
     private Task GrantSelectedPrestige()

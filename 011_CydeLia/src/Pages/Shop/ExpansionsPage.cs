@@ -341,8 +341,7 @@ public class ExpansionsPage : ComponentBase
         }
 
         SetPurchasePhase(PurchasePhase.Reveal, "PurchaseTimerStop", "PurchaseAnimationStart");
-        var flow = _purchaseFlow;
-        _ = CompletePurchaseFlowAfter(flow, 5000);
+        _ = CompletePurchaseFlowAfter(_purchaseFlow, 5000);
     }
 
     private async Task CompletePurchaseFlowAfter(int flow, int delayMs)

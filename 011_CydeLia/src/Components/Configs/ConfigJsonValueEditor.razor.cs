@@ -86,7 +86,7 @@ public partial class ConfigJsonValueEditor
     }
 
     private bool CanAddProperties =>
-        !AddableObjectPaths.TryGetValue(Path, out var uses) || uses;
+        !AddableObjectPaths.TryGetValue(Path, out var addable) || addable;
 
     protected override void OnParametersSet()
     {
