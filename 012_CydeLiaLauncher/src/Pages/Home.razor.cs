@@ -116,8 +116,7 @@ public partial class Home : ComponentBase
             return;
         }
 
-        var loggedIn = await SessionHelper.LoginToProfileAsync(profile);
-        if (!loggedIn)
+        if (!await SessionHelper.LoginToProfileAsync(profile))
         {
             StateHelper.LogoutAndDispose();
             StopConnecting();

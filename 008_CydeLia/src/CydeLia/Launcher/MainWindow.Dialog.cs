@@ -61,9 +61,7 @@ public partial class MainWindow
 
     private void RebuildBackdrop()
     {
-        double scale = RenderScaling;
-
-        Backdrop.RebuildPage(ClientSize, scale, _config.GetConfig().UseBackground);
+        Backdrop.RebuildPage(ClientSize, RenderScaling, _config.GetConfig().UseBackground);
         PageBackground.Source = Backdrop.Page;
 
         if (DialogLayer.IsVisible)

@@ -91,16 +91,16 @@ public partial class MainWindow
             return;
         }
 
-        Size frame = FrameSize ?? (Size) (ClientSize - new Size());
+        Size frame = FrameSize ?? ClientSize;
         Size chrome = frame - ClientSize;
 
         Width = Math.Max(MinWidth, settings.StartSize.Width - chrome.Width);
         Height = Math.Max(MinHeight, settings.StartSize.Height - chrome.Height);
 
-        Screen? firstAvailableScreen = Screens.ScreenFromWindow(this);
+        Screen? screen = Screens.ScreenFromWindow(this);
 
-        Position = firstAvailableScreen is not null
-            ? firstAvailableScreen.WorkingArea.Center -
+        Position = screen is not null
+            ? screen.WorkingArea.Center -
               new PixelPoint((int) (Width * RenderScaling / 2), (int) (Height * RenderScaling / 2))
             : Position;
     }

@@ -106,7 +106,7 @@ public class SettingGamePath : ComponentBase
         // The stored flag replaces whatever value the parent passed for Enabled before the first
         // render.
         Enabled = ConfigHelper.GetConfig().EnableGamePath;
-        NewValue = NewValue = ConfigHelper.GetGamePath();
+        NewValue = ConfigHelper.GetGamePath();
         base.OnInitialized();
     }
 

@@ -83,11 +83,11 @@ public static class Backdrop
         float scale = Math.Max((float)width / source.Width, (float)height / source.Height);
         float drawnWidth = source.Width * scale, drawnHeight = source.Height * scale;
         SKRect destination = SKRect.Create((width - drawnWidth) / 2, (height - drawnHeight) / 2, drawnWidth, drawnHeight);
-        SKBitmap canvas = new SKBitmap(width, height, false);
-        using SKCanvas drawing = new SKCanvas(canvas);
+        SKBitmap result = new SKBitmap(width, height, false);
+        using SKCanvas canvas = new SKCanvas(result);
         using SKImage image = SKImage.FromBitmap(source);
-        drawing.DrawImage(image, destination, new SKSamplingOptions(SKCubicResampler.Mitchell));
-        return canvas;
+        canvas.DrawImage(image, destination, new SKSamplingOptions(SKCubicResampler.Mitchell));
+        return result;
     }
 
     private static Bitmap Blur(SKBitmap input, float sigma, SKColor overlay)
@@ -112,8 +112,8 @@ public static class Backdrop
     private static SKBitmap ToSkia(Bitmap bitmap)
     {
         // Give the destination the bitmap's own channel order so the pixels copy straight across.
-        SKColorType source = bitmap.Format == Avalonia.Platform.PixelFormat.Rgba8888 ? SKColorType.Rgba8888 : SKColorType.Bgra8888;
-        SKBitmap result = new SKBitmap(new SKImageInfo(bitmap.PixelSize.Width, bitmap.PixelSize.Height, source, SKAlphaType.Premul));
+        SKColorType colorType = bitmap.Format == Avalonia.Platform.PixelFormat.Rgba8888 ? SKColorType.Rgba8888 : SKColorType.Bgra8888;
+        SKBitmap result = new SKBitmap(new SKImageInfo(bitmap.PixelSize.Width, bitmap.PixelSize.Height, colorType, SKAlphaType.Premul));
         bitmap.CopyPixels(new PixelRect(bitmap.PixelSize), result.GetPixels(), result.ByteCount, result.RowBytes);
         return result;
     }

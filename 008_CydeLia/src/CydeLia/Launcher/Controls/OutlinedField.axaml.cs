@@ -46,8 +46,7 @@ public partial class OutlinedField : UserControl
         if (change.Property == HasErrorProperty || change.Property == ErrorTextProperty || change.Property == HelperTextProperty)
         {
             Classes.Set("error", HasError);
-            var helper = HasError && !string.IsNullOrEmpty(ErrorText) ? ErrorText : HelperText;
-            Helper.Text = helper;
+            Helper.Text = HasError && !string.IsNullOrEmpty(ErrorText) ? ErrorText : HelperText;
             Helper.IsVisible = !string.IsNullOrEmpty(Helper.Text);
         }
     }

@@ -241,8 +241,7 @@ public partial class Profile : ComponentBase
 
         if (await GameHelper.CheckGame() == false)
         {
-            string errorMessageLocal = GameHelper.ErrorMessage;
-            Snackbar.Add($"{LocaleHelper.Get("profile_page_task_1_fail")}: {errorMessageLocal}", Severity.Error);
+            Snackbar.Add($"{LocaleHelper.Get("profile_page_task_1_fail")}: {GameHelper.ErrorMessage}", Severity.Error);
             return;
         }
 
@@ -256,16 +255,14 @@ public partial class Profile : ComponentBase
 
         if (ConfigHelper.GetConfig().ClearCacheOnLaunch && !await ClearCache())
         {
-            string errorMessageClearCache = GameHelper.ErrorMessage;
-            Snackbar.Add($"{LocaleHelper.Get("profile_unable_clear")}: {errorMessageClearCache}", Severity.Error);
+            Snackbar.Add($"{LocaleHelper.Get("profile_unable_clear")}: {GameHelper.ErrorMessage}", Severity.Error);
             return;
         }
 
         Snackbar.Add(LocaleHelper.Get("profile_page_task_2"), Severity.Normal);
         if (!await GameHelper.PatchGame())
         {
-            string errorMessagePatch = GameHelper.ErrorMessage;
-            Snackbar.Add($"{LocaleHelper.Get("profile_page_task_2_fail")}: {errorMessagePatch}", Severity.Error);
+            Snackbar.Add($"{LocaleHelper.Get("profile_page_task_2_fail")}: {GameHelper.ErrorMessage}", Severity.Error);
             return;
         }
 
@@ -292,8 +289,7 @@ public partial class Profile : ComponentBase
 
         if (!success)
         {
-            string errorMessageBundles = GameHelper.ErrorMessage;
-            Snackbar.Add($"{LocaleHelper.Get("profile_page_task_4_fail")}: {errorMessageBundles}", Severity.Error);
+            Snackbar.Add($"{LocaleHelper.Get("profile_page_task_4_fail")}: {GameHelper.ErrorMessage}", Severity.Error);
             return;
         }
 
@@ -305,8 +301,7 @@ public partial class Profile : ComponentBase
         {
             if (!GameHelper.LaunchGame())
             {
-                string errorMessageLaunch = GameHelper.ErrorMessage;
-                Snackbar.Add($"{LocaleHelper.Get("profile_page_task_3_fail")}: {errorMessageLaunch}", Severity.Error);
+                Snackbar.Add($"{LocaleHelper.Get("profile_page_task_3_fail")}: {GameHelper.ErrorMessage}", Severity.Error);
                 return;
             }
         }
@@ -314,8 +309,7 @@ public partial class Profile : ComponentBase
         {
             if (!GameHelper.LaunchGameLinux())
             {
-                string errorMessageLaunch = GameHelper.ErrorMessage;
-                Snackbar.Add($"{LocaleHelper.Get("profile_page_task_3_fail")}: {errorMessageLaunch}", Severity.Error);
+                Snackbar.Add($"{LocaleHelper.Get("profile_page_task_3_fail")}: {GameHelper.ErrorMessage}", Severity.Error);
                 return;
             }
         }

@@ -219,10 +219,10 @@ public partial class ProfileView : UserControl
     private async void OnStartGame(object sender, RoutedEventArgs e)
     {
         SetBusy(true);
-        var started = await StartGameAsync();
+        var exiting = await StartGameAsync();
 
         // True means the launcher has been asked to exit, so the controls stay locked.
-        if (started)
+        if (exiting)
         {
             return;
         }
@@ -248,8 +248,7 @@ public partial class ProfileView : UserControl
     {
         ToastHost.Show(_locale.Get("profile_page_task_1"), ToastSeverity.Normal);
 
-        var exit = await _game.CheckGame();
-        if (!exit)
+        if (!await _game.CheckGame())
         {
             return Fail("profile_page_task_1_fail");
         }

@@ -109,7 +109,7 @@ public class SettingGamePath : ComponentBase
     protected override void OnInitialized()
     {
         Enabled = ConfigHelper.GetConfig().EnableGamePath;
-        NewValue = NewValue = ConfigHelper.GetGamePath();
+        NewValue = ConfigHelper.GetGamePath();
 
         base.OnInitialized();
     }

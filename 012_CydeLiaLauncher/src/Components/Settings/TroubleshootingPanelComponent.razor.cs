@@ -145,7 +145,7 @@ public class TroubleshootingPanelComponent : ComponentBase
         Logger.LogInformation("Loading Live Settings");
 
         // Destination folder. Files are copied from EftSettingsFolder into this folder.
-        string tempFolder = Paths.AlderelSettingsFolder;
+        string targetFolder = Paths.AlderelSettingsFolder;
 
         // Without the source folder there is nothing to copy, so the method stops before creating
         // anything.
@@ -158,24 +158,24 @@ public class TroubleshootingPanelComponent : ComponentBase
 
         try
         {
-            //Create temp folder and sub-directories
-            Directory.CreateDirectory(tempFolder);
+            //Create target folder and sub-directories
+            Directory.CreateDirectory(targetFolder);
             // The directory tree is mirrored first so that every File.Copy target folder already
             // exists.
             foreach (string dirPath in Directory.GetDirectories(Paths.EftSettingsFolder, "*", SearchOption.AllDirectories))
             {
                 // Each path is mapped by textual replacement of the source root. For example,
-                // source root + "\Sub" becomes tempFolder + "\Sub". Replace changes every
+                // source root + "\Sub" becomes targetFolder + "\Sub". Replace changes every
                 // occurrence of the root string, not only the prefix.
-                Directory.CreateDirectory(dirPath.Replace(Paths.EftSettingsFolder, tempFolder));
+                Directory.CreateDirectory(dirPath.Replace(Paths.EftSettingsFolder, targetFolder));
             }
 
             //Copy files
-            foreach (string newPath in Directory.GetFiles(Paths.EftSettingsFolder, "*.*", SearchOption.AllDirectories))
+            foreach (string sourceFile in Directory.GetFiles(Paths.EftSettingsFolder, "*.*", SearchOption.AllDirectories))
             {
                 // Existing files are overwritten. Files already in the destination that have no
                 // match in the source are kept.
-                File.Copy(newPath, newPath.Replace(Paths.EftSettingsFolder, tempFolder), true);
+                File.Copy(sourceFile, sourceFile.Replace(Paths.EftSettingsFolder, targetFolder), true);
             }
         }
         catch (Exception ex)
@@ -255,7 +255,7 @@ public class TroubleshootingPanelComponent : ComponentBase
         // from earlier days are not picked up.
         string serverLog = Path.Join(Paths.LogsFolder, $"alderel{DateTime.Now:yyyy-MM-dd}.log");
         string launcherLog = Paths.LauncherLog;
-        string tracesLog = Path.Join(gameDir, "Logs");
+        string tracesFolder = Path.Join(gameDir, "Logs");
 
         // The profile file is included only when a profile is selected and its JSON file exists.
         if (StateHelper.SelectedProfile is not null)
@@ -283,11 +283,11 @@ public class TroubleshootingPanelComponent : ComponentBase
         {
             filesToCopy.Add(launcherLog);
         }
-        if (Directory.Exists(tracesLog))
+        if (Directory.Exists(tracesFolder))
         {
             //Dates are Year, month, day, NOT day, month, year for files
-            var traceFile = Directory.GetFiles(tracesLog, $"{DateTime.Now:yyyy.MM.dd}_* traces.log", SearchOption.AllDirectories);
-            var fileToPush = traceFile.Length > 0 ? traceFile.FirstOrDefault() : "";
+            var traceFiles = Directory.GetFiles(tracesFolder, $"{DateTime.Now:yyyy.MM.dd}_* traces.log", SearchOption.AllDirectories);
+            var fileToPush = traceFiles.Length > 0 ? traceFiles.FirstOrDefault() : "";
 
             if (!string.IsNullOrWhiteSpace(fileToPush))
             {
