@@ -79,6 +79,13 @@ public class CasinoStaticRouter : StaticRouter
                 instance._logger.Error("[Casino API] Missing profileId or invalid amount");
                 return JsonSerializer.Serialize(new { success = false, error = "Missing profileId or amount" });
             }
+
+            // Only the caller's own profile is paid: the session is the profile id of the player who asks
+            if (sessionId != new MongoId(profileId))
+            {
+                instance._logger.Error($"[Casino API] Session {sessionId} may not send to profile {profileId}");
+                return JsonSerializer.Serialize(new { success = false, error = "Profile does not match the session" });
+            }
             
             instance._logger.Info($"[Casino API] Sending {amount} rubles via mail to profile {profileId}");
             

@@ -1,9 +1,11 @@
 // The game-server stand-in: a plain host that loads the mods from the mods folder the way the
 // real server does (IModMetadata, [Injectable] types in TypePriority order, IOnLoad hooks),
-// dispatches StaticRouter routes over POST by exact URL and serves ImageRouter files over GET.
+// dispatches StaticRouter routes over POST by exact URL, for the session of the PHPSESSID cookie,
+// and serves ImageRouter files over GET.
 // Settings (command line --name value, or environment STANDIN_name): port (6969), data (./user), mods (<data>/mods),
 // https (false; true serves https with the server's own self-signed certificate, as the launchers expect).
 using CydeLia.Common.Models.Logging;
+using CydeLia.Server.Core.Models.Common;
 using CydeLia.Server.Core.Routers;
 using CydeLia.Server.Core.Servers;
 using System.Net;
@@ -92,14 +94,16 @@ public static partial class StandInServer
 
     private static readonly FileExtensionContentTypeProvider ContentTypes = new();
 
-    /// <summary>POST: the StaticRouter route of exactly this URL; GET: an ImageRouter file. Else on to the next handler (404 when none).</summary>
+    /// <summary>POST: the StaticRouter route of exactly this URL, for the session of the PHPSESSID cookie; GET: an ImageRouter file. Else on to the next handler (404 when none).</summary>
     private static async Task GameRoutesAsync(HttpContext context, RequestDelegate next)
     {
         var url = context.Request.Path.Value ?? "/";
         if (HttpMethods.IsPost(context.Request.Method))
         {
             var body = await new StreamReader(context.Request.Body).ReadToEndAsync(context.RequestAborted);
-            var answer = await ModLoader.DispatchAsync(context.RequestServices, url, body, default, context.RequestAborted);
+            var session = context.Request.Cookies["PHPSESSID"]; // the caller's session, its profile id, as the game sends it
+            var answer = await ModLoader.DispatchAsync(context.RequestServices, url, body,
+                MongoId.IsValidMongoId(session) ? new MongoId(session) : default, context.RequestAborted);
             if (answer != null)
             {
                 context.Response.ContentType = "application/json";

@@ -17,9 +17,11 @@ public class CasinoApiTests
             "{\"info\":{\"id\":\"" + ProfileId + "\",\"username\":\"tester\"},\"characters\":{\"pmc\":{\"_id\":\"" + ProfileId + "\"}}}");
     });
 
-    private static async Task<JsonElement> PostAsync(TestServer server, object body)
+    private static async Task<JsonElement> PostAsync(TestServer server, object body, string session = ProfileId)
     {
-        var response = await server.Http.PostAsJsonAsync("/casino/sendmoney", body);
+        var request = new HttpRequestMessage(HttpMethod.Post, "/casino/sendmoney") { Content = JsonContent.Create(body) };
+        request.Headers.Add("Cookie", $"PHPSESSID={session}");
+        var response = await server.Http.SendAsync(request);
         response.EnsureSuccessStatusCode();
         return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
     }
@@ -45,15 +47,19 @@ public class CasinoApiTests
     }
 
     [Fact]
-    public async Task SendMoney_RefusesUnknownProfileAndBadAmount()
+    public async Task SendMoney_RefusesUnknownProfileBadAmountAndAnotherSession()
     {
         await using var server = await StartWithProfileAsync();
 
-        var unknown = await PostAsync(server, new { ProfileId = "aaaaaaaaaaaaaaaaaaaaaaaa", Amount = 10 });
+        var unknown = await PostAsync(server, new { ProfileId = "aaaaaaaaaaaaaaaaaaaaaaaa", Amount = 10 }, "aaaaaaaaaaaaaaaaaaaaaaaa");
         var zero = await PostAsync(server, new { ProfileId, Amount = 0 });
         var noProfile = await PostAsync(server, new { Amount = 10 });
+        var otherSession = await PostAsync(server, new { ProfileId, Amount = 10 }, "aaaaaaaaaaaaaaaaaaaaaaaa");
+        var noSession = await PostAsync(server, new { ProfileId, Amount = 10 }, "");
 
         Assert.Equal("Profile not found", unknown.GetProperty("error").GetString());
+        Assert.Equal("Profile does not match the session", otherSession.GetProperty("error").GetString());
+        Assert.Equal("Profile does not match the session", noSession.GetProperty("error").GetString());
         Assert.Equal("Missing profileId or amount", zero.GetProperty("error").GetString());
         Assert.Equal("Missing profileId or amount", noProfile.GetProperty("error").GetString());
         Assert.Empty(server.Get<SaveServer>().GetProfile(new MongoId(ProfileId))!.DialogueRecords ?? []);
